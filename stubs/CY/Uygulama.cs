@@ -6,6 +6,10 @@ public sealed class Kimlik
     public bool RolIzinli(params string[] roller) => false;
     public bool Izin(string varlik, string islem) => false;
     public void OturumAc(Kayit? kullanici) { }
+    /// <summary>The logged-in user (a sistem_kullanici row), null before login.</summary>
+    public Kayit? Kullanici => null;
+    /// <summary>Logs in an active user by e-mail and password; false when they do not match.</summary>
+    public bool Giris(string eposta, string parola) => false;
 }
 
 public sealed class VarlikTanimi
@@ -24,6 +28,19 @@ public class Uygulama
 {
     /// <summary>The application the running program opened (the window and --yazdir use it).</summary>
     public static Uygulama? Etkin { get; set; }
+
+    /// <summary>Opens (or creates) the database file, creates the tables of sema.json (beside the program) and
+    /// registers the sector's behaviours (sektor.Davranislar) once.</summary>
+    public Uygulama(string dosya, Sektor sektor) { }
+    public Sektor Sektor { get; } = null!;
+    /// <summary>True while the database has no user: the window then shows the first-run form.</summary>
+    public bool KurulumGerekli => true;
+    /// <summary>Raised after a save or delete that is announced (a plain save; KaydetSecenek.SessizSecenek announces nothing).</summary>
+    public event Action<string, long>? KayitDegisti;
+    /// <summary>Announces a change to open screens (KayitIslemleri.Duyur calls it).</summary>
+    public void Duyur(string varlik, long id) => KayitDegisti?.Invoke(varlik, id);
+    /// <summary>Set by the window to show app.Bildir messages; when null they go to standard error.</summary>
+    public Action<string, string>? BildirimGoster { get; set; }
     public Veritabani Db { get; } = new();
     public Kimlik Kimlik { get; } = new();
     public Marka Tanim { get; } = new();
