@@ -80,7 +80,7 @@ public static class DolulukSayfasi
                 satirEylem: i => Gezgin.Ac("lot", lotlar[i].Id), bos: "Odada açık parti yok.", sinirli: true);
             icerik.Children.Add(tablo);
 
-            var alt = Ui.Yatay(6, Ui.Buton("Yerleşim", "hayalet", "izgara", () => Gezgin.Sayfa("yerlesim", new { odaId })));
+            var alt = Ui.Yatay(6, Ui.Buton("Yerleşim", "hayalet", "izgara", () => Gezgin.Sayfa("yerlesim", new { oda = odaId })));
             // The page refreshes only when a new measurement was actually saved.
             if (yaz) alt.Children.Add(Ui.Buton("Ölçüm gir", "hayalet", "sicaklik",
                 () => { if (Gezgin.YeniKayit("olcum", new { oda_id = odaId }) != null) b.Yenile(); }));

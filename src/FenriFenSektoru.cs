@@ -230,8 +230,8 @@ namespace FenriFen
                 yield return new EkranSenaryosu("sayfa-yerlesim-goz", "s:yerlesim",
                     new
                     {
-                        oda_id = sonLot.Tam("oda_id"),
-                        lot_id = sonLot.Id,
+                        oda = sonLot.Tam("oda_id"),
+                        lot = sonLot.Id,
                         goz = palet == null ? "A-1" : palet.Metin("satir") + "-" + palet.Tam("sutun"),
                     });
 
@@ -241,7 +241,7 @@ namespace FenriFen
             // DegerTam returns 0 when there are no ledger rows, which skips the statement
             // scenario.
             if (enCok != 0)
-                yield return new EkranSenaryosu("sayfa-ekstre-emanetci", "s:ekstre", new { musteri_id = enCok });
+                yield return new EkranSenaryosu("sayfa-ekstre-emanetci", "s:ekstre", new { musteri = enCok });
 
             // Kanıt doğrulama: son kanıt raporunun kodu.
             var kod = app.Listele("kanit_rapor", new Kosul(), "id DESC", 1).FirstOrDefault()?.Metin("kod");

@@ -52,7 +52,7 @@ public static class KdArayuz
             // the whole record.
             long id = k.Id;
             kutu.Children.Add(Buton("Stok ve cari ekstresi", "ikincil", "belge",
-                () => Gezgin.Sayfa("ekstre", new { id })));
+                () => Gezgin.Sayfa("ekstre", new { musteri = id })));
         }
         return Bolum("Özet", kutu);
     }
@@ -92,7 +92,7 @@ public static class KdArayuz
         // Closed lots get no map button, but the evidence report stays available for every lot.
         if (!kapali)
             dugmeler.Children.Add(Buton("Haritada göster", "ikincil", "izgara",
-                () => Gezgin.Sayfa("yerlesim", new { lotId })));
+                () => Gezgin.Sayfa("yerlesim", new { lot = lotId })));
         dugmeler.Children.Add(Buton("Kanıt raporu", "hayalet", "kalkan",
             () => Gezgin.Yazdir("lot", lotId, "kanit-raporu")));
 
@@ -154,7 +154,7 @@ public static class KdArayuz
             satir.Cursor = Cursors.Hand;
             satir.ToolTip = odaK.Metin("kod") + " yerleşim haritasını aç";
             satir.MouseLeftButtonUp += (_, _) =>
-                Gezgin.Sayfa("yerlesim", new { odaId });
+                Gezgin.Sayfa("yerlesim", new { oda = odaId });
             kutu.Children.Add(satir);
         }
         return kutu;
