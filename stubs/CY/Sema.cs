@@ -59,7 +59,7 @@ public sealed class AlanTanimi
     public object? VarsayilanDeger() => Varsayilan is not { } v ? null : v.ValueKind switch
     {
         JsonValueKind.String => v.GetString(),
-        JsonValueKind.Number => v.TryGetInt64(out var l) ? l : v.GetDecimal(),
+        JsonValueKind.Number => v.TryGetInt64(out var l) ? (object)l : v.GetDecimal(),
         JsonValueKind.True => 1L,
         JsonValueKind.False => 0L,
         _ => null,
