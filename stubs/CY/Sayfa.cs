@@ -9,8 +9,11 @@ public abstract class ArayuzSektoru : Sektor { }
 public sealed class SayfaBaglami
 {
     public Dictionary<string, string> Parametreler { get; } = new();
-    public string? Al(string anahtar, string? varsayilan = null) => varsayilan;
-    public void Yenile() { }
+    public string? Al(string anahtar, string? varsayilan = null) =>
+        Parametreler.TryGetValue(anahtar, out var deger) ? deger : varsayilan;
+    /// <summary>Set by the window: draws the page again with the current Parametreler.</summary>
+    internal Action? Cizici { get; set; }
+    public void Yenile() => Cizici?.Invoke();
 }
 
 public sealed record TabloSutunu(string Baslik, bool SagaYasla = false, string Genislik = "Auto", double EnAzGenislik = 0d, bool Kaydir = false)
