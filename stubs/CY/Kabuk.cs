@@ -66,7 +66,9 @@ sealed class Kabuk : Window
         return p;
     });
 
-    string SayfaBasligi(string s) => app.Sema.Tablolar.SelectMany(t => t.Sayfalar).FirstOrDefault(x => x.Ad == s)?.Baslik ?? s;
+    /// <summary>The page's title from sema.json, else its name ("kasa-bedeli" → "Kasa bedeli").</summary>
+    string SayfaBasligi(string s) => app.Sema.Tablolar.SelectMany(t => t.Sayfalar).FirstOrDefault(x => x.Ad == s)?.Baslik
+        ?? char.ToUpper(s[0], Tr.Kultur) + s[1..].Replace('-', ' ');
 
     /// <summary>Opens a d.Sayfa page; its SayfaBaglami.Yenile draws it again while it is shown.</summary>
     internal void SayfaAc(string s, Dictionary<string, string> parametreler)
