@@ -88,6 +88,7 @@ sealed class Kabuk : Window
         liste = listeVarlik;
         sayfa = b;
         Ciz();
+        icerik.ScrollToTop();
     }
 
     internal void Ciz()
@@ -104,7 +105,6 @@ sealed class Kabuk : Window
             o = s.Icerik;
         }
         icerik.Content = o as UIElement ?? new TextBlock();
-        icerik.ScrollToTop();
     }
 
     /// <summary>An app.Bildir message, in the status line.</summary>
