@@ -35,7 +35,15 @@ public static partial class Baslat
         }
         if (args.Contains("--demo"))
         {
-            if (app.KurulumGerekli) DemoFirmaKur(app, sektor);
+            if (app.KurulumGerekli)
+            {
+                try { DemoFirmaKur(app, sektor); }
+                catch (Exception e)
+                {
+                    Console.Error.WriteLine("Demo verisi yüklenemedi: " + Mesaj(e));
+                    return 1;
+                }
+            }
             else Console.WriteLine("Veritabanı boş değil; demo verisi yüklenmedi.");
             Console.WriteLine("Veritabanı: " + Path.GetFullPath(dosya));
             foreach (var k in app.Db.Satirlar("SELECT `eposta`, `rol` FROM `sistem_kullanici` WHERE `eposta` LIKE ? ORDER BY `id`", ["%@demo.local"]))
@@ -88,14 +96,16 @@ public static partial class Baslat
 
     /// <summary>The message of a Hata or a failed check; other exceptions with their type and where they were thrown.</summary>
     static string Mesaj(Exception e) => e is Hata or DogrulamaBasarisiz ? e.Message
-        : $"{e.GetType().Name}: {e.Message} ({e.StackTrace?.Split('\n').FirstOrDefault()?.Trim()})";
+        : $"{e.GetType().Name}: {e.Message} ({e.StackTrace?.Split('\n').Select(s => s.Trim())
+            .FirstOrDefault(s => !s.StartsWith("at Microsoft.") && !s.StartsWith("at System.") && !s.StartsWith("at CY."))})";
 
-    /// <summary>On an empty database: the demo firm, its manager user and the registered demo data (--demo and the first-run form).</summary>
-    public static void DemoFirmaKur(Uygulama app, Sektor sektor)
+    /// <summary>On an empty database: the demo firm, its manager user and the registered demo data (--demo and the
+    /// first-run form), in one transaction: a failure leaves the database empty.</summary>
+    public static void DemoFirmaKur(Uygulama app, Sektor sektor) => app.Db.Islem(() =>
     {
         FirmaKur(app, sektor.DemoFirmaAdi, "Demo Yönetici", DemoEposta, DemoParola);
         foreach (var yukle in app.Davranis.Demolar) yukle(app);
-    }
+    });
 
     /// <summary>On an empty database: the firm's name and its manager user (the first-run form).</summary>
     public static void FirmaKur(Uygulama app, string firmaAdi, string adSoyad, string eposta, string parola)
