@@ -30,7 +30,7 @@ public static partial class Baslat
             finally
             {
                 app.Kapat();
-                foreach (var f in new[] { dosya, dosya + "-wal", dosya + "-shm" }) File.Delete(f);
+                File.Delete(dosya);
             }
         }
         if (args.Contains("--demo"))

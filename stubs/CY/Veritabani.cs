@@ -21,7 +21,6 @@ public sealed class Veritabani
     {
         baglanti = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = dosya, Pooling = false }.ToString());
         baglanti.Open();
-        Sorgu("PRAGMA journal_mode = WAL");
         Sorgu("PRAGMA synchronous = NORMAL");
     }
 
