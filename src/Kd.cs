@@ -53,7 +53,7 @@ public static partial class Kd
         musteriId <= 0 ? "#9ca3af" : Renkler[(int)(musteriId % Renkler.Length)];
 
     /// <summary>Money (balances, rent) is shown to the manager and the office only.</summary>
-    public static bool ParaGorur(Uygulama app) => app.Kimlik.RolIzinli("yonetici", "ofis");
+    public static bool ParaGorur(Uygulama app) => app.Kimlik.RolIzinli("ofis");
 
     static bool YoneticiMi(Uygulama app) => app.Kimlik.Kullanici?.Metin("rol") == "yonetici";
 

@@ -28,7 +28,6 @@ public static partial class Kd
             return;
         }
         if (Bos(o["tarih_saat"])) o["tarih_saat"] = Simdi();
-        if (Bos(o["kaynak"])) o["kaynak"] = "manuel_tur";
         var oda = app.Bul("oda", o.Tam("oda_id")) ?? throw new Hata("Ölçüm için oda seçilmeli.");
         if (Bos(o["sicaklik_c"]) && Bos(o["nem_yuzde"]) && Bos(o["etilen_ppm"])) throw new Hata("Ölçüm değeri girilmeli.");
         o["aralik_disi"] = Disarida(o, oda, "sicaklik_c", "hedef_sicaklik") || Disarida(o, oda, "nem_yuzde", "hedef_nem") ? 1L : 0L;

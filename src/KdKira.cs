@@ -147,7 +147,6 @@ public static partial class Kd
     public static void TahakkukOnce(Kayit t, Kayit? eski, Uygulama app, IEnumerable<Kayit>? kalemler)
     {
         var satirlar = (kalemler ?? (eski != null ? app.Kalemler("tahakkuk", eski.Id) : [])).ToList();
-        if (Bos(t["durum"])) t["durum"] = "taslak";
         var durum = t.Metin("durum");
         var eskiDurum = eski?.Metin("durum") ?? "";
         if (eskiDurum == "iptal" && durum != "iptal") throw new Hata("İptal edilmiş tahakkuk yeniden açılamaz.");
@@ -161,7 +160,6 @@ public static partial class Kd
                 throw new Hata("Onaylı tahakkukun kalemleri ve tutarı değiştirilemez; önce iptal edin.");
         }
         if (Bos(t["duzenleme_tarihi"])) t["duzenleme_tarihi"] = GunMetni(Saat.Bugun);
-        if (Bos(t["kdv_orani"])) t["kdv_orani"] = app.SektorAyarOndalik("kdv_orani", 20);
         var matrah = 0m;
         foreach (var s in satirlar)
         {
@@ -191,11 +189,6 @@ public static partial class Kd
     {
         var r = app.Bul("tahakkuk", t.Id)!;
         var satirlar = app.Kalemler("tahakkuk", r.Id);
-        foreach (var s in satirlar)
-        {
-            var tutar = Yuvarla(s.Ondalik("miktar") * s.Ondalik("birim_fiyat"));
-            if (Sayi(s["tutar"]) != tutar) app.Db.Guncelle("tahakkuk_kalem", new Kayit { ["tutar"] = tutar }, s.Id);
-        }
         var onayli = r.Metin("durum") == "onaylandi" && r.Ondalik("toplam") > 0;
         var cari = app.Db.Satir("SELECT `id` FROM `cari_hareket` WHERE `tahakkuk_id` = ?", r.Id);
         if (!onayli && cari != null) app.Db.Sorgu("DELETE FROM `cari_hareket` WHERE `tahakkuk_id` = ?", r.Id);

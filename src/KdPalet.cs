@@ -28,7 +28,6 @@ public static partial class Kd
     {
         var lot = app.Bul("lot", p.Tam("lot_id")) ?? throw new Hata("Palet için parti seçilmeli.");
         if (Degisti(p, eski, "lot_id")) throw new Hata("Paletin partisi değiştirilemez.");
-        if (Bos(p["durum"])) p["durum"] = "yerinde";
         var satir = p.Metin("satir").Trim().ToUpperInvariant();
         long sutun = p.Tam("sutun"), kat = p.Tam("kat"), kasa = p.Tam("kasa_adedi");
         var konum = Konum(satir, sutun, kat);

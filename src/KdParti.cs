@@ -220,7 +220,6 @@ public static partial class Kd
         var kayitli = eski != null ? app.Kalemler("cikis_fisi", eski.Id) : [];
         var satirlar = (kalemler ?? kayitli).ToList();
         if (Bos(f["tarih_saat"])) f["tarih_saat"] = Simdi();
-        if (Bos(f["durum"])) f["durum"] = "tamamlandi";
         var durum = f.Metin("durum");
         var eskiDurum = eski?.Metin("durum") ?? "";
         if (eskiDurum == "iptal" && durum != "iptal") throw new Hata("İptal edilmiş çıkış fişi yeniden açılamaz.");
