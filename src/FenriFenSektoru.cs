@@ -208,6 +208,7 @@ namespace FenriFen
             // Test registrations share the same behaviour registry, so they are added after all
             // hooks above.
             KdTestler.Kaydet(d);
+            KdBelgeTestleri.Kaydet(d);
         }
 
         /// <summary>
