@@ -38,7 +38,7 @@ public partial class BelgeYazici
     /// <summary>HTML-escapes a text.</summary>
     internal static string Kac(string? metin) => (metin ?? "").Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;");
 
-    [GeneratedRegex(@"\*\*(.+?)\*\*", RegexOptions.Singleline)]
+    [GeneratedRegex(@"\*\*(.*?)\*\*", RegexOptions.Singleline)]
     private static partial Regex Kalin();
 
     /// <summary>A text escaped, with "**x**" bold and "\n" a line break.</summary>
@@ -124,14 +124,17 @@ public static class BelgeServisi
     }
 
     /// <summary>Prints the registered document for a record as HTML (the window's print button and --yazdir).
-    /// Throws Hata when the record is missing, the document is not registered or its condition fails.</summary>
+    /// Throws Hata when the record is missing, the document is not registered for the table or its condition fails.</summary>
     public static string Yazdir(Uygulama app, string varlik, long id, string belge)
     {
-        var kayit = app.Bul(varlik, id) ?? throw new Hata("Kayıt bulunamadı: " + varlik + " #" + id.ToString(Inv) + ".");
-        if (!app.Davranis.Belgeler.TryGetValue(belge, out var yaz)) throw new Hata("\"" + belge + "\" adlı bir belge tanımlı değil.");
+        // Only a document sema.json links to this table: a writer run on another table's record would misread it.
         var tablo = app.Sema.Tablo(varlik);
-        var baslik = tablo?.Belgeler.FirstOrDefault(b => b.Ad == belge)?.Baslik is { Length: > 0 } b ? b : belge;
-        var alan = tablo?.Numara?.Alan;
+        var tanim = tablo?.Belgeler.FirstOrDefault(b => b.Ad == belge);
+        if (tanim == null || !app.Davranis.Belgeler.TryGetValue(belge, out var yaz))
+            throw new Hata("\"" + belge + "\" adlı belge " + varlik + " kayıtları için tanımlı değil.");
+        var kayit = app.Bul(varlik, id) ?? throw new Hata("Kayıt bulunamadı: " + varlik + " #" + id.ToString(Inv) + ".");
+        var baslik = tanim.Baslik is { Length: > 0 } b ? b : belge;
+        var alan = tablo!.Numara?.Alan;
         var no = alan != null && !Cevir.Bos(kayit[alan]) ? kayit.Metin(alan) : id.ToString(Inv);
         if (app.Davranis.BelgeKosullari.TryGetValue(belge, out var kosul) && !kosul(kayit, app))
             throw new Hata(baslik + " bu kayıt (" + no + ") için yazdırılamaz.");
