@@ -36,6 +36,18 @@ public static class KdEkTestleri
         ["musteri_id"] = lot["musteri_id"], ["tarih_saat"] = tarih, ["durum"] = "tamamlandi",
     }, null, new[] { new Kayit { ["lot_id"] = lot.Id, ["kasa_adedi"] = kasa, ["kg"] = kg } });
 
+    /// <summary>A ton-day tariff of 10 with no minimum, reached only through the lot's own tarife_id.</summary>
+    static long Tarife(Uygulama app) => app.Kaydet("tarife", new Kayit
+    {
+        ["ad"] = "Ek test ton-gün", ["birim"] = "ton_gun", ["birim_fiyat"] = 10, ["asgari_gun"] = 0,
+        ["gecerlilik_bas"] = "2000-01-01", ["gecerlilik_bit"] = "2000-01-02", ["aktif"] = 1,
+    });
+
+    static long Taslak(Uygulama app, long musteri, string bas, string bit, List<Kayit> kalemler) => app.Kaydet("tahakkuk", new Kayit
+    {
+        ["musteri_id"] = musteri, ["donem_bas"] = bas, ["donem_bit"] = bit, ["kdv_orani"] = 20, ["durum"] = "taslak",
+    }, null, kalemler);
+
     static Kayit Yer(long lot, string satir, long sutun, long kat, long kasa) => new()
     {
         ["lot_id"] = lot, ["satir"] = satir, ["sutun"] = sutun, ["kat"] = kat, ["kasa_adedi"] = kasa,
@@ -131,6 +143,11 @@ public static class KdEkTestleri
             // May 4 to the last exit on May 20, the exit day not counted.
             app.Dogrula(app.Bul("lot", lot.Id)!.Tam("depoda_gun") == 16,
                 "Kapanan partinin depoda günü 16 olmalı, bulunan " + app.Bul("lot", lot.Id)!["depoda_gun"]);
+            // An exit heavier than the kg left, with 10 crates staying, is refused or capped: never negative stock.
+            var agir = Parti(app, m, oda, "2026-05-04 08:00:00", 100, 2000);
+            Engellendi(() => Cikis(app, agir, 90, 2100, "2026-05-10 10:00:00"));
+            app.Dogrula(!Durum().StartsWith('-') && app.Bul("musteri", m)!.Ondalik("kalan_kg") >= 0,
+                "Kalandan ağır çıkış oda ve emanetçi stokunu eksiye düşürmemeli, bulunan " + Durum());
         });
 
         d.Test("Silme: hareketli fiş ve fiş partisi silinmez, hareketsiz fiş ve el partisi paletiyle silinir", app =>
@@ -163,16 +180,8 @@ public static class KdEkTestleri
         d.Test("Silme: onaylı tahakkuk ve ondan gelen cari satır silinmez, iptal edilen silinir; ölçümü yalnız yönetici siler", app =>
         {
             var m = Musteri(app);
-            var tarife = app.Kaydet("tarife", new Kayit
-            {
-                ["ad"] = "Ek test ton-gün", ["birim"] = "ton_gun", ["birim_fiyat"] = 10, ["asgari_gun"] = 0,
-                ["gecerlilik_bas"] = "2000-01-01", ["gecerlilik_bit"] = "2000-01-02", ["aktif"] = 1,
-            });
-            var lot = Parti(app, m, Oda(app, "T-EK4"), "2026-06-01 08:00:00", 100, 2000, tarife);
-            var t = app.Kaydet("tahakkuk", new Kayit
-            {
-                ["musteri_id"] = m, ["donem_bas"] = "2026-06-01", ["donem_bit"] = "2026-06-30", ["kdv_orani"] = 20, ["durum"] = "taslak",
-            }, null, Kd.LotKiraKalemleri(app, lot, "2026-06-01", "2026-06-30"));
+            var lot = Parti(app, m, Oda(app, "T-EK4"), "2026-06-01 08:00:00", 100, 2000, Tarife(app));
+            var t = Taslak(app, m, "2026-06-01", "2026-06-30", Kd.LotKiraKalemleri(app, lot, "2026-06-01", "2026-06-30"));
             app.Kaydet("tahakkuk", new Kayit { ["durum"] = "onaylandi" }, t);
             app.Dogrula(Engellendi(() => app.Sil("tahakkuk", t)), "Onaylı tahakkuk silinmemeli.");
             var cari = app.Db.Satir("SELECT * FROM `cari_hareket` WHERE `tahakkuk_id` = ?", t)!;
@@ -235,16 +244,8 @@ public static class KdEkTestleri
         {
             var m = Musteri(app);
             var oda = Oda(app, "T-EK6");
-            var tarife = app.Kaydet("tarife", new Kayit
-            {
-                ["ad"] = "Ek test ton-gün", ["birim"] = "ton_gun", ["birim_fiyat"] = 10, ["asgari_gun"] = 0,
-                ["gecerlilik_bas"] = "2000-01-01", ["gecerlilik_bit"] = "2000-01-02", ["aktif"] = 1,
-            });
-            var lot = Parti(app, m, oda, "2026-09-01 08:00:00", 100, 2000, tarife);
-            var eylul = app.Kaydet("tahakkuk", new Kayit
-            {
-                ["musteri_id"] = m, ["donem_bas"] = "2026-09-01", ["donem_bit"] = "2026-09-30", ["kdv_orani"] = 20, ["durum"] = "taslak",
-            }, null, Kd.LotKiraKalemleri(app, lot, "2026-09-01", "2026-09-30"));
+            var lot = Parti(app, m, oda, "2026-09-01 08:00:00", 100, 2000, Tarife(app));
+            var eylul = Taslak(app, m, "2026-09-01", "2026-09-30", Kd.LotKiraKalemleri(app, lot, "2026-09-01", "2026-09-30"));
             app.Kaydet("tahakkuk", new Kayit { ["durum"] = "onaylandi" }, eylul);
             Cikis(app, lot, 50, 1000, "2026-10-11 10:00:00");
             // The last 50 crates leave with 20 kg shrink and close the lot.
@@ -261,10 +262,7 @@ public static class KdEkTestleri
 
             // The statement's unaccrued rent runs to the closing exit; a draft does not accrue it.
             app.Dogrula(Kd.LotBirikmis(app, lot)?.Tutar == 300, "Ekstre: birikmiş kira 300 TL olmalı.");
-            var ekim = app.Kaydet("tahakkuk", new Kayit
-            {
-                ["musteri_id"] = m, ["donem_bas"] = bas, ["donem_bit"] = "2026-10-31", ["kdv_orani"] = 20, ["durum"] = "taslak",
-            }, null, Kd.LotKiraKalemleri(app, lot, bas, "2026-10-31", kira));
+            var ekim = Taslak(app, m, bas, "2026-10-31", Kd.LotKiraKalemleri(app, lot, bas, "2026-10-31", kira));
             app.Dogrula(Kd.LotBirikmis(app, app.Bul("lot", lot.Id)!)?.Tutar == 300, "Taslak tahakkuk birikmiş kirayı düşürmemeli.");
             app.Kaydet("tahakkuk", new Kayit { ["durum"] = "onaylandi" }, ekim);
             app.Dogrula((Kd.LotBirikmis(app, app.Bul("lot", lot.Id)!)?.Tutar ?? 0) == 0, "Tümü tahakkuk edilen partide birikmiş kira kalmamalı.");
