@@ -23,7 +23,8 @@ public static partial class Kd
 
     /// <summary>
     /// Recomputes a lot's exits, remainder and status from its completed exits (one slip may be left
-    /// out). A lot whose crates have all left is closed and holds no stock: cikan_kg = giris_kg.
+    /// out). A lot whose crates have all left is closed and holds no stock: cikan_kg = giris_kg; an
+    /// open lot never counts more out than in, so no figure goes below zero.
     /// Returns true when the lot is closed.
     /// </summary>
     static bool LotYenile(Uygulama app, long lotId, long haricFisId = 0)
@@ -38,7 +39,7 @@ public static partial class Kd
         var kapandi = cKasa > 0 && cKasa >= gKasa;
         app.Db.Guncelle("lot", new Kayit
         {
-            ["cikan_kasa"] = cKasa, ["cikan_kg"] = kapandi ? gKg : cKg,
+            ["cikan_kasa"] = cKasa, ["cikan_kg"] = kapandi ? gKg : Math.Min(cKg, gKg),
             ["kalan_kasa"] = kapandi ? 0 : gKasa - cKasa, ["kalan_kg"] = kapandi ? 0m : Math.Max(0, gKg - cKg),
             ["durum"] = kapandi ? "kapandi" : cKasa > 0 ? "kismi_cikis" : "depoda",
         }, lotId);
