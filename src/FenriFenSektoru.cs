@@ -208,6 +208,8 @@ namespace FenriFen
             // Test registrations share the same behaviour registry, so they are added after all
             // hooks above.
             KdTestler.Kaydet(d);
+            KdBelgeTestleri.Kaydet(d);
+            KdEkTestleri.Kaydet(d);
         }
 
         /// <summary>
