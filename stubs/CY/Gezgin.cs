@@ -182,6 +182,12 @@ public static partial class Gezgin
                 var x = Ui.Tarih(etiket, DateTime.TryParseExact(m, "yyyy-MM-dd", Inv, DateTimeStyles.None, out var g) ? g : null);
                 return (x, () => x.Deger?.ToString("yyyy-MM-dd", Inv));
             }
+            case "zaman":
+            {
+                var x = Ui.Metin(etiket, m, "yyyy-MM-dd HH:mm");
+                return (x, () => x.Deger.Trim().Length == 0 ? null : Tr.Tarih(x.Deger)?.ToString("yyyy-MM-dd HH:mm:ss", Inv)
+                    ?? throw new Hata(a.Etiket + ": tarih ve saat okunamadı (ör. 2026-03-14 09:30)."));
+            }
             case "evet": { var x = new CheckBox { Content = etiket, IsChecked = m is "1" or "True" }; return (x, () => x.IsChecked == true ? 1L : 0L); }
             case "secim" or "bag":
             {
