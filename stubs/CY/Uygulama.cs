@@ -296,11 +296,11 @@ public class Uygulama
         ? Db.Satirlar($"SELECT * FROM `{varlik}_kalem` WHERE `{varlik}_id` = ? ORDER BY `id`", [id])
         : new List<Kayit>();
 
-    /// <summary>The "gorunum" fields of the record shown with Goster and joined with a space; "" when not found.</summary>
+    /// <summary>The "gorunum" fields of the record shown with Goster and joined with a space (a user: the name); "" when not found.</summary>
     public string GorunumAdi(string varlik, long id)
     {
         if (Ham(varlik, id) is not { } k) return "";
-        var alanlar = Sema.Tablo(varlik)?.Gorunum is { Count: > 0 } g ? g : ["id"];
+        var alanlar = Sema.Tablo(varlik)?.Gorunum is { Count: > 0 } g ? g : varlik == "sistem_kullanici" ? ["ad"] : ["id"];
         return string.Join(" ", alanlar.Select(a => Goster(varlik, a, k[a])).Where(s => s.Length > 0));
     }
 
