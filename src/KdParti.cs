@@ -23,14 +23,13 @@ public static partial class Kd
 
     /// <summary>
     /// Recomputes a lot's exits, remainder and status from its completed exits (one slip may be left
-    /// out). A lot whose crates have all left is closed and holds no stock: cikan_kg = giris_kg; an
-    /// open lot never counts more out than in, so no figure goes below zero.
-    /// Returns true when the lot is closed.
+    /// out). A lot whose crates have all left is closed and holds no stock: cikan_kg = giris_kg, and
+    /// its pallets leave the map; an open lot never counts more out than in, so no figure goes below zero.
     /// </summary>
-    static bool LotYenile(Uygulama app, long lotId, long haricFisId = 0)
+    static void LotYenile(Uygulama app, long lotId, long haricFisId = 0)
     {
         var lot = app.Db.Satir("SELECT `giris_kasa`, `giris_kg` FROM `lot` WHERE `id` = ?", lotId);
-        if (lot == null) return false;
+        if (lot == null) return;
         var cikislar = TamamlananCikislar(app, lotId, haricFisId);
         var cKasa = cikislar.Sum(c => c.Tam("kasa_adedi"));
         var cKg = cikislar.Sum(c => c.Ondalik("kg"));
@@ -43,7 +42,7 @@ public static partial class Kd
             ["kalan_kasa"] = kapandi ? 0 : gKasa - cKasa, ["kalan_kg"] = kapandi ? 0m : Math.Max(0, gKg - cKg),
             ["durum"] = kapandi ? "kapandi" : cKasa > 0 ? "kismi_cikis" : "depoda",
         }, lotId);
-        return kapandi;
+        if (kapandi) app.Db.Sorgu("UPDATE `palet` SET `durum` = 'cikti' WHERE `lot_id` = ? AND `durum` = 'yerinde'", lotId);
     }
 
     // ---------------------------------------------------------------- receipts
@@ -296,8 +295,7 @@ public static partial class Kd
                 app.Db.Guncelle("palet", kalan > 0 ? new Kayit { ["kasa_adedi"] = kalan } : new Kayit { ["durum"] = "cikti" }, s.Palet.Id);
             }
         foreach (var lotId in app.Db.KolonTam("SELECT `id` FROM `lot` WHERE `musteri_id` IN (?, ?)", fis.Tam("musteri_id"), eski?.Tam("musteri_id") ?? 0))
-            if (LotYenile(app, lotId))
-                app.Db.Sorgu("UPDATE `palet` SET `durum` = 'cikti' WHERE `lot_id` = ? AND `durum` = 'yerinde'", lotId);
+            LotYenile(app, lotId);
     }
 
     /// <summary>Deleting an exit gives its crates back to the lots (its pallets are not put back on the map).</summary>
