@@ -25,10 +25,11 @@ public static partial class Kd
     /// Recomputes a lot's exits, remainder and status from its completed exits (one slip may be left
     /// out). A lot whose crates have all left is closed and holds no stock: cikan_kg = giris_kg, and
     /// its pallets leave the map; an open lot never counts more out than in, so no figure goes below zero.
+    /// The lot's pallets carry its customer (a receipt may change it).
     /// </summary>
     static void LotYenile(Uygulama app, long lotId, long haricFisId = 0)
     {
-        var lot = app.Db.Satir("SELECT `giris_kasa`, `giris_kg` FROM `lot` WHERE `id` = ?", lotId);
+        var lot = app.Db.Satir("SELECT `giris_kasa`, `giris_kg`, `musteri_id` FROM `lot` WHERE `id` = ?", lotId);
         if (lot == null) return;
         var cikislar = TamamlananCikislar(app, lotId, haricFisId);
         var cKasa = cikislar.Sum(c => c.Tam("kasa_adedi"));
@@ -42,6 +43,7 @@ public static partial class Kd
             ["kalan_kasa"] = kapandi ? 0 : gKasa - cKasa, ["kalan_kg"] = kapandi ? 0m : Math.Max(0, gKg - cKg),
             ["durum"] = kapandi ? "kapandi" : cKasa > 0 ? "kismi_cikis" : "depoda",
         }, lotId);
+        app.Db.Sorgu("UPDATE `palet` SET `musteri_id` = ? WHERE `lot_id` = ?", lot["musteri_id"], lotId);
         if (kapandi) app.Db.Sorgu("UPDATE `palet` SET `durum` = 'cikti' WHERE `lot_id` = ? AND `durum` = 'yerinde'", lotId);
     }
 
