@@ -25,11 +25,11 @@ public static partial class Kd
     /// Recomputes a lot's exits, remainder and status from its completed exits (one slip may be left
     /// out). A lot whose crates have all left is closed and holds no stock: cikan_kg = giris_kg, and
     /// its pallets leave the map; an open lot never counts more out than in, so no figure goes below zero.
-    /// The lot's pallets carry its customer (a receipt may change it).
+    /// The lot's pallets carry its customer (a receipt may change it); those outside its room leave the map.
     /// </summary>
     static void LotYenile(Uygulama app, long lotId, long haricFisId = 0)
     {
-        var lot = app.Db.Satir("SELECT `giris_kasa`, `giris_kg`, `musteri_id` FROM `lot` WHERE `id` = ?", lotId);
+        var lot = app.Db.Satir("SELECT `giris_kasa`, `giris_kg`, `musteri_id`, `oda_id` FROM `lot` WHERE `id` = ?", lotId);
         if (lot == null) return;
         var cikislar = TamamlananCikislar(app, lotId, haricFisId);
         var cKasa = cikislar.Sum(c => c.Tam("kasa_adedi"));
@@ -44,6 +44,7 @@ public static partial class Kd
             ["durum"] = kapandi ? "kapandi" : cKasa > 0 ? "kismi_cikis" : "depoda",
         }, lotId);
         app.Db.Sorgu("UPDATE `palet` SET `musteri_id` = ? WHERE `lot_id` = ?", lot["musteri_id"], lotId);
+        app.Db.Sorgu("UPDATE `palet` SET `durum` = 'kaldirildi' WHERE `lot_id` = ? AND `durum` = 'yerinde' AND `oda_id` <> ?", lotId, lot["oda_id"]);
         if (kapandi) app.Db.Sorgu("UPDATE `palet` SET `durum` = 'cikti' WHERE `lot_id` = ? AND `durum` = 'yerinde'", lotId);
     }
 
@@ -176,7 +177,6 @@ public static partial class Kd
         {
             ["lot_id"] = k.Id, ["kaynak_oda_id"] = eski.Tam("oda_id"), ["hedef_oda_id"] = k.Tam("oda_id"), ["tarih_saat"] = Simdi(),
         }, null, null, KaydetSecenek.SessizSecenek);
-        app.Db.Sorgu("UPDATE `palet` SET `durum` = 'kaldirildi' WHERE `lot_id` = ? AND `durum` = 'yerinde' AND `oda_id` <> ?", k.Id, k.Tam("oda_id"));
     }
 
     public static void LotSilOnce(Kayit k, Uygulama app)
