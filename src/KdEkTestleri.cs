@@ -150,6 +150,31 @@ public static class KdEkTestleri
                 "Kalandan ağır çıkış oda ve emanetçi stokunu eksiye düşürmemeli, bulunan " + Durum());
         });
 
+        d.Test("Fiş düzeltmesi paletlere ulaşır: emanetçi değişir, eski odadaki ve kapanan partinin paleti haritadan düşer", app =>
+        {
+            var m2 = Musteri(app);
+            var oda2 = Oda(app, "T-EK8");
+            var lot = Parti(app, Musteri(app), Oda(app, "T-EK7"), "2026-05-04 08:00:00", 100, 2000);
+            var fis = lot.Tam("giris_fisi_id");
+            var eski = app.Kaydet("palet", Yer(lot.Id, "A", 1, 1, 40));
+            app.Kaydet("giris_fisi", new Kayit { ["musteri_id"] = m2 }, fis);
+            app.Dogrula(app.Bul("palet", eski)!.Tam("musteri_id") == m2, "Emanetçi düzeltilince parti paleti yeni emanetçinin olmalı.");
+            var satir = app.Kalemler("giris_fisi", fis)[0];
+            satir["oda_id"] = oda2;
+            app.Kaydet("giris_fisi", new Kayit(), fis, new[] { satir });
+            app.Dogrula(app.Bul("palet", eski)!.Metin("durum") != "yerinde", "Oda düzeltilince eski odadaki palet haritadan düşmeli.");
+            // 30 crates leave from the first pallet; the receipt is then cut to those 30 and the lot closes.
+            var p1 = app.Kaydet("palet", Yer(lot.Id, "A", 1, 1, 50));
+            var p2 = app.Kaydet("palet", Yer(lot.Id, "A", 2, 1, 40));
+            Cikis(app, app.Bul("lot", lot.Id)!, 30, 600, "2026-05-10 10:00:00");
+            satir = app.Kalemler("giris_fisi", fis)[0];
+            satir["kasa_adedi"] = 30;
+            satir["brut_kg"] = 600;
+            app.Kaydet("giris_fisi", new Kayit(), fis, new[] { satir });
+            app.Dogrula(app.Bul("lot", lot.Id)!.Metin("durum") == "kapandi" && app.Listele("palet", new Kosul { ["id"] = new[] { p1, p2 }, ["durum"] = "yerinde" }).Count == 0,
+                "Fişten kapanan partinin paletleri haritada kalmamalı.");
+        });
+
         d.Test("Silme: hareketli fiş ve fiş partisi silinmez, hareketsiz fiş ve el partisi paletiyle silinir", app =>
         {
             var m = Musteri(app);
