@@ -21,7 +21,6 @@ public class Kayit
     public string Metin(string alan) => Cevir.Metin(this[alan]);
     public bool Bool(string alan) => this[alan] is string s ? s is "1" or "true" or "True" : Cevir.Tam(this[alan]) != 0;
 
-    internal bool Var(string alan) => degerler.ContainsKey(alan);
     internal void Kaldir(string alan) => degerler.Remove(alan);
     internal Kayit Kopya()
     {
