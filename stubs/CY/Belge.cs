@@ -87,7 +87,7 @@ public static class BelgeServisi
     /// <summary>A writer with the firm header (the firma_* settings), the title, the subtitle, the number and the date.</summary>
     public static BelgeYazici Yazici(Uygulama app, string baslik, string? altBaslik, string? belgeNo, DateTime tarih)
     {
-        string? A(string anahtar) => string.IsNullOrWhiteSpace(app.Ayar(anahtar)) ? null : app.Ayar(anahtar);
+        string? A(string anahtar) => app.Ayar(anahtar) is { } d && !string.IsNullOrWhiteSpace(d) ? d : null;
         var vergi = string.Join(" · ", new[] { A("firma_vergi_dairesi") is { } vd ? vd + " V.D." : null,
             A("firma_vergi_no") is { } vn ? "VKN " + vn : null }.Where(x => x != null));
         var firma = new[] { A("firma_adi") is { } ad ? "**" + ad + "**" : null, A("firma_adres"),
