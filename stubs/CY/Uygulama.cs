@@ -229,14 +229,8 @@ public class Uygulama
 
             foreach (var h in Kancalar(Davranis.KaydetOnceler, varlik)) h(k, eski, this, kancaKalemleri);
 
-            if (eski == null)
-            {
-                k["olusturma"] = Tr.Simdi();
-                k["olusturan_id"] = Kimlik.Kullanici?.Id;
-                k["id"] = Db.Ekle(varlik, k);
-            }
-            else
-                Db.Guncelle(varlik, k, k.Id);
+            if (eski == null) Ekle(varlik, k);
+            else Db.Guncelle(varlik, k, k.Id);
 
             if (kalemTablosu != null && verilen != null)
             {
@@ -250,13 +244,7 @@ public class Uygulama
                         Db.Guncelle(kalemTablosu, s, s.Id);
                         kalanlar.Add(s.Id);
                     }
-                    else
-                    {
-                        s.Kaldir("id");
-                        s["olusturma"] = Tr.Simdi();
-                        s["olusturan_id"] = Kimlik.Kullanici?.Id;
-                        s["id"] = Db.Ekle(kalemTablosu, s);
-                    }
+                    else Ekle(kalemTablosu, s);
                 }
                 foreach (var silinen in kayitliIdler.Where(x => !kalanlar.Contains(x)))
                     Db.Sorgu($"DELETE FROM `{kalemTablosu}` WHERE `id` = ?", silinen);
@@ -267,6 +255,15 @@ public class Uygulama
         });
         if (secenek != KaydetSecenek.SessizSecenek) Db.IslemSonrasi(() => Duyur(varlik, sonuc));
         return sonuc;
+    }
+
+    /// <summary>Inserts the row stamped with the time and the logged-in user; sets its id and returns it.</summary>
+    long Ekle(string tablo, Kayit k)
+    {
+        k["olusturma"] = Tr.Simdi();
+        k["olusturan_id"] = Kimlik.Kullanici?.Id;
+        k["id"] = Db.Ekle(tablo, k);
+        return k.Id;
     }
 
     /// <summary>Fills the sema "numara" field when empty: "&lt;onek&gt;-&lt;yyyy&gt;-&lt;sequence&gt;", a sequence per table and year.</summary>
@@ -348,10 +345,9 @@ public class Uygulama
 
     /// <summary>Adds an active user with a hashed password; returns the id.</summary>
     public long KullaniciOlustur(string adSoyad, string eposta, string parola, string rol) =>
-        Db.Ekle("sistem_kullanici", new Kayit
+        Ekle("sistem_kullanici", new Kayit
         {
-            ["olusturma"] = Tr.Simdi(), ["olusturan_id"] = Kimlik.Kullanici?.Id, ["ad"] = adSoyad,
-            ["eposta"] = eposta.Trim(), ["sifre"] = Kimlik.Ozet(parola), ["rol"] = rol, ["aktif"] = 1,
+            ["ad"] = adSoyad, ["eposta"] = eposta.Trim(), ["sifre"] = Kimlik.Ozet(parola), ["rol"] = rol, ["aktif"] = 1,
         });
 
     /// <summary>A test assertion: when false the test fails with the message (the exception is no Hata).</summary>
