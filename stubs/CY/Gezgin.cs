@@ -171,7 +171,7 @@ public static partial class Gezgin
     {
         var etiket = etiketli ? a.Etiket + (a.Zorunlu ? " *" : "") : null;
         var m = Cevir.Metin(deger);
-        var sayi = decimal.TryParse(m, NumberStyles.Float, Inv, out var d) ? d : (decimal?)null;
+        var sayi = Tr.Sayi(deger);
         switch (a.Tip)
         {
             case "tam": { var x = Ui.Sayi(etiket, sayi); return (x, () => x.Deger is { } s ? (long)s : null); }
@@ -179,7 +179,7 @@ public static partial class Gezgin
             case "para": { var x = Ui.Para(etiket, sayi); return (x, () => x.Deger); }
             case "tarih":
             {
-                var x = Ui.Tarih(etiket, DateTime.TryParseExact(m, "yyyy-MM-dd", Inv, DateTimeStyles.None, out var g) ? g : null);
+                var x = Ui.Tarih(etiket, Tr.Tarih(deger));
                 return (x, () => x.Deger?.ToString("yyyy-MM-dd", Inv));
             }
             case "zaman":
