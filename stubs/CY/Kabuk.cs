@@ -170,6 +170,7 @@ sealed class Kabuk : Window
             catch (Exception e) { hata.Text = e.Message; }
         }
         Button giris;
+        // Baslat.FirmaKur (also under DemoFirmaKur) logs the new manager in.
         if (app.KurulumGerekli)
         {
             var firma = Ui.Metin(sektor.FirmaEtiketi, null, sektor.FirmaOrnegi);
@@ -180,14 +181,13 @@ sealed class Kabuk : Window
                 Dene(() =>
                 {
                     Baslat.FirmaKur(app, firma.Deger.Trim(), adSoyad.Deger.Trim(), eposta.Deger.Trim(), parola.Password);
-                    return app.Kimlik.Giris(eposta.Deger.Trim(), parola.Password);
+                    return true;
                 });
             });
             var demo = Ui.Buton("Demo: " + sektor.DemoFirmaAdi, "ikincil", null, () => Dene(() =>
             {
                 Baslat.DemoFirmaKur(app, sektor);
-                app.Kimlik.OturumAc(app.Db.Satir("SELECT * FROM `sistem_kullanici` WHERE `rol` = ? ORDER BY `id` LIMIT 1", "yonetici"));
-                return app.Kimlik.Kullanici != null;
+                return true;
             }));
             foreach (var e in new UIElement[] { Ui.UstBaslik("İlk kurulum"), firma, Ui.Ipucu(sektor.FirmaOrnegi), adSoyad, eposta,
                 Ui.Etiketli("Parola", parola), Ui.Yatay(8, giris, demo) }) p.Children.Add(e);
