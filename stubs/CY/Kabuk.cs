@@ -2,7 +2,6 @@
 // the dialogs and the theme's resource keys.
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Media;
 using CY.Veri;
 
 namespace CY.Arayuz;
@@ -210,7 +209,7 @@ sealed class Kabuk : Window
         foreach (var (anahtar, renk) in new[] { ("TextBrush", "#1f2937"), ("MutedBrush", "#6b7280"), ("WarnBrush", "#b45309"),
             ("DangerBrush", "#dc2626"), ("AccentBrush", marka.Renk), ("LineBrush", "#e5e7eb"), ("LineStrongBrush", "#9ca3af"),
             ("CardAltBrush", "#f9fafb"), ("HeaderBrush", "#f3f4f6") })
-            r[anahtar] = new SolidColorBrush(RenkAraclari.Coz(renk));
+            r[anahtar] = Ui.Firca(renk);
         var segment = new Style(typeof(RadioButton));
         segment.Setters.Add(new Setter(Control.PaddingProperty, new Thickness(8, 2, 8, 2)));
         segment.Setters.Add(new Setter(FrameworkElement.MarginProperty, new Thickness(2)));

@@ -153,16 +153,12 @@ public static class Ui
         return b;
     }
 
-    public static FrameworkElement Rozet(string metin, string renk, bool kucuk = false)
+    public static FrameworkElement Rozet(string metin, string renk, bool kucuk = false) => new Border
     {
-        var c = RenkAraclari.Coz(renk);
-        return new Border
-        {
-            Child = new TextBlock { Text = metin, FontSize = kucuk ? 11 : 12, Foreground = new SolidColorBrush(c) },
-            Background = new SolidColorBrush(Color.FromArgb(0x30, c.R, c.G, c.B)), CornerRadius = new CornerRadius(8),
-            Padding = new Thickness(6, 1, 6, 1), HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Center,
-        };
-    }
+        Child = new TextBlock { Text = metin, FontSize = kucuk ? 11 : 12, Foreground = Firca(renk) },
+        Background = Firca(renk, 0x30), CornerRadius = new CornerRadius(8),
+        Padding = new Thickness(6, 1, 6, 1), HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Center,
+    };
 
     public static FrameworkElement Istatistik(string baslik, string deger, string ikon, string renk, string? alt = null)
     {
