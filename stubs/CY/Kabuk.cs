@@ -2,7 +2,6 @@
 // the dialogs and the theme's resource keys.
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Media;
 using CY.Veri;
 
 namespace CY.Arayuz;
@@ -170,6 +169,7 @@ sealed class Kabuk : Window
             catch (Exception e) { hata.Text = e.Message; }
         }
         Button giris;
+        // Baslat.FirmaKur (also under DemoFirmaKur) logs the new manager in.
         if (app.KurulumGerekli)
         {
             var firma = Ui.Metin(sektor.FirmaEtiketi, null, sektor.FirmaOrnegi);
@@ -180,14 +180,13 @@ sealed class Kabuk : Window
                 Dene(() =>
                 {
                     Baslat.FirmaKur(app, firma.Deger.Trim(), adSoyad.Deger.Trim(), eposta.Deger.Trim(), parola.Password);
-                    return app.Kimlik.Giris(eposta.Deger.Trim(), parola.Password);
+                    return true;
                 });
             });
             var demo = Ui.Buton("Demo: " + sektor.DemoFirmaAdi, "ikincil", null, () => Dene(() =>
             {
                 Baslat.DemoFirmaKur(app, sektor);
-                app.Kimlik.OturumAc(app.Db.Satir("SELECT * FROM `sistem_kullanici` WHERE `rol` = ? ORDER BY `id` LIMIT 1", "yonetici"));
-                return app.Kimlik.Kullanici != null;
+                return true;
             }));
             foreach (var e in new UIElement[] { Ui.UstBaslik("İlk kurulum"), firma, Ui.Ipucu(sektor.FirmaOrnegi), adSoyad, eposta,
                 Ui.Etiketli("Parola", parola), Ui.Yatay(8, giris, demo) }) p.Children.Add(e);
@@ -210,7 +209,7 @@ sealed class Kabuk : Window
         foreach (var (anahtar, renk) in new[] { ("TextBrush", "#1f2937"), ("MutedBrush", "#6b7280"), ("WarnBrush", "#b45309"),
             ("DangerBrush", "#dc2626"), ("AccentBrush", marka.Renk), ("LineBrush", "#e5e7eb"), ("LineStrongBrush", "#9ca3af"),
             ("CardAltBrush", "#f9fafb"), ("HeaderBrush", "#f3f4f6") })
-            r[anahtar] = new SolidColorBrush(RenkAraclari.Coz(renk));
+            r[anahtar] = Ui.Firca(renk);
         var segment = new Style(typeof(RadioButton));
         segment.Setters.Add(new Setter(Control.PaddingProperty, new Thickness(8, 2, 8, 2)));
         segment.Setters.Add(new Setter(FrameworkElement.MarginProperty, new Thickness(2)));
