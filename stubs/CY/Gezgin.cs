@@ -89,13 +89,14 @@ public static partial class Gezgin
         if (app.Sema.Tablo(v) is not { } t) { app.Bildir("hata", "Tablo tanımı yok: " + v); return null; }
         var kayit = id is { } i ? app.Bul(v, i) : null;
         if (id != null && kayit == null) { app.Bildir("hata", "Kayıt bulunamadı."); return null; }
-        var ilk = kayit == null ? Ilk(app, v, t.Alanlar, degerler) : null;
+        var ilk = kayit == null ? app.IlkDegerler(v) : null;
+        if (ilk != null) foreach (var (ad, x) in degerler ?? []) ilk[ad] = x;
         var form = Ui.Dikey(8);
         form.MinWidth = 420;
         var alanlar = new List<(string Ad, Func<object?> Oku)>();
         foreach (var a in Duzenlenir(t.Alanlar))
         {
-            var (e, oku) = Girdi(app, a, kayit != null ? kayit[a.Ad] : ilk!.GetValueOrDefault(a.Ad), true);
+            var (e, oku) = Girdi(app, a, kayit != null ? kayit[a.Ad] : ilk![a.Ad], true);
             form.Children.Add(e);
             alanlar.Add((a.Ad, oku));
         }
@@ -106,12 +107,12 @@ public static partial class Gezgin
             var panel = Ui.Dikey(4, Ui.Yatay(4, kalemAlanlari.Select(a => (UIElement)new TextBlock { Text = a.Etiket, Width = 150 }).ToArray()));
             void Ekle(Kayit? l)
             {
-                var ilkKalem = l == null ? Ilk(app, v + "_kalem", ka, null) : null;
+                var ilkKalem = l == null ? app.IlkDegerler(v + "_kalem") : null;
                 var satir = Ui.Yatay(4);
                 var okur = new List<(string Ad, Func<object?> Oku)>();
                 foreach (var a in kalemAlanlari)
                 {
-                    var (e, oku) = Girdi(app, a, l != null ? l[a.Ad] : ilkKalem!.GetValueOrDefault(a.Ad), false);
+                    var (e, oku) = Girdi(app, a, l != null ? l[a.Ad] : ilkKalem![a.Ad], false);
                     e.Width = 150;
                     satir.Children.Add(e);
                     okur.Add((a.Ad, oku));
@@ -155,16 +156,6 @@ public static partial class Gezgin
     }
 
     static IEnumerable<AlanTanimi> Duzenlenir(IEnumerable<AlanTanimi> alanlar) => alanlar.Where(a => !a.SaltOkunur && a.Ifade == null);
-
-    /// <summary>A new record's first values: sema.json defaults, then d.Varsayilan, then the values given.</summary>
-    static Dictionary<string, object?> Ilk(Uygulama app, string tablo, IEnumerable<AlanTanimi> alanlar, Dictionary<string, object?>? degerler)
-    {
-        var d = alanlar.ToDictionary(a => a.Ad, a => a.VarsayilanDeger());
-        if (app.Davranis.Varsayilanlar.TryGetValue(tablo, out var vs))
-            foreach (var (ad, f) in vs) d[ad] = f(app);
-        foreach (var (ad, x) in degerler ?? new()) d[ad] = x;
-        return d;
-    }
 
     /// <summary>The input for a field of the given type, and how its value is read back for saving.</summary>
     static (FrameworkElement, Func<object?>) Girdi(Uygulama app, AlanTanimi a, object? deger, bool etiketli)

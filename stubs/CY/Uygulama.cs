@@ -167,6 +167,17 @@ public class Uygulama
         Sema.Tablo(varlik)?.Alanlar
         ?? (varlik.EndsWith("_kalem") ? Sema.Tablo(varlik[..^6])?.Kalemler : null);
 
+    /// <summary>A new record's first values: sema.json defaults, then d.Varsayilan (Kaydet's insert and the window's form).</summary>
+    internal Kayit IlkDegerler(string varlik)
+    {
+        var k = new Kayit();
+        foreach (var a in Alanlar(varlik) ?? [])
+            if (a.VarsayilanDeger() is { } v) k[a.Ad] = v;
+        if (Davranis.Varsayilanlar.TryGetValue(varlik, out var vars))
+            foreach (var (alan, deger) in vars) k[alan] = deger(this);
+        return k;
+    }
+
     bool KalemliMi(string varlik) => Sema.Tablo(varlik)?.Kalemler != null;
 
     public List<Kayit> Listele(string varlik, Kosul kosul, string? sirala = null, int limit = 0)
@@ -213,11 +224,7 @@ public class Uygulama
             }
             else
             {
-                k = new Kayit();
-                foreach (var a in Alanlar(varlik) ?? [])
-                    if (a.VarsayilanDeger() is { } v) k[a.Ad] = v;
-                if (Davranis.Varsayilanlar.TryGetValue(varlik, out var vars))
-                    foreach (var (alan, deger) in vars) k[alan] = deger(this);
+                k = IlkDegerler(varlik);
                 k.Ustune(veri);
                 k.Kaldir("id");
                 Numarala(varlik, k);
