@@ -84,8 +84,6 @@ public static partial class Kd
 
     static string GunMetni(DateTime t) => t.ToString("yyyy-MM-dd", Inv);
 
-    static int GunFarki(string bas, string bit) => (int)(Tarih(bit) - Tarih(bas)).TotalDays;
-
     static string EnBuyuk(string a, string b) => string.CompareOrdinal(a, b) >= 0 ? a : b;
 
     // ---------------------------------------------------------------- customer account

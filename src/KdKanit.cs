@@ -27,7 +27,7 @@ public static partial class Kd
             o["aralik_disi"] = eski["aralik_disi"];
             return;
         }
-        if (Bos(o["tarih_saat"])) o["tarih_saat"] = Simdi();
+        if (Bos(o["tarih_saat"])) o["tarih_saat"] = Tr.Simdi();
         var oda = app.Bul("oda", o.Tam("oda_id")) ?? throw new Hata("Ölçüm için oda seçilmeli.");
         if (Bos(o["sicaklik_c"]) && Bos(o["nem_yuzde"]) && Bos(o["etilen_ppm"])) throw new Hata("Ölçüm değeri girilmeli.");
         o["aralik_disi"] = Disarida(o, oda, "sicaklik_c", "hedef_sicaklik") || Disarida(o, oda, "nem_yuzde", "hedef_nem") ? 1L : 0L;
@@ -82,7 +82,7 @@ public static partial class Kd
         var b = !string.IsNullOrEmpty(bas) ? bas
             : !string.IsNullOrEmpty(fisZamani) ? fisZamani : Gun(lot.Metin("giris_tarihi")) + " 00:00:00";
         var e = !string.IsNullOrEmpty(bit) ? bit
-            : lot.Metin("durum") == "kapandi" && LotSonCikis(app, lot.Id) is { } cikis ? cikis : Simdi();
+            : lot.Metin("durum") == "kapandi" && LotSonCikis(app, lot.Id) is { } cikis ? cikis : Tr.Simdi();
 
         var transferler = app.Listele("oda_transfer", new Kosul { ["lot_id"] = lot.Id }, "tarih_saat ASC, id ASC");
         var ilkOda = transferler.LastOrDefault(t => string.CompareOrdinal(t.Metin("tarih_saat"), b) <= 0)?.Tam("hedef_oda_id")

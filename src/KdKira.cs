@@ -40,7 +40,7 @@ public static partial class Kd
             foreach (var c in cikislar)
             {
                 if (string.CompareOrdinal(c.Gun, Gun(bas)) < 0 || string.CompareOrdinal(c.Gun, Gun(bit)) > 0) continue;
-                var eksik = asgari - GunFarki(giris, c.Gun);
+                var eksik = asgari - Tr.GunFarki(giris, c.Gun);
                 if (eksik <= 0) continue;
                 asgariKg += c.Kg * eksik;
                 asgariKasa += c.Kasa * eksik;
@@ -106,8 +106,8 @@ public static partial class Kd
     public static Kira? LotBirikmis(Uygulama app, Kayit lot)
     {
         var bas = Bos(lot["son_tahakkuk_bitis"]) ? Gun(lot.Metin("giris_tarihi"))
-            : GunMetni(Tarih(lot.Metin("son_tahakkuk_bitis")).AddDays(1));
-        var bit = GunMetni(Saat.Bugun);
+            : Tr.TarihEkle(lot["son_tahakkuk_bitis"], 1, "day");
+        var bit = Tr.Bugun();
         if (lot.Metin("durum") == "kapandi" && LotSonCikis(app, lot.Id) is { } cikis) bit = Gun(cikis);
         if (bas.Length == 0 || string.CompareOrdinal(bas, bit) > 0) return null;
         return LotKira(app, lot, bas, bit);
@@ -128,8 +128,8 @@ public static partial class Kd
     {
         var giris = Gun(lot.Metin("giris_tarihi"));
         if (giris.Length == 0) return null;
-        if (lot.Metin("durum") != "kapandi") return GunFarki(giris, GunMetni(Saat.Bugun)) + 1;
-        return LotSonCikis(app, lot.Id) is { } cikis ? GunFarki(giris, cikis) : null;
+        if (lot.Metin("durum") != "kapandi") return Tr.GunFarki(giris, Tr.Bugun()) + 1;
+        return LotSonCikis(app, lot.Id) is { } cikis ? Tr.GunFarki(giris, cikis) : null;
     }
 
     /// <summary>Time of the lot's latest completed exit; null when it has none.</summary>
@@ -159,7 +159,7 @@ public static partial class Kd
             if (!ayni || new[] { "musteri_id", "donem_bas", "donem_bit", "kdv_orani" }.Any(a => Degisti(t, eski, a)))
                 throw new Hata("Onaylı tahakkukun kalemleri ve tutarı değiştirilemez; önce iptal edin.");
         }
-        if (Bos(t["duzenleme_tarihi"])) t["duzenleme_tarihi"] = GunMetni(Saat.Bugun);
+        if (Bos(t["duzenleme_tarihi"])) t["duzenleme_tarihi"] = Tr.Bugun();
         var matrah = 0m;
         foreach (var s in satirlar)
         {

@@ -5,8 +5,6 @@ namespace FenriFen;
 /// <summary>Receipts, lots and exits.</summary>
 public static partial class Kd
 {
-    static string Simdi() => Saat.Simdi.ToString("yyyy-MM-dd HH:mm:ss", Inv);
-
     static bool CikisiVar(Uygulama app, long lotId) => app.Db.DegerTam(
         "SELECT COUNT(*) FROM `cikis_fisi_kalem` k JOIN `cikis_fisi` f ON f.`id` = k.`cikis_fisi_id` WHERE k.`lot_id` = ? AND f.`durum` <> 'iptal'", lotId) > 0;
 
@@ -52,7 +50,7 @@ public static partial class Kd
 
     public static void GirisOnce(Kayit f, Kayit? eski, Uygulama app)
     {
-        if (Bos(f["tarih_saat"])) f["tarih_saat"] = Simdi();
+        if (Bos(f["tarih_saat"])) f["tarih_saat"] = Tr.Simdi();
         if (f.Tam("musteri_id") == 0) throw new Hata("Giriş fişinde emanetçi seçilmeli.");
         if (f.Metin("durum") == "tamamlandi" && f.Ondalik("dolu_tarti_kg") > 0 && f.Ondalik("bos_tarti_kg") > 0
             && f.Ondalik("dolu_tarti_kg") < f.Ondalik("bos_tarti_kg"))
@@ -146,7 +144,7 @@ public static partial class Kd
             if (k.Tam("musteri_id") == 0 || k.Tam("urun_id") == 0 || k.Tam("oda_id") == 0)
                 throw new Hata("Partide emanetçi, ürün ve oda seçilmeli.");
             if (k.Tam("giris_kasa") <= 0) throw new Hata("Giriş kasa adedi sıfırdan büyük olmalı.");
-            if (Bos(k["giris_tarihi"])) k["giris_tarihi"] = GunMetni(Saat.Bugun);
+            if (Bos(k["giris_tarihi"])) k["giris_tarihi"] = Tr.Bugun();
             if (Bos(k["ort_kasa_kg"])) k["ort_kasa_kg"] = Yuvarla(k.Ondalik("giris_kg") / k.Tam("giris_kasa"), 3);
             foreach (var a in LotSistemAlanlari) k[a] = null;
             k["cikan_kasa"] = 0L;
@@ -175,7 +173,7 @@ public static partial class Kd
         if (eski == null || !Degisti(k, eski, "oda_id")) return;
         app.Kaydet("oda_transfer", new Kayit
         {
-            ["lot_id"] = k.Id, ["kaynak_oda_id"] = eski.Tam("oda_id"), ["hedef_oda_id"] = k.Tam("oda_id"), ["tarih_saat"] = Simdi(),
+            ["lot_id"] = k.Id, ["kaynak_oda_id"] = eski.Tam("oda_id"), ["hedef_oda_id"] = k.Tam("oda_id"), ["tarih_saat"] = Tr.Simdi(),
         }, null, null, KaydetSecenek.SessizSecenek);
     }
 
@@ -221,7 +219,7 @@ public static partial class Kd
     {
         var kayitli = eski != null ? app.Kalemler("cikis_fisi", eski.Id) : [];
         var satirlar = (kalemler ?? kayitli).ToList();
-        if (Bos(f["tarih_saat"])) f["tarih_saat"] = Simdi();
+        if (Bos(f["tarih_saat"])) f["tarih_saat"] = Tr.Simdi();
         var durum = f.Metin("durum");
         var eskiDurum = eski?.Metin("durum") ?? "";
         if (eskiDurum == "iptal" && durum != "iptal") throw new Hata("İptal edilmiş çıkış fişi yeniden açılamaz.");
