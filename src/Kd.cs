@@ -57,8 +57,6 @@ public static partial class Kd
 
     static bool YoneticiMi(Uygulama app) => app.Kimlik.Kullanici?.Metin("rol") == "yonetici";
 
-    static bool Bos(object? v) => v is null or DBNull || (v is string s && s.Trim().Length == 0);
-
     static decimal? Sayi(object? v) => v switch
     {
         decimal d => d,
@@ -75,7 +73,7 @@ public static partial class Kd
     {
         if (eski == null) return false;
         object? a = yeni[alan], b = eski[alan];
-        if (Bos(a) || Bos(b)) return Bos(a) != Bos(b);
+        if (Cevir.Bos(a) || Cevir.Bos(b)) return Cevir.Bos(a) != Cevir.Bos(b);
         if (Sayi(a) is { } x && Sayi(b) is { } y) return x != y;
         return Metin(a) != Metin(b);
     }
@@ -97,8 +95,8 @@ public static partial class Kd
 
     public static void CariOnce(Kayit h, Kayit? eski, Uygulama app)
     {
-        if (eski != null && (!Bos(eski["tahakkuk_id"]) || !Bos(eski["ambalaj_hareket_id"])))
-            throw new Hata("Bu hareket " + (Bos(eski["tahakkuk_id"]) ? "kasa hareketinden" : "kira tahakkukundan")
+        if (eski != null && (!Cevir.Bos(eski["tahakkuk_id"]) || !Cevir.Bos(eski["ambalaj_hareket_id"])))
+            throw new Hata("Bu hareket " + (Cevir.Bos(eski["tahakkuk_id"]) ? "kasa hareketinden" : "kira tahakkukundan")
                            + " gelir; elle değiştirilemez.");
         var tur = h.Metin("tur");
         var borcMu = BorcTurleri.Contains(tur);
@@ -110,13 +108,13 @@ public static partial class Kd
         h["tutar"] = tutar;
         h["borc"] = borcMu ? tutar : 0m;
         h["alacak"] = borcMu ? 0m : tutar;
-        if (Bos(h["tarih"])) h["tarih"] = Tr.Bugun();
+        if (Cevir.Bos(h["tarih"])) h["tarih"] = Tr.Bugun();
     }
 
     public static void CariSilOnce(Kayit h, Uygulama app)
     {
-        if (!Bos(h["tahakkuk_id"])) throw new Hata("Bu hareket kira tahakkukundan gelir; tahakkuku iptal edin.");
-        if (!Bos(h["ambalaj_hareket_id"])) throw new Hata("Bu hareket kasa hareketinden gelir; kasa hareketini silin.");
+        if (!Cevir.Bos(h["tahakkuk_id"])) throw new Hata("Bu hareket kira tahakkukundan gelir; tahakkuku iptal edin.");
+        if (!Cevir.Bos(h["ambalaj_hareket_id"])) throw new Hata("Bu hareket kasa hareketinden gelir; kasa hareketini silin.");
     }
 
     // ---------------------------------------------------------------- crates
@@ -146,7 +144,7 @@ public static partial class Kd
         var birim = r.Ondalik("birim_bedel");
         if (birim <= 0) birim = app.SektorAyarOndalik("kasa_kayip_bedeli", 120);
         var tutar = Yuvarla(adet * birim);
-        var tarih = Bos(r["tarih"]) ? Tr.Bugun() : r.Metin("tarih");
+        var tarih = Cevir.Bos(r["tarih"]) ? Tr.Bugun() : r.Metin("tarih");
         var aciklama = "Kayıp kasa bedeli: " + adet.ToString(Inv) + " × " + birim.ToString("0.##", Inv);
         if (bagli != null)
             app.Db.Guncelle("cari_hareket", new Kayit

@@ -14,9 +14,9 @@ public static partial class Kd
     static DateTime Zaman(string s) =>
         DateTime.TryParseExact(s, "yyyy-MM-dd HH:mm:ss", Inv, DateTimeStyles.None, out var t) ? t : DateTime.Parse(s, Inv);
 
-    static bool Disarida(Kayit o, Kayit oda, string alan, string hedef) => !Bos(o[alan])
-        && (!Bos(oda[hedef + "_min"]) && o.Ondalik(alan) < oda.Ondalik(hedef + "_min")
-            || !Bos(oda[hedef + "_max"]) && o.Ondalik(alan) > oda.Ondalik(hedef + "_max"));
+    static bool Disarida(Kayit o, Kayit oda, string alan, string hedef) => !Cevir.Bos(o[alan])
+        && (!Cevir.Bos(oda[hedef + "_min"]) && o.Ondalik(alan) < oda.Ondalik(hedef + "_min")
+            || !Cevir.Bos(oda[hedef + "_max"]) && o.Ondalik(alan) > oda.Ondalik(hedef + "_max"));
 
     /// <summary>A reading is flagged when outside the room's target; its values are locked once saved (a note may change).</summary>
     public static void OlcumOnce(Kayit o, Kayit? eski, Uygulama app)
@@ -27,9 +27,9 @@ public static partial class Kd
             o["aralik_disi"] = eski["aralik_disi"];
             return;
         }
-        if (Bos(o["tarih_saat"])) o["tarih_saat"] = Tr.Simdi();
+        if (Cevir.Bos(o["tarih_saat"])) o["tarih_saat"] = Tr.Simdi();
         var oda = app.Bul("oda", o.Tam("oda_id")) ?? throw new Hata("Ölçüm için oda seçilmeli.");
-        if (Bos(o["sicaklik_c"]) && Bos(o["nem_yuzde"]) && Bos(o["etilen_ppm"])) throw new Hata("Ölçüm değeri girilmeli.");
+        if (Cevir.Bos(o["sicaklik_c"]) && Cevir.Bos(o["nem_yuzde"]) && Cevir.Bos(o["etilen_ppm"])) throw new Hata("Ölçüm değeri girilmeli.");
         o["aralik_disi"] = Disarida(o, oda, "sicaklik_c", "hedef_sicaklik") || Disarida(o, oda, "nem_yuzde", "hedef_nem") ? 1L : 0L;
     }
 
@@ -54,8 +54,8 @@ public static partial class Kd
             uyarilar.Add("Etilen uyumsuzluğu: etilene hassas " + string.Join(", ", hassas) + ", etilen üreten "
                          + string.Join(", ", ureten) + " ile aynı odada.");
         var hedefli = new[] { "hedef_sicaklik_min", "hedef_sicaklik_max" };
-        if (hedefli.All(a => !Bos(oda[a])))
-            foreach (var u in urunler.Where(u => hedefli.All(a => !Bos(u[a]))))
+        if (hedefli.All(a => !Cevir.Bos(oda[a])))
+            foreach (var u in urunler.Where(u => hedefli.All(a => !Cevir.Bos(u[a]))))
                 if (u.Ondalik("hedef_sicaklik_max") < oda.Ondalik("hedef_sicaklik_min") || u.Ondalik("hedef_sicaklik_min") > oda.Ondalik("hedef_sicaklik_max"))
                     uyarilar.Add(Ad(u) + " için hedef sıcaklık (" + Aralik(u) + ") oda hedefiyle (" + Aralik(oda) + ") örtüşmüyor.");
         foreach (var l in lotlar)
@@ -114,15 +114,15 @@ public static partial class Kd
 
         DegerOzeti? Ozet(string alan)
         {
-            var v = olcumler.Where(o => !Bos(o[alan])).Select(o => o.Ondalik(alan)).ToList();
+            var v = olcumler.Where(o => !Cevir.Bos(o[alan])).Select(o => o.Ondalik(alan)).ToList();
             return v.Count == 0 ? null : new DegerOzeti(v.Min(), v.Max(), Yuvarla(v.Average()));
         }
-        var etilen = olcumler.Where(o => !Bos(o["etilen_ppm"])).Select(o => o.Ondalik("etilen_ppm")).ToList();
+        var etilen = olcumler.Where(o => !Cevir.Bos(o["etilen_ppm"])).Select(o => o.Ondalik("etilen_ppm")).ToList();
         var zamanlar = olcumler.Select(o => Zaman(o.Metin("tarih_saat"))).OrderBy(t => t).ToList();
         var bosluklar = zamanlar.Zip(zamanlar.Skip(1), (x, y) => (decimal)(y - x).TotalHours).ToList();
         var disari = olcumler.Count(o => o.Tam("aralik_disi") != 0);
 
-        string N(Kayit o, string alan) => Bos(o[alan]) ? "" : o.Ondalik(alan).ToString("0.##########", Inv);
+        string N(Kayit o, string alan) => Cevir.Bos(o[alan]) ? "" : o.Ondalik(alan).ToString("0.##########", Inv);
         var metin = new StringBuilder();
         metin.Append("lot=").Append(lot.Id).Append("\nbas=").Append(b).Append("\nbit=").Append(e).Append('\n');
         for (var i = 0; i < donemler.Count; i++)
@@ -174,7 +174,7 @@ public static partial class Kd
     /// <summary>Temperature over the report period as SVG: target bands per stay, dashed transfers, red out-of-range dots; "" without readings.</summary>
     public static string SicaklikGrafigi(KanitVerisi veri)
     {
-        var noktalar = veri.Olcumler.Where(o => !Bos(o["sicaklik_c"]))
+        var noktalar = veri.Olcumler.Where(o => !Cevir.Bos(o["sicaklik_c"]))
             .Select(o => (T: Zaman(o.Metin("tarih_saat")), C: o.Ondalik("sicaklik_c"), Disari: o.Tam("aralik_disi") != 0))
             .OrderBy(n => n.T).ToList();
         if (noktalar.Count == 0) return "";
@@ -182,7 +182,7 @@ public static partial class Kd
         var t1 = Zaman(veri.Bit);
         if (t1 <= t0) t1 = t0.AddHours(1);
         var hedefler = veri.Donemler.SelectMany(d => new[] { d.Oda?["hedef_sicaklik_min"], d.Oda?["hedef_sicaklik_max"] })
-            .Where(x => !Bos(x)).Select(x => Cevir.Ondalik(x));
+            .Where(x => !Cevir.Bos(x)).Select(x => Cevir.Ondalik(x));
         var degerler = noktalar.Select(n => n.C).Concat(hedefler).ToList();
         decimal yAlt = Math.Floor(degerler.Min()) - 1, yUst = Math.Ceiling(degerler.Max()) + 1;
         const double X0 = 50, X1 = 710, Y0 = 20, Y1 = 210;
@@ -198,9 +198,9 @@ public static partial class Kd
             double xa = X(Zaman(d.Bas)), xb = X(Zaman(d.Bit));
             var min = d.Oda?["hedef_sicaklik_min"];
             var max = d.Oda?["hedef_sicaklik_max"];
-            if (!Bos(min) || !Bos(max))
+            if (!Cevir.Bos(min) || !Cevir.Bos(max))
             {
-                double ya = Bos(max) ? Y0 : Y(Cevir.Ondalik(max)), yb = Bos(min) ? Y1 : Y(Cevir.Ondalik(min));
+                double ya = Cevir.Bos(max) ? Y0 : Y(Cevir.Ondalik(max)), yb = Cevir.Bos(min) ? Y1 : Y(Cevir.Ondalik(min));
                 svg.Append($"<rect x=\"{F(xa)}\" y=\"{F(ya)}\" width=\"{F(xb - xa)}\" height=\"{F(yb - ya)}\" fill=\"#22c55e\" fill-opacity=\"0.15\"/>");
             }
             if (i > 0) svg.Append($"<line x1=\"{F(xa)}\" y1=\"{F(Y0)}\" x2=\"{F(xa)}\" y2=\"{F(Y1)}\" stroke=\"#6b7280\" stroke-dasharray=\"4 3\"/>");

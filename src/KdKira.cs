@@ -66,7 +66,7 @@ public static partial class Kd
             "ton_gun" => (sg.KgGun / 1000m, sg.AsgariKgGun / 1000m),
             "kasa_ay" => (sg.KasaGun / 30m, sg.AsgariKasaGun / 30m),
             // Charged once, at the lot's first accrual.
-            "kasa_sezon" => (Bos(lot["son_tahakkuk_bitis"]) && string.CompareOrdinal(Gun(lot.Metin("giris_tarihi")), Gun(bit)) <= 0
+            "kasa_sezon" => (Cevir.Bos(lot["son_tahakkuk_bitis"]) && string.CompareOrdinal(Gun(lot.Metin("giris_tarihi")), Gun(bit)) <= 0
                 ? lot.Tam("giris_kasa") : 0m, 0m),
             var b => throw new Hata("Tarife birimi tanınmıyor: " + b),
         };
@@ -78,7 +78,7 @@ public static partial class Kd
             Tarife = tarife, Gun = sg.Gun, Miktar = miktar, AsgariMiktar = asgari, BirimFiyat = fiyat,
             Tutar = Yuvarla(miktar * fiyat) + Yuvarla(asgari * fiyat),
             Birim = app.Goster("tarife", "birim", tarife["birim"]),
-            KdvOrani = Bos(tarife["kdv_orani"]) ? app.SektorAyarOndalik("kdv_orani", 20) : tarife.Ondalik("kdv_orani"),
+            KdvOrani = Cevir.Bos(tarife["kdv_orani"]) ? app.SektorAyarOndalik("kdv_orani", 20) : tarife.Ondalik("kdv_orani"),
         };
     }
 
@@ -105,7 +105,7 @@ public static partial class Kd
     /// <summary>Rent not yet accrued, from the charge start to today (a closed lot: to its last exit); null when nothing is open.</summary>
     public static Kira? LotBirikmis(Uygulama app, Kayit lot)
     {
-        var bas = Bos(lot["son_tahakkuk_bitis"]) ? Gun(lot.Metin("giris_tarihi"))
+        var bas = Cevir.Bos(lot["son_tahakkuk_bitis"]) ? Gun(lot.Metin("giris_tarihi"))
             : Tr.TarihEkle(lot["son_tahakkuk_bitis"], 1, "day");
         var bit = Tr.Bugun();
         if (lot.Metin("durum") == "kapandi" && LotSonCikis(app, lot.Id) is { } cikis) bit = Gun(cikis);
@@ -159,7 +159,7 @@ public static partial class Kd
             if (!ayni || new[] { "musteri_id", "donem_bas", "donem_bit", "kdv_orani" }.Any(a => Degisti(t, eski, a)))
                 throw new Hata("Onaylı tahakkukun kalemleri ve tutarı değiştirilemez; önce iptal edin.");
         }
-        if (Bos(t["duzenleme_tarihi"])) t["duzenleme_tarihi"] = Tr.Bugun();
+        if (Cevir.Bos(t["duzenleme_tarihi"])) t["duzenleme_tarihi"] = Tr.Bugun();
         var matrah = 0m;
         foreach (var s in satirlar)
         {

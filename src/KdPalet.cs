@@ -34,7 +34,7 @@ public static partial class Kd
         p["satir"] = satir;
         p["konum"] = konum;
         p["musteri_id"] = lot.Tam("musteri_id");
-        if (Bos(p["oda_id"])) p["oda_id"] = lot.Tam("oda_id");
+        if (Cevir.Bos(p["oda_id"])) p["oda_id"] = lot.Tam("oda_id");
         if (p.Metin("durum") != "yerinde") return;
 
         p["oda_id"] = lot.Tam("oda_id");

@@ -50,7 +50,7 @@ public static partial class Kd
 
     public static void GirisOnce(Kayit f, Kayit? eski, Uygulama app)
     {
-        if (Bos(f["tarih_saat"])) f["tarih_saat"] = Tr.Simdi();
+        if (Cevir.Bos(f["tarih_saat"])) f["tarih_saat"] = Tr.Simdi();
         if (f.Tam("musteri_id") == 0) throw new Hata("Giriş fişinde emanetçi seçilmeli.");
         if (f.Metin("durum") == "tamamlandi" && f.Ondalik("dolu_tarti_kg") > 0 && f.Ondalik("bos_tarti_kg") > 0
             && f.Ondalik("dolu_tarti_kg") < f.Ondalik("bos_tarti_kg"))
@@ -82,7 +82,7 @@ public static partial class Kd
         foreach (var s in app.Kalemler("giris_fisi", fis.Id))
         {
             var kasa = s.Tam("kasa_adedi");
-            var dara = Bos(s["kasa_dara_kg"]) ? app.Bul("urun", s.Tam("urun_id"))?.Ondalik("kasa_dara_kg") ?? 0 : s.Ondalik("kasa_dara_kg");
+            var dara = Cevir.Bos(s["kasa_dara_kg"]) ? app.Bul("urun", s.Tam("urun_id"))?.Ondalik("kasa_dara_kg") ?? 0 : s.Ondalik("kasa_dara_kg");
             var net = Yuvarla(s.Ondalik("brut_kg") - kasa * dara, 3);
             toplamKasa += kasa;
             toplamNet += net;
@@ -96,7 +96,7 @@ public static partial class Kd
                 ["giris_kasa"] = kasa, ["giris_kg"] = net, ["ort_kasa_kg"] = Yuvarla(net / kasa, 3),
             };
             // A tariff chosen on the lot stays unless the line names one.
-            if (!Bos(s["tarife_id"])) degerler["tarife_id"] = s.Tam("tarife_id");
+            if (!Cevir.Bos(s["tarife_id"])) degerler["tarife_id"] = s.Tam("tarife_id");
             var lot = lotlar.FirstOrDefault(l => l.Tam("giris_fisi_kalem_id") == s.Id);
             if (lot == null)
             {
@@ -144,8 +144,8 @@ public static partial class Kd
             if (k.Tam("musteri_id") == 0 || k.Tam("urun_id") == 0 || k.Tam("oda_id") == 0)
                 throw new Hata("Partide emanetçi, ürün ve oda seçilmeli.");
             if (k.Tam("giris_kasa") <= 0) throw new Hata("Giriş kasa adedi sıfırdan büyük olmalı.");
-            if (Bos(k["giris_tarihi"])) k["giris_tarihi"] = Tr.Bugun();
-            if (Bos(k["ort_kasa_kg"])) k["ort_kasa_kg"] = Yuvarla(k.Ondalik("giris_kg") / k.Tam("giris_kasa"), 3);
+            if (Cevir.Bos(k["giris_tarihi"])) k["giris_tarihi"] = Tr.Bugun();
+            if (Cevir.Bos(k["ort_kasa_kg"])) k["ort_kasa_kg"] = Yuvarla(k.Ondalik("giris_kg") / k.Tam("giris_kasa"), 3);
             foreach (var a in LotSistemAlanlari) k[a] = null;
             k["cikan_kasa"] = 0L;
             k["cikan_kg"] = 0m;
@@ -156,7 +156,7 @@ public static partial class Kd
         }
         if (LotSistemAlanlari.Any(a => Degisti(k, eski, a)))
             throw new Hata("Partinin çıkan, kalan, durum, tahakkuk ve kanıt alanları elle değiştirilemez.");
-        if (!Bos(eski["giris_fisi_id"]) && LotFisAlanlari.Any(a => Degisti(k, eski, a)))
+        if (!Cevir.Bos(eski["giris_fisi_id"]) && LotFisAlanlari.Any(a => Degisti(k, eski, a)))
             throw new Hata("Giriş fişinden doğan partinin miktarı fiş kaleminden değiştirilir.");
         if (k.Tam("giris_kasa") < eski.Tam("cikan_kasa")) throw new Hata("Giriş kasa adedi çıkmış kasadan az olamaz.");
         if (Degisti(k, eski, "oda_id"))
@@ -179,7 +179,7 @@ public static partial class Kd
 
     public static void LotSilOnce(Kayit k, Uygulama app)
     {
-        if (!Bos(k["giris_fisi_id"])) throw new Hata("Giriş fişinden doğan parti fişinden kaldırılır ya da fiş iptal edilir.");
+        if (!Cevir.Bos(k["giris_fisi_id"])) throw new Hata("Giriş fişinden doğan parti fişinden kaldırılır ya da fiş iptal edilir.");
         if (app.Db.DegerTam("SELECT COUNT(*) FROM `cikis_fisi_kalem` WHERE `lot_id` = ?", k.Id) > 0
             || app.Db.DegerTam("SELECT COUNT(*) FROM `tahakkuk_kalem` WHERE `lot_id` = ?", k.Id) > 0)
             throw new Hata("Çıkışı ya da tahakkuku olan parti silinemez.");
@@ -219,7 +219,7 @@ public static partial class Kd
     {
         var kayitli = eski != null ? app.Kalemler("cikis_fisi", eski.Id) : [];
         var satirlar = (kalemler ?? kayitli).ToList();
-        if (Bos(f["tarih_saat"])) f["tarih_saat"] = Tr.Simdi();
+        if (Cevir.Bos(f["tarih_saat"])) f["tarih_saat"] = Tr.Simdi();
         var durum = f.Metin("durum");
         var eskiDurum = eski?.Metin("durum") ?? "";
         if (eskiDurum == "iptal" && durum != "iptal") throw new Hata("İptal edilmiş çıkış fişi yeniden açılamaz.");
@@ -228,8 +228,8 @@ public static partial class Kd
         foreach (var s in satirlar)
             if (app.Bul("lot", s.Tam("lot_id")) is { } l)
             {
-                if (Bos(s["ort_kasa_kg"])) s["ort_kasa_kg"] = l.Ondalik("ort_kasa_kg");
-                if (Bos(s["kg"])) s["kg"] = Yuvarla(s.Tam("kasa_adedi") * s.Ondalik("ort_kasa_kg"), 1);
+                if (Cevir.Bos(s["ort_kasa_kg"])) s["ort_kasa_kg"] = l.Ondalik("ort_kasa_kg");
+                if (Cevir.Bos(s["kg"])) s["kg"] = Yuvarla(s.Tam("kasa_adedi") * s.Ondalik("ort_kasa_kg"), 1);
             }
         var yeni = LotBasina(satirlar);
         var onceki = LotBasina(kayitli);
