@@ -55,8 +55,6 @@ public static partial class Kd
     /// <summary>Money (balances, rent) is shown to the manager and the office only.</summary>
     public static bool ParaGorur(Uygulama app) => app.Kimlik.RolIzinli("ofis");
 
-    static bool YoneticiMi(Uygulama app) => app.Kimlik.Kullanici?.Metin("rol") == "yonetici";
-
     static decimal? Sayi(object? v) => v switch
     {
         decimal d => d,

@@ -35,7 +35,7 @@ public static partial class Kd
 
     public static void OlcumSilOnce(Kayit o, Uygulama app)
     {
-        if (!YoneticiMi(app)) throw new Hata("Ölçüm kaydını yalnız yönetici silebilir.");
+        if (!app.Kimlik.RolIzinli("yonetici")) throw new Hata("Ölçüm kaydını yalnız yönetici silebilir.");
     }
 
     /// <summary>Warnings about what the room holds: ethylene, temperature targets, storage time, maintenance.</summary>

@@ -269,7 +269,7 @@ public static partial class Kd
                 var asim = limit > 0 && MusteriBakiye(app, f.Tam("musteri_id")) > limit;
                 if (durum == "planlandi") f["borc_kontrol"] = asim ? "limit_asimi" : null;
                 else if (!asim) f["borc_kontrol"] = null;
-                else if (!YoneticiMi(app)) throw new Hata("Borç limiti aşıldı; çıkış yalnız yönetici onayıyla tamamlanabilir.");
+                else if (!app.Kimlik.RolIzinli("yonetici")) throw new Hata("Borç limiti aşıldı; çıkış yalnız yönetici onayıyla tamamlanabilir.");
                 else
                 {
                     f["borc_kontrol"] = "onaylandi";
