@@ -177,7 +177,7 @@ public static partial class Kd
     public sealed record StokGunSonucu(decimal KgGun, decimal KasaGun, int Gun, decimal AsgariKgGun, decimal AsgariKasaGun);
     public sealed record GozOnerisi(string Satir, int Sutun, int Kat)
     {
-        public string Konum => Satir + "-" + Sutun.ToString("00", CultureInfo.InvariantCulture) + "-" + Kat.ToString(CultureInfo.InvariantCulture);
+        public string Konum => Kd.Konum(Satir, Sutun, Kat);
     }
     public sealed record ToplamaSatiri(Kayit Palet, Kayit? Oda, Kayit Lot, long Al);
     public sealed record ToplamaOzeti(Kayit Lot, Kayit? Oda, long Istenen, long Haritadan)
