@@ -91,7 +91,7 @@ public static partial class Kd
         foreach (var t in transferler)
             if (string.CompareOrdinal(t.Metin("tarih_saat"), b) > 0 && string.CompareOrdinal(t.Metin("tarih_saat"), e) <= 0)
                 kalislar.Add((t.Tam("hedef_oda_id"), t.Metin("tarih_saat")));
-        var odaBul = OdaOnbellegi(app);
+        var odaBul = Onbellek(app, "oda");
         var donemler = kalislar.Select((k, i) =>
         {
             var oda = odaBul(k.Oda);

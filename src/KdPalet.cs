@@ -17,10 +17,11 @@ public static partial class Kd
         return (ustten ? s.ThenByDescending(p => p.Tam("kat")) : s.ThenBy(p => p.Tam("kat"))).ToList();
     }
 
-    static Func<long, Kayit?> OdaOnbellegi(Uygulama app)
+    /// <summary>Looks up records of a table by id, each once.</summary>
+    static Func<long, Kayit?> Onbellek(Uygulama app, string tablo)
     {
-        var odalar = new Dictionary<long, Kayit?>();
-        return id => odalar.TryGetValue(id, out var o) ? o : odalar[id] = app.Bul("oda", id);
+        var kayitlar = new Dictionary<long, Kayit?>();
+        return id => kayitlar.TryGetValue(id, out var k) ? k : kayitlar[id] = app.Bul(tablo, id);
     }
 
     /// <summary>Fills room, customer and konum from the lot; a placed pallet needs a free cell inside the room and crates the lot still holds.</summary>
@@ -55,7 +56,7 @@ public static partial class Kd
     }
 
     /// <summary>The lot's pallets on the map.</summary>
-    public static List<Kayit> LotPaletleri(Uygulama app, long lotId) => LotPaletleri(app, lotId, OdaOnbellegi(app), false);
+    public static List<Kayit> LotPaletleri(Uygulama app, long lotId) => LotPaletleri(app, lotId, Onbellek(app, "oda"), false);
 
     static List<Kayit> LotPaletleri(Uygulama app, long lotId, Func<long, Kayit?> oda, bool ustten) =>
         PaletSirasi(app.Listele("palet", new Kosul { ["lot_id"] = lotId, ["durum"] = "yerinde" }), oda, ustten);
@@ -103,7 +104,7 @@ public static partial class Kd
     /// </summary>
     public static (List<ToplamaSatiri> Satirlar, List<ToplamaOzeti> Ozet) ToplamaListesi(Uygulama app, Kayit cikisFisi)
     {
-        var oda = OdaOnbellegi(app);
+        var oda = Onbellek(app, "oda");
         var istenen = new List<(long Lot, long Kasa)>();
         foreach (var s in app.Kalemler("cikis_fisi", cikisFisi.Id).Where(s => s.Tam("lot_id") > 0))
         {

@@ -219,6 +219,7 @@ public static partial class Kd
     {
         var kayitli = eski != null ? app.Kalemler("cikis_fisi", eski.Id) : [];
         var satirlar = (kalemler ?? kayitli).ToList();
+        var lotBul = Onbellek(app, "lot");
         if (Cevir.Bos(f["tarih_saat"])) f["tarih_saat"] = Tr.Simdi();
         var durum = f.Metin("durum");
         var eskiDurum = eski?.Metin("durum") ?? "";
@@ -226,7 +227,7 @@ public static partial class Kd
         if (eskiDurum == "tamamlandi" && durum == "planlandi") throw new Hata("Tamamlanmış çıkış planlanana döndürülemez.");
 
         foreach (var s in satirlar)
-            if (app.Bul("lot", s.Tam("lot_id")) is { } l)
+            if (lotBul(s.Tam("lot_id")) is { } l)
             {
                 if (Cevir.Bos(s["ort_kasa_kg"])) s["ort_kasa_kg"] = l.Ondalik("ort_kasa_kg");
                 if (Cevir.Bos(s["kg"])) s["kg"] = Yuvarla(s.Tam("kasa_adedi") * s.Ondalik("ort_kasa_kg"), 1);
@@ -245,7 +246,7 @@ public static partial class Kd
             if (satirlar.Count == 0) throw new Hata("Çıkış fişinde en az bir kalem olmalı.");
             foreach (var s in satirlar)
             {
-                var lot = app.Bul("lot", s.Tam("lot_id")) ?? throw new Hata("Çıkış kaleminde parti seçilmeli.");
+                var lot = lotBul(s.Tam("lot_id")) ?? throw new Hata("Çıkış kaleminde parti seçilmeli.");
                 if (lot.Tam("musteri_id") != f.Tam("musteri_id")) throw new Hata(lot.Metin("no") + " partisi bu emanetçiye ait değil.");
                 if (s.Tam("kasa_adedi") <= 0) throw new Hata("Çıkış kasa adedi sıfırdan büyük olmalı.");
             }
@@ -253,7 +254,7 @@ public static partial class Kd
             if (durum == "planlandi" || tamamlaniyor || degisti)
                 foreach (var (lotId, istenen) in yeni)
                 {
-                    var lot = app.Bul("lot", lotId)!;
+                    var lot = lotBul(lotId)!;
                     var ayrilan = app.Db.DegerTam("SELECT COALESCE(SUM(k.`kasa_adedi`),0) FROM `cikis_fisi_kalem` k JOIN `cikis_fisi` f "
                         + "ON f.`id` = k.`cikis_fisi_id` WHERE k.`lot_id` = ? AND f.`durum` = 'planlandi' AND f.`id` <> ?", lotId, eski?.Id ?? 0);
                     var mevcut = lot.Tam("kalan_kasa") - ayrilan
