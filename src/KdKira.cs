@@ -135,8 +135,7 @@ public static partial class Kd
     /// <summary>Time of the lot's latest completed exit; null when it has none.</summary>
     public static string? LotSonCikis(Uygulama app, long lotId)
     {
-        var son = app.Db.Satir("SELECT MAX(f.`tarih_saat`) AS son FROM `cikis_fisi_kalem` k JOIN `cikis_fisi` f ON f.`id` = k.`cikis_fisi_id` "
-                               + "WHERE k.`lot_id` = ? AND f.`durum` = 'tamamlandi'", lotId)?.Metin("son");
+        var son = TamamlananCikislar(app, lotId).LastOrDefault()?.Metin("tarih_saat");
         return string.IsNullOrEmpty(son) ? null : son;
     }
 
