@@ -19,13 +19,13 @@ public static partial class Kd
     /// </summary>
     public static StokGunSonucu StokGunHesapla(Uygulama app, Kayit lot, string bas, string bit, Kayit? tarife = null)
     {
-        var giris = Gun(lot.Metin("giris_tarihi"));
-        if (giris.Length == 0 || Gun(bas).Length == 0 || Gun(bit).Length == 0) return new(0, 0, 0, 0, 0);
+        string giris = Gun(lot.Metin("giris_tarihi")), basGun = Gun(bas), bitGun = Gun(bit);
+        if (giris.Length == 0 || basGun.Length == 0 || bitGun.Length == 0) return new(0, 0, 0, 0, 0);
         var cikislar = TamamlananCikislar(app, lot.Id)
             .Select(c => (Gun: Gun(c.Metin("tarih_saat")), Kasa: c.Tam("kasa_adedi"), Kg: c.Ondalik("kg"))).ToList();
         decimal kgGun = 0, kasaGun = 0, asgariKg = 0, asgariKasa = 0;
         var gun = 0;
-        for (var t = Tarih(EnBuyuk(Gun(bas), giris)); t <= Tarih(bit); t = t.AddDays(1))
+        for (DateTime t = Tarih(EnBuyuk(basGun, giris)), son = Tarih(bitGun); t <= son; t = t.AddDays(1))
         {
             var g = GunMetni(t);
             var cikan = cikislar.Where(c => string.CompareOrdinal(c.Gun, g) <= 0).ToList();
@@ -39,7 +39,7 @@ public static partial class Kd
         if (tarife != null && tarife.Metin("birim") != "kasa_sezon" && asgari > 0)
             foreach (var c in cikislar)
             {
-                if (string.CompareOrdinal(c.Gun, Gun(bas)) < 0 || string.CompareOrdinal(c.Gun, Gun(bit)) > 0) continue;
+                if (string.CompareOrdinal(c.Gun, basGun) < 0 || string.CompareOrdinal(c.Gun, bitGun) > 0) continue;
                 var eksik = asgari - Tr.GunFarki(giris, c.Gun);
                 if (eksik <= 0) continue;
                 asgariKg += c.Kg * eksik;
