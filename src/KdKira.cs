@@ -19,13 +19,13 @@ public static partial class Kd
     /// </summary>
     public static StokGunSonucu StokGunHesapla(Uygulama app, Kayit lot, string bas, string bit, Kayit? tarife = null)
     {
-        var giris = Gun(lot.Metin("giris_tarihi"));
-        if (giris.Length == 0 || Gun(bas).Length == 0 || Gun(bit).Length == 0) return new(0, 0, 0, 0, 0);
+        string giris = Gun(lot.Metin("giris_tarihi")), basGun = Gun(bas), bitGun = Gun(bit);
+        if (giris.Length == 0 || basGun.Length == 0 || bitGun.Length == 0) return new(0, 0, 0, 0, 0);
         var cikislar = TamamlananCikislar(app, lot.Id)
             .Select(c => (Gun: Gun(c.Metin("tarih_saat")), Kasa: c.Tam("kasa_adedi"), Kg: c.Ondalik("kg"))).ToList();
         decimal kgGun = 0, kasaGun = 0, asgariKg = 0, asgariKasa = 0;
         var gun = 0;
-        for (var t = Tarih(EnBuyuk(Gun(bas), giris)); t <= Tarih(bit); t = t.AddDays(1))
+        for (DateTime t = Tarih(EnBuyuk(basGun, giris)), son = Tarih(bitGun); t <= son; t = t.AddDays(1))
         {
             var g = GunMetni(t);
             var cikan = cikislar.Where(c => string.CompareOrdinal(c.Gun, g) <= 0).ToList();
@@ -39,8 +39,8 @@ public static partial class Kd
         if (tarife != null && tarife.Metin("birim") != "kasa_sezon" && asgari > 0)
             foreach (var c in cikislar)
             {
-                if (string.CompareOrdinal(c.Gun, Gun(bas)) < 0 || string.CompareOrdinal(c.Gun, Gun(bit)) > 0) continue;
-                var eksik = asgari - GunFarki(giris, c.Gun);
+                if (string.CompareOrdinal(c.Gun, basGun) < 0 || string.CompareOrdinal(c.Gun, bitGun) > 0) continue;
+                var eksik = asgari - Tr.GunFarki(giris, c.Gun);
                 if (eksik <= 0) continue;
                 asgariKg += c.Kg * eksik;
                 asgariKasa += c.Kasa * eksik;
@@ -66,7 +66,7 @@ public static partial class Kd
             "ton_gun" => (sg.KgGun / 1000m, sg.AsgariKgGun / 1000m),
             "kasa_ay" => (sg.KasaGun / 30m, sg.AsgariKasaGun / 30m),
             // Charged once, at the lot's first accrual.
-            "kasa_sezon" => (Bos(lot["son_tahakkuk_bitis"]) && string.CompareOrdinal(Gun(lot.Metin("giris_tarihi")), Gun(bit)) <= 0
+            "kasa_sezon" => (Cevir.Bos(lot["son_tahakkuk_bitis"]) && string.CompareOrdinal(Gun(lot.Metin("giris_tarihi")), Gun(bit)) <= 0
                 ? lot.Tam("giris_kasa") : 0m, 0m),
             var b => throw new Hata("Tarife birimi tanınmıyor: " + b),
         };
@@ -78,7 +78,7 @@ public static partial class Kd
             Tarife = tarife, Gun = sg.Gun, Miktar = miktar, AsgariMiktar = asgari, BirimFiyat = fiyat,
             Tutar = Yuvarla(miktar * fiyat) + Yuvarla(asgari * fiyat),
             Birim = app.Goster("tarife", "birim", tarife["birim"]),
-            KdvOrani = Bos(tarife["kdv_orani"]) ? app.SektorAyarOndalik("kdv_orani", 20) : tarife.Ondalik("kdv_orani"),
+            KdvOrani = Cevir.Bos(tarife["kdv_orani"]) ? app.SektorAyarOndalik("kdv_orani", 20) : tarife.Ondalik("kdv_orani"),
         };
     }
 
@@ -105,9 +105,9 @@ public static partial class Kd
     /// <summary>Rent not yet accrued, from the charge start to today (a closed lot: to its last exit); null when nothing is open.</summary>
     public static Kira? LotBirikmis(Uygulama app, Kayit lot)
     {
-        var bas = Bos(lot["son_tahakkuk_bitis"]) ? Gun(lot.Metin("giris_tarihi"))
-            : GunMetni(Tarih(lot.Metin("son_tahakkuk_bitis")).AddDays(1));
-        var bit = GunMetni(Saat.Bugun);
+        var bas = Cevir.Bos(lot["son_tahakkuk_bitis"]) ? Gun(lot.Metin("giris_tarihi"))
+            : Tr.TarihEkle(lot["son_tahakkuk_bitis"], 1, "day");
+        var bit = Tr.Bugun();
         if (lot.Metin("durum") == "kapandi" && LotSonCikis(app, lot.Id) is { } cikis) bit = Gun(cikis);
         if (bas.Length == 0 || string.CompareOrdinal(bas, bit) > 0) return null;
         return LotKira(app, lot, bas, bit);
@@ -128,15 +128,14 @@ public static partial class Kd
     {
         var giris = Gun(lot.Metin("giris_tarihi"));
         if (giris.Length == 0) return null;
-        if (lot.Metin("durum") != "kapandi") return GunFarki(giris, GunMetni(Saat.Bugun)) + 1;
-        return LotSonCikis(app, lot.Id) is { } cikis ? GunFarki(giris, cikis) : null;
+        if (lot.Metin("durum") != "kapandi") return Tr.GunFarki(giris, Tr.Bugun()) + 1;
+        return LotSonCikis(app, lot.Id) is { } cikis ? Tr.GunFarki(giris, cikis) : null;
     }
 
     /// <summary>Time of the lot's latest completed exit; null when it has none.</summary>
     public static string? LotSonCikis(Uygulama app, long lotId)
     {
-        var son = app.Db.Satir("SELECT MAX(f.`tarih_saat`) AS son FROM `cikis_fisi_kalem` k JOIN `cikis_fisi` f ON f.`id` = k.`cikis_fisi_id` "
-                               + "WHERE k.`lot_id` = ? AND f.`durum` = 'tamamlandi'", lotId)?.Metin("son");
+        var son = TamamlananCikislar(app, lotId).LastOrDefault()?.Metin("tarih_saat");
         return string.IsNullOrEmpty(son) ? null : son;
     }
 
@@ -159,7 +158,7 @@ public static partial class Kd
             if (!ayni || new[] { "musteri_id", "donem_bas", "donem_bit", "kdv_orani" }.Any(a => Degisti(t, eski, a)))
                 throw new Hata("Onaylı tahakkukun kalemleri ve tutarı değiştirilemez; önce iptal edin.");
         }
-        if (Bos(t["duzenleme_tarihi"])) t["duzenleme_tarihi"] = GunMetni(Saat.Bugun);
+        if (Cevir.Bos(t["duzenleme_tarihi"])) t["duzenleme_tarihi"] = Tr.Bugun();
         var matrah = 0m;
         foreach (var s in satirlar)
         {
