@@ -8,22 +8,6 @@ namespace FenriFen;
 /// <summary>Prints each registered document for records the test makes, through the print button's path.</summary>
 public static class KdBelgeTestleri
 {
-    private static long Musteri(Uygulama app) => app.Kaydet("musteri", new Kayit
-    {
-        ["unvan"] = "Belge testi " + Guid.NewGuid().ToString("N")[..6], ["aktif"] = 1,
-    }, null, null, KaydetSecenek.SessizSecenek);
-
-    /// <summary>A new customer's lot of <paramref name="kasa"/> crates (20 kg each) from a one-line receipt.</summary>
-    private static Kayit Parti(Uygulama app, long oda, long kasa, string tarih)
-    {
-        var fis = app.Kaydet("giris_fisi", new Kayit
-        {
-            ["musteri_id"] = Musteri(app), ["tarih_saat"] = tarih, ["durum"] = "tamamlandi",
-        }, null, [new Kayit { ["urun_id"] = app.Db.DegerTam("SELECT `id` FROM `urun` ORDER BY `id` LIMIT 1"),
-            ["kasa_adedi"] = kasa, ["brut_kg"] = kasa * 20, ["kasa_dara_kg"] = 0, ["oda_id"] = oda }]);
-        return app.Listele("lot", new Kosul { ["giris_fisi_id"] = fis })[0];
-    }
-
     private static string GunOnce(int gun, string saat) =>
         Saat.Bugun.AddDays(-gun).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + " " + saat;
 
@@ -33,7 +17,7 @@ public static class KdBelgeTestleri
         {
             var id = app.Kaydet("cari_hareket", new Kayit
             {
-                ["musteri_id"] = Musteri(app), ["tarih"] = "2026-03-02", ["tur"] = "tahsilat", ["tutar"] = 1250.50m, ["odeme_sekli"] = "nakit",
+                ["musteri_id"] = KdEkTestleri.Musteri(app), ["tarih"] = "2026-03-02", ["tur"] = "tahsilat", ["tutar"] = 1250.50m, ["odeme_sekli"] = "nakit",
             }, null, null, KaydetSecenek.SessizSecenek);
             var html = BelgeServisi.Yazdir(app, "cari_hareket", id, "makbuz");
             var no = app.Bul("cari_hareket", id)!.Metin("makbuz_no");
@@ -45,7 +29,7 @@ public static class KdBelgeTestleri
 
         d.Test("Belge: tahakkuk bildirimi kalemi, KDV'yi, toplamı ve dörtlü IBAN'ı gösterir", app =>
         {
-            var lot = Parti(app, app.Db.DegerTam("SELECT `id` FROM `oda` ORDER BY `id` LIMIT 1"), 100, "2026-01-01 09:00:00");
+            var lot = KdEkTestleri.Parti(app, KdEkTestleri.Musteri(app), app.Db.DegerTam("SELECT `id` FROM `oda` ORDER BY `id` LIMIT 1"), "2026-01-01 09:00:00", 100, 2000);
             var id = app.Kaydet("tahakkuk", new Kayit
             {
                 ["musteri_id"] = lot["musteri_id"], ["donem_bas"] = "2026-01-01", ["donem_bit"] = "2026-01-31", ["kdv_orani"] = 20,
@@ -69,7 +53,7 @@ public static class KdBelgeTestleri
             {
                 ["kod"] = "T-BTL", ["ad"] = "Belge toplama", ["kapasite_ton"] = 50, ["satir_sayisi"] = 2, ["sutun_sayisi"] = 2, ["kat_sayisi"] = 2,
             });
-            var lot = Parti(app, oda, 100, GunOnce(5, "08:00:00"));
+            var lot = KdEkTestleri.Parti(app, KdEkTestleri.Musteri(app), oda, GunOnce(5, "08:00:00"), 100, 2000);
             string Palet(long kat) => app.Bul("palet", app.Kaydet("palet", new Kayit
             {
                 ["lot_id"] = lot.Id, ["satir"] = "A", ["sutun"] = 1, ["kat"] = kat, ["kasa_adedi"] = 50,
@@ -100,7 +84,7 @@ public static class KdBelgeTestleri
             });
             var oda1 = Oda("T-BK1");
             var oda2 = Oda("T-BK2");
-            var lot = Parti(app, oda1, 100, GunOnce(4, "08:00:00"));
+            var lot = KdEkTestleri.Parti(app, KdEkTestleri.Musteri(app), oda1, GunOnce(4, "08:00:00"), 100, 2000);
             app.Kaydet("olcum", new Kayit { ["oda_id"] = oda1, ["tarih_saat"] = GunOnce(3, "12:00:00"), ["sicaklik_c"] = 1.2m });
             app.Kaydet("lot", new Kayit { ["oda_id"] = oda2 }, lot.Id);
             // The transfer is moved back, so that the reading below falls in the second stay.

@@ -6,7 +6,7 @@ namespace FenriFen;
 /// <summary>Tests for what KdTestler does not reach: the demo, virtual fields, delete hooks, pages' figures.</summary>
 public static class KdEkTestleri
 {
-    static long Musteri(Uygulama app) => app.Kaydet("musteri", new Kayit
+    internal static long Musteri(Uygulama app) => app.Kaydet("musteri", new Kayit
     {
         ["unvan"] = "Ek test emanetçi " + Guid.NewGuid().ToString("N")[..6], ["aktif"] = 1,
     }, null, null, KaydetSecenek.SessizSecenek);
@@ -18,7 +18,7 @@ public static class KdEkTestleri
     });
 
     /// <summary>A completed one-line receipt (tare 0, so net kg = <paramref name="kg"/>) and its lot.</summary>
-    static Kayit Parti(Uygulama app, long musteri, long oda, string tarih, long kasa, decimal kg, long? tarife = null, long? urun = null)
+    internal static Kayit Parti(Uygulama app, long musteri, long oda, string tarih, long kasa, decimal kg, long? tarife = null, long? urun = null)
     {
         var fis = app.Kaydet("giris_fisi", new Kayit
         {
