@@ -73,7 +73,10 @@ public static partial class Gezgin
             foreach (var d in detaylar) p.Children.Add(Kabuk.Guvenli(() => d(k, app)));
         var ic = new SayfaIcerigi(p, t.Baslik + ": " + app.GorunumAdi(v, id));
         if (app.Kimlik.Izin(v, "yaz"))
+        {
             ic.Aksiyonlar.Add(Ui.Buton("Düzenle", "ana", null, () => { if (KayitFormu(app, v, id, null) != null) Kabuk.Etkin?.Ciz(); }));
+            ic.Aksiyonlar.Add(Ui.Buton("Sil", "ikincil", null, () => Sil(app, v, id, t.Baslik + ": " + app.GorunumAdi(v, id))));
+        }
         foreach (var b in t.Belgeler.Where(b => app.Davranis.Belgeler.ContainsKey(b.Ad)
             && (!app.Davranis.BelgeKosullari.TryGetValue(b.Ad, out var kosul) || kosul(k, app))))
             ic.Aksiyonlar.Add(Ui.Buton(b.Baslik, "ikincil", "yazdir", () => Yazdir(v, id, b.Ad)));
@@ -81,6 +84,16 @@ public static partial class Gezgin
             ic.Aksiyonlar.Add(Ui.Buton(sayfa.Baslik, "hayalet", null,
                 () => Kabuk.Etkin?.SayfaAc(sayfa.Ad, new() { ["v"] = v, ["id"] = id.ToString(Inv) })));
         return ic;
+    }
+
+    /// <summary>Asks first, then deletes through app.Sil (its SilOnce hooks may refuse with a Hata) and goes back to the table's list.</summary>
+    static void Sil(Uygulama app, string v, long id, string ad)
+    {
+        if (!Ileti.Sor(ad + " silinsin mi?", "Kaydı sil", "Sil", "Vazgeç")) return;
+        try { app.Sil(v, id); }
+        catch (Hata h) { app.Bildir("hata", h.Message); return; }
+        app.Bildir("basari", ad + " silindi.");
+        Liste(v);
     }
 
     /// <summary>The form of a new (id null) or stored record, with its line items; saves through app.Kaydet.</summary>

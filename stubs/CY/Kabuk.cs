@@ -17,6 +17,7 @@ sealed class Kabuk : Window
     string ad = "";
     Func<object?> ciz = () => null;
     string? liste;
+    bool pano;
     SayfaBaglami? sayfa;
 
     internal Kabuk(Uygulama app)
@@ -45,7 +46,7 @@ sealed class Kabuk : Window
         DockPanel.SetDock(ust, Dock.Top);
         foreach (var e in new UIElement[] { sol, durum, ust, icerik }) kok.Children.Add(e);
         Content = kok;
-        app.KayitDegisti += (v, _) => { if (v == liste) Ciz(); };
+        app.KayitDegisti += (v, _) => { if (pano || v == liste) Ciz(); };
         AnaSayfa();
     }
 
@@ -57,13 +58,17 @@ sealed class Kabuk : Window
         return b;
     }
 
-    /// <summary>The home board: the d.PanoOzel cards in slot order.</summary>
-    void AnaSayfa() => Goster("Ana sayfa", () =>
+    /// <summary>The home board: the d.PanoOzel cards in slot order; drawn again when any record changes while it is shown.</summary>
+    void AnaSayfa()
     {
-        var p = Ui.Dikey(12, Ui.Yazi(app.Sektor.Marka.Slogan, true));
-        foreach (var (_, olustur) in app.Davranis.Panolar.OrderBy(x => x.Sira)) p.Children.Add(Ui.Kart(Guvenli(() => olustur(app))));
-        return p;
-    });
+        Goster("Ana sayfa", () =>
+        {
+            var p = Ui.Dikey(12, Ui.Yazi(app.Sektor.Marka.Slogan, true));
+            foreach (var (_, olustur) in app.Davranis.Panolar.OrderBy(x => x.Sira)) p.Children.Add(Ui.Kart(Guvenli(() => olustur(app))));
+            return p;
+        });
+        pano = true;
+    }
 
     /// <summary>The page's title from sema.json, else its name ("kasa-bedeli" → "Kasa bedeli").</summary>
     string SayfaBasligi(string s) => app.Sema.Tablolar.SelectMany(t => t.Sayfalar).FirstOrDefault(x => x.Ad == s)?.Baslik
@@ -86,6 +91,7 @@ sealed class Kabuk : Window
         this.ciz = ciz;
         liste = listeVarlik;
         sayfa = b;
+        pano = false;
         Ciz();
         icerik.ScrollToTop();
     }
