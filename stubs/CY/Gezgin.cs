@@ -48,7 +48,7 @@ public static partial class Gezgin
         var kosul = new Kosul();
         foreach (var (ad, deger) in filtre) kosul[ad] = deger;
         var kayitlar = app.Listele(v, kosul, "id DESC", 500);
-        var alanlar = t.Alanlar.Where(a => a.Tip != "uzun").Take(7).ToList();
+        var alanlar = t.Alanlar.Where(a => a.Tip is not ("uzun" or "parola")).Take(7).ToList();
         app.Davranis.SatirRenkleri.TryGetValue(v, out var renk);
         var tablo = Ui.TabloCiz(alanlar.Select(a => new TabloSutunu(a.Etiket, a.Tip is "tam" or "ondalik" or "para")).ToList(),
             kayitlar.Select(k => alanlar.Select(a => (object?)app.Goster(v, a.Ad, k[a.Ad]))).ToList(), null,
@@ -64,7 +64,7 @@ public static partial class Gezgin
         if (app.Sema.Tablo(v) is not { } t) return Ui.Uyari("Tablo tanımı yok: " + v, "hata");
         if (app.Bul(v, id) is not { } k) return Ui.Bos("Kayıt bulunamadı.");
         var sanallar = app.Davranis.Sanallar.TryGetValue(v, out var s) ? s.Keys.ToList() : [];
-        var p = Ui.Dikey(12, Ui.Kart(Ui.TanimListesi(t.Alanlar.Select(a => (a.Etiket, (object?)app.Goster(v, a.Ad, k[a.Ad])))
+        var p = Ui.Dikey(12, Ui.Kart(Ui.TanimListesi(t.Alanlar.Where(a => a.Tip != "parola").Select(a => (a.Etiket, (object?)app.Goster(v, a.Ad, k[a.Ad])))
             .Concat(sanallar.Select(ad => (ad.Replace('_', ' '), (object?)app.Goster(v, ad, k[ad])))).ToArray())));
         if (t.Kalemler is { } ka)
             p.Children.Add(Ui.Kart(Ui.Tablo(ka.Select(a => new TabloSutunu(a.Etiket)),
@@ -158,7 +158,7 @@ public static partial class Gezgin
                 sonuc = app.Kaydet(v, Oku(alanlar, id, false), id, t.Kalemler == null ? null : kalemler.Select(s => Oku(s.Alanlar, s.Id, true)).ToList());
                 w!.Close();
             }
-            catch (DogrulamaHatasi h) { hata.Text = string.Join("\n", h.Hatalar.Select(x => (t.Alan(x.Key)?.Etiket ?? x.Key) + ": " + x.Value)); }
+            catch (DogrulamaHatasi h) { hata.Text = string.Join("\n", h.Hatalar.Values); }
             catch (Exception h) { hata.Text = h.Message; }
         });
         form.Children.Add(hata);
@@ -192,6 +192,7 @@ public static partial class Gezgin
                 return (x, () => x.Deger.Trim().Length == 0 ? null : Tr.Tarih(x.Deger)?.ToString("yyyy-MM-dd HH:mm:ss", Inv)
                     ?? throw new Hata(a.Etiket + ": tarih ve saat okunamadı (ör. 2026-03-14 09:30)."));
             }
+            case "parola": { var x = new PasswordBox(); return ((FrameworkElement)Ui.Etiketli(etiket, x), () => x.Password.Length == 0 ? null : x.Password); }
             case "evet": { var x = new CheckBox { Content = etiket, IsChecked = m is "1" or "True" }; return (x, () => x.IsChecked == true ? 1L : 0L); }
             case "secim" or "bag":
             {

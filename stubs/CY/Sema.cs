@@ -10,7 +10,7 @@ namespace CY.Veri;
 /// "sayfalar": [{ "ad", "baslik" }], "alanlar": [..], "kalemler": [..] } ] }.
 /// A field: { "ad", "tip", "etiket", "tablo", "varsayilan", "zorunlu", "saltOkunur", "ifade",
 /// "secenekler": [{ "deger", "etiket", "renk" }] }. Types: metin, uzun, tam, ondalik, para, tarih,
-/// zaman, secim, evet, bag (a record of "tablo"). "ifade" is an SQL expression over the row's
+/// zaman, secim, evet, bag (a record of "tablo"), parola (stored hashed, never shown). "ifade" is an SQL expression over the row's
 /// own columns, stored as a generated column. The role yonetici may read and write every table.
 /// </summary>
 public sealed class Sema

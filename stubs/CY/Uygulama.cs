@@ -203,7 +203,8 @@ public class Uygulama
 
     /// <summary>
     /// Insert (no id): sema defaults, then d.Varsayilan defaults, then the given values, then numbering.
-    /// Update: the given values laid over the stored row. Then KaydetOnce hooks (record, stored row or null,
+    /// Update: the given values laid over the stored row. A "parola" field given is stored hashed, one not given
+    /// keeps the stored hash. A "zorunlu" field left empty is refused. Then KaydetOnce hooks (record, stored row or null,
     /// app, the given lines or else the stored ones), the row and its lines, KaydetSonra hooks: one transaction.
     /// Given lines with a stored id are updated, the others inserted, stored lines not given deleted; no lines
     /// given: the stored lines stay. Keys that are no columns are not written. Returns the id.
@@ -234,6 +235,9 @@ public class Uygulama
             var kayitli = kalemTablosu == null ? null : id is { } j ? Kalemler(varlik, j) : new List<Kayit>();
             IReadOnlyList<Kayit>? kancaKalemleri = kalemTablosu == null ? null : verilen ?? kayitli;
 
+            foreach (var a in (Alanlar(varlik) ?? []).Where(a => a.Tip == "parola"))
+                k[a.Ad] = Cevir.Bos(veri[a.Ad]) ? eski?[a.Ad] : Kimlik.Ozet(Cevir.Metin(veri[a.Ad]));
+            ZorunluDenetle(varlik, k, verilen, kayitli);
             foreach (var h in Kancalar(Davranis.KaydetOnceler, varlik)) h(k, eski, this, kancaKalemleri);
 
             if (eski == null) Ekle(varlik, k);
@@ -262,6 +266,24 @@ public class Uygulama
         });
         if (secenek != KaydetSecenek.SessizSecenek) Db.IslemSonrasi(() => Duyur(varlik, sonuc));
         return sonuc;
+    }
+
+    /// <summary>Refuses a record, or one of the given lines (a stored line with its stored values under the given ones),
+    /// that leaves a sema "zorunlu" field empty: DogrulamaHatasi, field → message.</summary>
+    void ZorunluDenetle(string varlik, Kayit k, List<Kayit>? verilen, List<Kayit>? kayitli)
+    {
+        var hatalar = new Dictionary<string, string>();
+        foreach (var a in (Alanlar(varlik) ?? []).Where(a => a.Zorunlu && Cevir.Bos(k[a.Ad])))
+            hatalar[a.Ad] = a.Etiket + " boş bırakılamaz.";
+        for (var i = 0; i < (verilen?.Count ?? 0); i++)
+        {
+            var s = verilen![i];
+            var eski = kayitli?.FirstOrDefault(x => s.Id > 0 && x.Id == s.Id);
+            foreach (var a in (Alanlar(varlik + "_kalem") ?? []).Where(a => a.Zorunlu
+                && Cevir.Bos(s.Alanlar.Contains(a.Ad) ? s[a.Ad] : eski?[a.Ad])))
+                hatalar[$"kalem{i + 1}.{a.Ad}"] = $"Kalem {i + 1}: {a.Etiket} boş bırakılamaz.";
+        }
+        if (hatalar.Count > 0) throw new DogrulamaHatasi(hatalar);
     }
 
     /// <summary>Inserts the row stamped with the time and the logged-in user; sets its id and returns it.</summary>
