@@ -323,5 +323,29 @@ public static class KdEkTestleri
             app.Dogrula(Kd.KanitDogrula(app, Cevir.Metin(P(2, "kod"))).Durum is "gecerli" or "degismis",
                 "Kanıt senaryosunun kodu kayıtlı bir rapora ait olmalı.");
         });
+
+        d.Test("Parti formu: el partisi formun alanlarıyla açılır; fiş partisi formdan yeniden kaydedilince yalnız odası değişir", app =>
+        {
+            // What the record form sends: the fields it edits, decimals as shown (three places).
+            var alanlar = app.Sema.Tablo("lot")!.Alanlar.Where(a => !a.SaltOkunur && a.Ifade == null).ToList();
+            Kayit Form(Kayit k) => alanlar.Aggregate(new Kayit(), (f, a) =>
+            {
+                f[a.Ad] = a.Tip == "ondalik" && k[a.Ad] != null ? Math.Round(k.Ondalik(a.Ad), 3) : k[a.Ad];
+                return f;
+            });
+            var m = Musteri(app);
+            var oda = Oda(app, "T-EK8");
+            var lot = Parti(app, m, oda, "2026-06-01 08:00:00", 7, 1234.567m);
+            var el = app.Kaydet("lot", Form(new Kayit
+            {
+                ["musteri_id"] = m, ["urun_id"] = lot["urun_id"], ["oda_id"] = oda, ["giris_kasa"] = 10L, ["giris_kg"] = 200.5m,
+            }));
+            app.Dogrula(app.Bul("lot", el)!.Tam("kalan_kasa") == 10, "Formdan açılan el partisinin 10 kasası depoda olmalı.");
+            var f = Form(lot);
+            f["oda_id"] = Oda(app, "T-EK9");
+            app.Kaydet("lot", f, lot.Id);
+            app.Dogrula(app.Bul("lot", lot.Id)!.Tam("oda_id") == f.Tam("oda_id") && app.Listele("oda_transfer", new Kosul { ["lot_id"] = lot.Id }).Count == 1,
+                "Fiş partisinin odası formdan değişmeli ve bir transfer yazılmalı.");
+        });
     }
 }
