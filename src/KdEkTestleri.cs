@@ -324,6 +324,14 @@ public static class KdEkTestleri
                 "Kanıt senaryosunun kodu kayıtlı bir rapora ait olmalı.");
         });
 
+        d.Test("Zorunlu alanlar Kd'nin kurallarını aşmaz: saatsiz fişe şimdiki saat yazılır, sıcaklıksız nem ölçümü kaydedilir", app =>
+        {
+            var fis = app.Kaydet("giris_fisi", new Kayit { ["musteri_id"] = Musteri(app), ["durum"] = "iptal" });
+            app.Dogrula(Kd.Gun(app.Bul("giris_fisi", fis)!.Metin("tarih_saat")) == Tr.Bugun(), "Saatsiz fişe bugünün saati yazılmalı.");
+            var olcum = app.Kaydet("olcum", new Kayit { ["oda_id"] = Oda(app, "T-EK10"), ["nem_yuzde"] = 92 });
+            app.Dogrula(app.Bul("olcum", olcum) != null, "Yalnız nem girilen ölçüm kaydedilmeli.");
+        });
+
         d.Test("Parti formu: el partisi formun alanlarıyla açılır; fiş partisi formdan yeniden kaydedilince yalnız odası değişir", app =>
         {
             // What the record form sends: the fields it edits, decimals as shown (three places).
