@@ -336,11 +336,12 @@ public static class KdEkTestleri
         {
             // What the record form sends: the fields it edits, decimals as shown (three places).
             var alanlar = app.Sema.Tablo("lot")!.Alanlar.Where(a => !a.SaltOkunur && a.Ifade == null).ToList();
-            Kayit Form(Kayit k) => alanlar.Aggregate(new Kayit(), (f, a) =>
+            Kayit Form(Kayit k)
             {
-                f[a.Ad] = a.Tip == "ondalik" && k[a.Ad] != null ? Math.Round(k.Ondalik(a.Ad), 3) : k[a.Ad];
+                var f = new Kayit();
+                foreach (var a in alanlar) f[a.Ad] = a.Tip == "ondalik" && k[a.Ad] != null ? Math.Round(k.Ondalik(a.Ad), 3) : k[a.Ad];
                 return f;
-            });
+            }
             var m = Musteri(app);
             var oda = Oda(app, "T-EK8");
             var lot = Parti(app, m, oda, "2026-06-01 08:00:00", 7, 1234.567m);

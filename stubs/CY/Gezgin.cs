@@ -71,11 +71,12 @@ public static partial class Gezgin
                 app.Kalemler(v, id).Select(l => ka.Select(a => (object?)app.Goster(v + "_kalem", a.Ad, l[a.Ad])))), "Kalemler"));
         if (app.Davranis.Detaylar.TryGetValue(v, out var detaylar))
             foreach (var d in detaylar) p.Children.Add(Kabuk.Guvenli(() => d(k, app)));
-        var ic = new SayfaIcerigi(p, t.Baslik + ": " + app.GorunumAdi(v, id));
+        var baslik = t.Baslik + ": " + app.GorunumAdi(v, id);
+        var ic = new SayfaIcerigi(p, baslik);
         if (app.Kimlik.Izin(v, "yaz"))
         {
             ic.Aksiyonlar.Add(Ui.Buton("Düzenle", "ana", null, () => { if (KayitFormu(app, v, id, null) != null) Kabuk.Etkin?.Ciz(); }));
-            ic.Aksiyonlar.Add(Ui.Buton("Sil", "ikincil", null, () => Sil(app, v, id, t.Baslik + ": " + app.GorunumAdi(v, id))));
+            ic.Aksiyonlar.Add(Ui.Buton("Sil", "ikincil", null, () => Sil(app, v, id, baslik)));
         }
         foreach (var b in t.Belgeler.Where(b => app.Davranis.Belgeler.ContainsKey(b.Ad)
             && (!app.Davranis.BelgeKosullari.TryGetValue(b.Ad, out var kosul) || kosul(k, app))))

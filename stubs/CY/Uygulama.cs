@@ -125,7 +125,7 @@ public class Uygulama
     static string KolonTanimi(AlanTanimi a) =>
         $"`{a.Ad}` {Tip(a)}" + (a.Ifade is { Length: > 0 } ifade ? $" GENERATED ALWAYS AS ({ifade}) VIRTUAL" : "");
 
-    /// <summary>Creates missing tables (with their line tables and the framework tables) and adds missing columns.</summary>
+    /// <summary>Creates missing tables (with their line tables and the framework tables sema.json does not declare) and adds missing columns.</summary>
     void TablolariKur()
     {
         var tablolar = new List<(string Ad, List<AlanTanimi> Alanlar)>
@@ -133,6 +133,7 @@ public class Uygulama
             ("sistem_kullanici", [Metin("ad"), Metin("eposta"), Metin("sifre"), Metin("rol"), new AlanTanimi { Ad = "aktif", Tip = "evet" }]),
             ("ayar", [Metin("anahtar"), Metin("deger")]),
         };
+        tablolar.RemoveAll(t => Sema.Tablo(t.Ad) != null);
         foreach (var t in Sema.Tablolar)
         {
             tablolar.Add((t.Ad, t.Alanlar));
