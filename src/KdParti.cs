@@ -11,11 +11,17 @@ public static partial class Kd
     static bool OnayliTahakkukVar(Uygulama app, long lotId) => app.Db.DegerTam(
         "SELECT COUNT(*) FROM `tahakkuk_kalem` k JOIN `tahakkuk` t ON t.`id` = k.`tahakkuk_id` WHERE k.`lot_id` = ? AND t.`durum` = 'onaylandi'", lotId) > 0;
 
-    /// <summary>Deletes a lot with its pallets and room transfers (no hooks).</summary>
-    static void LotuSil(Uygulama app, long lotId)
+    /// <summary>Deletes a lot's pallets and room transfers (no hooks).</summary>
+    static void LotEkleriniSil(Uygulama app, long lotId)
     {
         app.Db.Sorgu("DELETE FROM `palet` WHERE `lot_id` = ?", lotId);
         app.Db.Sorgu("DELETE FROM `oda_transfer` WHERE `lot_id` = ?", lotId);
+    }
+
+    /// <summary>Deletes a lot with its pallets and room transfers (no hooks).</summary>
+    static void LotuSil(Uygulama app, long lotId)
+    {
+        LotEkleriniSil(app, lotId);
         app.Db.Sorgu("DELETE FROM `lot` WHERE `id` = ?", lotId);
     }
 
@@ -183,8 +189,7 @@ public static partial class Kd
         if (app.Db.DegerTam("SELECT COUNT(*) FROM `cikis_fisi_kalem` WHERE `lot_id` = ?", k.Id) > 0
             || app.Db.DegerTam("SELECT COUNT(*) FROM `tahakkuk_kalem` WHERE `lot_id` = ?", k.Id) > 0)
             throw new Hata("Çıkışı ya da tahakkuku olan parti silinemez.");
-        app.Db.Sorgu("DELETE FROM `palet` WHERE `lot_id` = ?", k.Id);
-        app.Db.Sorgu("DELETE FROM `oda_transfer` WHERE `lot_id` = ?", k.Id);
+        LotEkleriniSil(app, k.Id);
     }
 
     // ---------------------------------------------------------------- exits
