@@ -68,7 +68,7 @@ namespace FenriFen
                 satirlar.Add(new Satir(l, lBas, k));
             }
 
-            var basGirdi = Ui.Tarih(deger: basT);
+            var basGirdi = Ui.Tarih(deger: DateTime.ParseExact(bas, "yyyy-MM-dd", CultureInfo.InvariantCulture));
             basGirdi.Width = 150;
             var bitGirdi = Ui.Tarih(deger: DateTime.ParseExact(bit, "yyyy-MM-dd", CultureInfo.InvariantCulture));
             bitGirdi.Width = 150;
