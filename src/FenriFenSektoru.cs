@@ -167,10 +167,10 @@ namespace FenriFen
             //  ARAYÜZ
             // ------------------------------------------------------------------
             // Görev panosu kartları: doluluk özeti ve borçlular.
-            d.PanoOzel(6, app => (object)KdArayuz.DolulukOzeti(app));
+            d.PanoOzel(6, app => KdArayuz.DolulukOzeti(app));
             // The numbers are card slots on the task board; the occupancy summary sits before the
             // debtors card.
-            d.PanoOzel(9, app => (object)KdArayuz.Borclular(app));
+            d.PanoOzel(9, app => KdArayuz.Borclular(app));
 
             // Belge düğmeleri — yalnız koşul sağlanınca gösterilir.
             d.BelgeKosulu("makbuz",

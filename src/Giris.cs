@@ -16,7 +16,6 @@ public static class Giris
     [STAThread]
     public static int Main(string[] args)
     {
-        // Programı başlatan satır (1 satır):
-        return Baslat.Calistir((Sektor)new FenriFenSektoru(), args);
+        return Baslat.Calistir(new FenriFenSektoru(), args);
     }
 }
