@@ -71,13 +71,13 @@ public static class DolulukSayfasi
             else iklim.Children.Add(Ui.Yazi("Ölçüm yok", true, 13, false, true));
             icerik.Children.Add(iklim);
 
-            var tablo = Ui.Tablo(new[] { (TabloSutunu)"Parti", (TabloSutunu)"Emanetçi", (TabloSutunu)"Ürün", (TabloSutunu)"Kalan:sag" },
+            var tablo = Ui.Tablo(new TabloSutunu[] { "Parti", "Emanetçi", "Ürün", "Kalan:sag" },
                 lotlar.Select(l => (IEnumerable<object?>)new object?[]
                 {
                     l.Metin("no"), app.GorunumAdi("musteri", l.Tam("musteri_id")), app.GorunumAdi("urun", l.Tam("urun_id")),
                     Tr.SayiBicim(l["kalan_kg"]) + " kg"
                 }).ToList(),
-                satirEylem: i => Gezgin.Ac("lot", lotlar[i].Id), bos: "Odada açık parti yok.", sinirli: true);
+                onSatir: i => Gezgin.Ac("lot", lotlar[i].Id), bosMetin: "Odada açık parti yok.", sinirli: true);
             icerik.Children.Add(tablo);
 
             var alt = Ui.Yatay(6, Ui.Buton("Yerleşim", "hayalet", "izgara", () => Gezgin.Sayfa("yerlesim", new { oda = odaId })));

@@ -73,7 +73,7 @@ public static class KdArayuz
         tb.SetResourceReference(TextBlock.ForegroundProperty, "TextBrush");
         if (paletler.Count > 0)
         {
-            tb.Inlines.Add(new Run(paletler.Count.ToString(Bicim.Kultur))
+            tb.Inlines.Add(new Run(paletler.Count.ToString(Tr.Kultur))
             { FontWeight = FontWeights.SemiBold });
             tb.Inlines.Add(new Run(" palet haritada (" + Tr.SayiBicim(yerlesen, 0) + " kasa)"));
         }
@@ -104,8 +104,8 @@ public static class KdArayuz
                 p.Metin("palet_no"), p.Metin("konum"),
                 Tr.SayiBicim(p["kasa_adedi"], 0),
             }).ToList();
-            kutu.Children.Add(Tablo(new[] { (TabloSutunu)"Palet", (TabloSutunu)"Konum",
-                (TabloSutunu)"Kasa:sag" }, satirlar, onSatir: i => Gezgin.Ac("palet", paletler[i].Id)));
+            kutu.Children.Add(Tablo(new TabloSutunu[] { "Palet", "Konum",
+                "Kasa:sag" }, satirlar, onSatir: i => Gezgin.Ac("palet", paletler[i].Id)));
         }
         return Bolum("Yerleşim", kutu);
     }
@@ -172,7 +172,7 @@ public static class KdArayuz
             app.GorunumAdi("musteri", s.Tam("musteri_id")),
             Kalin(Tr.ParaBicim(s["bakiye"], "₺")),
         }).ToList();
-        return Tablo(new[] { (TabloSutunu)"Emanetçi", (TabloSutunu)"Bakiye:sag" }, satir,
+        return Tablo(new TabloSutunu[] { "Emanetçi", "Bakiye:sag" }, satir,
             onSatir: i => Gezgin.Ac("musteri", satirlar[i].Tam("musteri_id")), bosMetin: "Borçlu emanetçi yok.");
     }
 

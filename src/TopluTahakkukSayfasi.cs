@@ -8,7 +8,6 @@ using CY.Arayuz;
 using CY.Belge;
 using CY.Veri;
 using static CY.Arayuz.Ui;
-using Nesne = System.Object;
 
 namespace FenriFen
 {
@@ -17,7 +16,7 @@ namespace FenriFen
     /// Hesap için <see cref="Kd.Kira"/>.</summary>
     public static class TopluTahakkukSayfasi
     {
-        public static Nesne Ciz(Uygulama app, SayfaBaglami b)
+        public static object Ciz(Uygulama app, SayfaBaglami b)
         {
             // Dönem: belirtilmediyse önceki takvim ayı
             string bas = Alan.TarihCoz(Kd.Metin(b.Al("bas"))) ?? Saat.Bugun.AddDays(1 - Saat.Bugun.Day).AddMonths(-1).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
@@ -109,7 +108,7 @@ namespace FenriFen
             // VAT is rounded to 2 decimals per lot before summing, so this total can differ from
             // rounding the VAT of the summed base.
             decimal kdvToplam = satirlar.Sum(s => Kd.Yuvarla(s.Kira.Tutar * s.Kira.KdvOrani / 100m, 2));
-            ustBlok.Children.Add(Izgara(new System.Windows.UIElement[]
+            ustBlok.Children.Add(Izgara(new UIElement[]
             {
                 Istatistik("Parti", satirlar.Count.ToString(CultureInfo.InvariantCulture), "kutu", "mavi"),
                 Istatistik("Emanetçi", satirlar.Select(s => s.Lot.Tam("musteri_id")).Distinct().Count().ToString(CultureInfo.InvariantCulture), "kullanicilar", "mor"),
@@ -129,11 +128,11 @@ namespace FenriFen
                 var donem = KdArayuz.IkiSatir(Tr.TarihBicim(s.Bas) + " – " + Tr.TarihBicim(bit), string.CompareOrdinal(s.Bas, bas) < 0 ? "önceki dönemden devreden günler dahil" : null);
                 var miktar = KdArayuz.IkiSatir(Tr.SayiKisa(k.Miktar, 3) + " " + k.Birim, k.AsgariMiktar > 0 ? "+ " + Tr.SayiKisa(k.AsgariMiktar, 3) + " asgari süre farkı" : null);
                 miktar.HorizontalAlignment = HorizontalAlignment.Right;
-                return new Nesne[] { onay, l.Metin("no"), app.GorunumAdi("musteri", l.Tam("musteri_id")), app.GorunumAdi("urun", l.Tam("urun_id")), donem,
+                return new object[] { onay, l.Metin("no"), app.GorunumAdi("musteri", l.Tam("musteri_id")), app.GorunumAdi("urun", l.Tam("urun_id")), donem,
                     k.Gun.ToString(CultureInfo.InvariantCulture), miktar, Tr.ParaBicim(k.BirimFiyat, "₺"), KdArayuz.Kalin(Tr.ParaBicim(k.Tutar, "₺")) };
             }).ToList();
             var tablo = Ui.Tablo(new[] { new TabloSutunu("", false, "46"), new TabloSutunu("Parti"), new TabloSutunu("Emanetçi", false, "2*"), new TabloSutunu("Ürün", false, "1.4*"), new TabloSutunu("Dönem", false, "1.6*"), new TabloSutunu("Gün", true), new TabloSutunu("Miktar", true, "1.5*"), new TabloSutunu("Birim fiyat", true), new TabloSutunu("Tutar", true) },
-                satirVerisi, toplamlar: new Nesne[] { null, null, null, null, null, null, null, "Toplam", Tr.ParaBicim(toplam, "₺") }, bosMesaji: "Kayıt bulunamadı.");
+                satirVerisi, toplamlar: new object?[] { null, null, null, null, null, null, null, "Toplam", Tr.ParaBicim(toplam, "₺") }, bosMetin: "Kayıt bulunamadı.");
             // The click handler captures this render's rows and period, so the drafts match what
             // was previewed, not values entered later in the date fields.
             var kaydetBtn = Ui.Buton("Seçili partiler için taslak tahakkuk oluştur", renk: "ana", ikon: "onay", tiklayinca: () => TaslakOlustur(app, secimler, satirlar, bas, bit));
@@ -144,7 +143,7 @@ namespace FenriFen
             return icerik;
         }
 
-        private sealed record Satir(CY.Veri.Kayit Lot, string Bas, Kd.Kira Kira);
+        private sealed record Satir(Kayit Lot, string Bas, Kd.Kira Kira);
 
         private static void DonemAyarla(SayfaBaglami b, string bas, string bit, long musteri)
         {
@@ -161,11 +160,11 @@ namespace FenriFen
         public static void FaturaTaslagi(Uygulama app)
         {
             var basliklar = new[] { "Tahakkuk no", "Düzenleme tarihi", "Vade", "Emanetçi", "TCKN/VKN", "Vergi dairesi", "Adres", "İlçe", "İl", "E-posta", "Açıklama", "Matrah", "KDV oranı", "KDV", "Genel toplam" };
-            var satirlar = new List<System.Collections.Generic.IReadOnlyList<Nesne>>();
+            var satirlar = new List<IReadOnlyList<object>>();
             foreach (var t in app.Listele("tahakkuk", new Kosul { ["durum"] = "onaylandi" }, "duzenleme_tarihi ASC, id ASC"))
             {
                 var m = app.Bul("musteri", t.Tam("musteri_id"));
-                satirlar.Add(new Nesne[] { t.Metin("no"), Tr.TarihBicim(t["duzenleme_tarihi"]), Tr.TarihBicim(t["vade_tarihi"]), m?.Metin("unvan"), m?.Metin("tckn_vkn"), m?.Metin("vergi_dairesi"), m?.Metin("adres"), m?.Metin("ilce"), m?.Metin("il"), m?.Metin("eposta"), "Soğuk hava deposu kira bedeli " + Tr.TarihBicim(t["donem_bas"]) + " – " + Tr.TarihBicim(t["donem_bit"]), dz(t["matrah"]), Tr.SayiKisa(t["kdv_orani"], 4), dz(t["kdv_tutar"]), dz(t["toplam"]) });
+                satirlar.Add(new object[] { t.Metin("no"), Tr.TarihBicim(t["duzenleme_tarihi"]), Tr.TarihBicim(t["vade_tarihi"]), m?.Metin("unvan"), m?.Metin("tckn_vkn"), m?.Metin("vergi_dairesi"), m?.Metin("adres"), m?.Metin("ilce"), m?.Metin("il"), m?.Metin("eposta"), "Soğuk hava deposu kira bedeli " + Tr.TarihBicim(t["donem_bas"]) + " – " + Tr.TarihBicim(t["donem_bit"]), TutarMetni(t["matrah"]), Tr.SayiKisa(t["kdv_orani"], 4), TutarMetni(t["kdv_tutar"]), TutarMetni(t["toplam"]) });
             }
             // When nothing is awaiting invoicing, the user is told so and no file is written.
             if (satirlar.Count == 0) { app.Bildir("bilgi", "Faturalanmayı bekleyen onaylı tahakkuk yok."); return; }
@@ -175,7 +174,7 @@ namespace FenriFen
         /// <summary>
         /// Amounts are written with a comma decimal separator, e.g. 1234.5 becomes "1234,50".
         /// </summary>
-        internal static string dz(Nesne x) => Cevir.Ondalik(x).ToString("0.00", CultureInfo.GetCultureInfo("tr-TR"));
+        internal static string TutarMetni(object x) => Cevir.Ondalik(x).ToString("0.00", Tr.Kultur);
 
         /// <summary>Seçilen partileri emanetçi bazında taslak tahakkuk olarak kaydeder.</summary>
         private static void TaslakOlustur(Uygulama app, List<CheckBox> secimler, List<Satir> satirlar, string bas, string bit)
@@ -192,17 +191,17 @@ namespace FenriFen
             {
                 foreach (var g in gruplar)
                 {
-                    var kalems = g.ToList();
+                    var grupSatirlari = g.ToList();
                     // Line items are rebuilt from each lot's own start up to the period end,
                     // reusing the rent already computed for the preview.
-                    var kalemler = kalems.SelectMany(s => Kd.LotKiraKalemleri(app, s.Lot, s.Bas, bit, s.Kira)).ToList();
+                    var kalemler = grupSatirlari.SelectMany(s => Kd.LotKiraKalemleri(app, s.Lot, s.Bas, bit, s.Kira)).ToList();
                     // A draft carries one VAT rate: the rate shared by the most lots in the group.
                     // When counts tie, the group that appears first among the selected lots wins.
-                    var kdv = kalems.GroupBy(s => s.Kira.KdvOrani).OrderByDescending(x => x.Count()).First().Key;
+                    var kdv = grupSatirlari.GroupBy(s => s.Kira.KdvOrani).OrderByDescending(x => x.Count()).First().Key;
                     app.Kaydet("tahakkuk", kalemler: kalemler, veri: new Kayit
                     {
                         ["musteri_id"] = g.Key,
-                        ["donem_bas"] = kalems.Select(s => s.Bas).Append(bas).Min(System.StringComparer.Ordinal),
+                        ["donem_bas"] = grupSatirlari.Select(s => s.Bas).Append(bas).Min(StringComparer.Ordinal),
                         ["donem_bit"] = bit,
                         ["kdv_orani"] = kdv,
                         ["duzenleme_tarihi"] = Tr.Bugun(),

@@ -484,13 +484,13 @@ public static class YerlesimSayfasi
         {
             new TabloSutunu("Parti"),
             new TabloSutunu("Kasa", SagaYasla: true, Genislik: "Auto")
-        }, satirlar, onSec: dugum =>
+        }, satirlar, onSatir: i =>
         {
             // The row index maps to this list's order, since the table rows are built from it in
             // the same order.
-            var secilen = bekleyenSayfa[dugum];
+            var secilen = bekleyenSayfa[i];
             YenidenYukle(("lot", secilen.Lot.Id));
-        }, bosMesaj: "Odadaki tüm partiler haritaya yerleştirilmiş.");
+        }, bosMetin: "Odadaki tüm partiler haritaya yerleştirilmiş.");
         var altGovde = (System.Windows.UIElement)detayTablo;
         if (bekleyenSayfa.Count > 0 && yazabilir)
         {

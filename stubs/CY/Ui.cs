@@ -215,13 +215,8 @@ public static class Ui
         IEnumerable<object?>? toplamlar = null,
         Action<int>? onSatir = null,
         string? bosMetin = null,
-        Action<int>? satirEylem = null,
-        Action<int>? onSec = null,
-        string? bos = null,
-        string? bosMesaji = null,
-        string? bosMesaj = null,
         bool sinirli = false) =>
-        TabloCiz(sutunlar.ToList(), satirlar.ToList(), toplamlar, onSatir ?? satirEylem ?? onSec, bosMetin ?? bos ?? bosMesaji ?? bosMesaj, sinirli, null);
+        TabloCiz(sutunlar.ToList(), satirlar.ToList(), toplamlar, onSatir, bosMetin, sinirli, null);
 
     /// <summary>Tablo, with an optional colour key per row (the lists' d.SatirRengi).</summary>
     internal static FrameworkElement TabloCiz(List<TabloSutunu> sutunlar, List<IEnumerable<object?>> satirlar, IEnumerable<object?>? toplamlar,
