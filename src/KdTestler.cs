@@ -380,7 +380,7 @@ public static class KdTestler
             // otherwise the second accrual for the same period could never be approved.
             app.Kaydet("tahakkuk", new Kayit { ["durum"] = "iptal" }, ilk);
             app.Dogrula(Math.Abs(Kd.MusteriBakiye(app, p.Musteri)) < 0.01m, "İptal edilen tahakkukun cari borcu kalkmalı.");
-            app.Dogrula(Cevir.NullVeyaBos(app.Bul("lot", lot.Id)["son_tahakkuk_bitis"]),
+            app.Dogrula(Cevir.Bos(app.Bul("lot", lot.Id)["son_tahakkuk_bitis"]),
                 "İptalde partinin son tahakkuk tarihi geri dönmeli.");
 
             app.Kaydet("tahakkuk", new Kayit { ["durum"] = "onaylandi" }, ikinci);

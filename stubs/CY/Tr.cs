@@ -129,11 +129,6 @@ public static class Tr
     };
 }
 
-public static class Bicim
-{
-    public static CultureInfo Kultur => CultureInfo.GetCultureInfo("tr-TR");
-}
-
 /// <summary>Conversions. Strings are read in invariant form ("1250.5") and in Turkish form ("1.250,5"):
 /// a text with a comma is read as Turkish.</summary>
 public static class Cevir
@@ -179,7 +174,6 @@ public static class Cevir
     };
 
     public static bool Bos(object? deger) => deger is null or DBNull || deger is string s && string.IsNullOrWhiteSpace(s);
-    public static bool NullVeyaBos(object? deger) => Bos(deger);
     public static bool SayisalMi(string? metin) => metin != null && OndalikOku(metin) != null;
 
     static decimal? OndalikOku(string s)
