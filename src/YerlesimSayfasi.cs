@@ -4,7 +4,10 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Documents;
+using System.Windows.Input;
 using System.Windows.Media;
+using System.Windows.Shapes;
 using CY.Arayuz;
 using CY.Veri;
 
@@ -56,10 +59,10 @@ public static class YerlesimSayfasi
         // lot it cannot show.
         if (vurguLot is not null && vurguLot.Tam("oda_id") != oda.Id) vurguLot = null;
         var vurguMusteri = Tam(b.Al("musteri"));
-        var f = Kd.Metin(b.Al("goz")).ToUpperInvariant();
+        var acikGoz = Kd.Metin(b.Al("goz")).ToUpperInvariant();
         // Only a letter, a dash and one or two digits are kept. This lets the later split and
         // int.Parse rely on that shape; anything else clears the selection.
-        if (!Regex.IsMatch(f, @"^[A-Z]-\d{1,2}$")) f = string.Empty;
+        if (!Regex.IsMatch(acikGoz, @"^[A-Z]-\d{1,2}$")) acikGoz = string.Empty;
         var musteriler = new Dictionary<long, Kayit>();
         // Customer lookups are cached per page build. A missing customer is cached as null too, so
         // it is not fetched again for every pallet.
@@ -83,15 +86,12 @@ public static class YerlesimSayfasi
             return lb.Lot.Metin("no") + " · " + lb.Urun;
         }
         var yazabilir = app.Kimlik.Izin("palet", "yaz");
-        // Separate local captured by the reload and action closures, so they always point at the
-        // room this page was drawn for.
-        var odaSabit = oda;
         void YenidenYukle(params (string, object?)[] ek)
         {
             // Clearing first drops any previous cell, lot or customer selection, so only the room
             // and the pairs passed in survive the reload.
             b.Parametreler.Clear();
-            b.Parametreler["oda"] = odaSabit.Id.ToString(CultureInfo.InvariantCulture);
+            b.Parametreler["oda"] = oda.Id.ToString(CultureInfo.InvariantCulture);
             foreach (var (k, v) in ek)
             {
                 var s = v is null ? string.Empty : Cevir.Metin(v);
@@ -102,7 +102,7 @@ public static class YerlesimSayfasi
             b.Yenile();
         }
         // İşlem yetki denetiminden geçer; sonuçtan sonra ekran ilgili göz ve parti seçiliyken yenilenir.
-        void Isle(System.Action islem, System.Func<string?> donusGoz, long donusLot)
+        void Isle(Action islem, Func<string?> donusGoz, long donusLot)
         {
             if (!yazabilir) { app.Bildir("hata", "Palet yerleştirme ve taşıma yetkiniz yok."); YenidenYukle(); return; }
             // The change is announced only when the action succeeded. The page reloads either way,
@@ -115,13 +115,13 @@ public static class YerlesimSayfasi
         }
         // Each dimension is at least 1, so a room with zero or missing sizes still draws one cell
         // instead of an empty grid.
-        int g = (int)System.Math.Max(1, oda.Tam("satir_sayisi")), k = (int)System.Math.Max(1, oda.Tam("sutun_sayisi")),
-            l = (int)System.Math.Max(1, oda.Tam("kat_sayisi"));
+        int satirSayisi = (int)Math.Max(1, oda.Tam("satir_sayisi")), sutunSayisi = (int)Math.Max(1, oda.Tam("sutun_sayisi")),
+            katSayisi = (int)Math.Max(1, oda.Tam("kat_sayisi"));
         var gozler = Kd.OdaGozleri(app, oda.Id);
         int dolu = gozler.Values.Sum(x => x.Count);
         // Capacity in pallet slots. For example, 4 rows × 5 columns × 3 levels gives 60 slots;
         // occupancy is filled slots out of that.
-        int toplam = g * k * l;
+        int toplam = satirSayisi * sutunSayisi * katSayisi;
         var acikLotlar = app.Listele("lot", new Kosul { ["oda_id"] = oda.Id, ["durum"] = new[] { "depoda", "kismi_cikis" } }, "giris_tarihi ASC");
         // Sums crates on every 'yerinde' pallet per lot without a room filter. Only the entries
         // for this room's open lots are looked up below.
@@ -133,7 +133,7 @@ public static class YerlesimSayfasi
             // Crates still to be placed are the lot's remaining crates minus crates already on
             // 'yerinde' pallets, floored at zero. For example, 120 remaining and 100 placed gives
             // 20; 120 remaining and 130 placed gives 0, not -20.
-            var kalan = System.Math.Max(0L, acik.Tam("kalan_kasa") - (yerindeKasa.TryGetValue(acik.Id, out var yerinde) ? yerinde : 0L));
+            var kalan = Math.Max(0L, acik.Tam("kalan_kasa") - (yerindeKasa.TryGetValue(acik.Id, out var yerinde) ? yerinde : 0L));
             // Open lots are entered into the shared lot cache with their unplaced count. Lots
             // first met through a pallet elsewhere keep Bosta at zero.
             lotBilgi[acik.Id] = new LotBilgi { Lot = acik, Bosta = kalan, Urun = app.GorunumAdi("urun", acik.Tam("urun_id")) };
@@ -145,7 +145,7 @@ public static class YerlesimSayfasi
         icerik.Children.Add(Ui.Izgara(new[]
         {
             Ui.Istatistik("Dolu göz", Tr.SayiBicim(dolu, 0) + " / " + Tr.SayiBicim(toplam, 0), "izgara", "mavi",
-                "%" + Tr.SayiKisa(toplam > 0 ? dolu * 100m / toplam : 0, 1) + " · " + g + " sıra × " + k + " sütun × " + l + " kat"),
+                "%" + Tr.SayiKisa(toplam > 0 ? dolu * 100m / toplam : 0, 1) + " · " + satirSayisi + " sıra × " + sutunSayisi + " sütun × " + katSayisi + " kat"),
             Ui.Istatistik("Odadaki ürün", Tr.SayiBicim(oda.Ondalik("dolu_kg") / 1000, 1) + " ton", "depo", "turkuaz",
                 "%" + Tr.SayiKisa(oda["doluluk"], 1) + " / " + Tr.SayiKisa(oda["kapasite_ton"], 1) + " ton kapasite"),
             Ui.Istatistik("Yerleştirilmemiş kasa", Tr.SayiBicim(bosta, 0), "kutu", bosta > 0 ? "turuncu" : "yesil",
@@ -162,18 +162,18 @@ public static class YerlesimSayfasi
         if (kapaliMuhafaza)
             icerik.Children.Add(Ui.Uyari("Oda kapalı muhafazada (kontrollü atmosfer). Palet taşıma ve çıkış için odanın açılması gerekir.", "bilgi"));
         bool yerlesimVurgusuVar = vurguLot is not null || vurguMusteri != 0;
-        var izgara = new Grid { HorizontalAlignment = System.Windows.HorizontalAlignment.Left, SnapsToDevicePixels = true };
-        izgara.ColumnDefinitions.Add(new ColumnDefinition { Width = new System.Windows.GridLength(22) });
-        for (int i = 1; i <= k; i++) izgara.ColumnDefinitions.Add(new ColumnDefinition { Width = new System.Windows.GridLength(42) });
-        izgara.RowDefinitions.Add(new RowDefinition { Height = new System.Windows.GridLength(20) });
-        for (int i = 1; i <= g; i++) izgara.RowDefinitions.Add(new RowDefinition { Height = new System.Windows.GridLength(56) });
-        for (int sutun = 1; sutun <= k; sutun++) izgara.Children.Add(Hucre(Etiket(sutun.ToString(CultureInfo.InvariantCulture)), 0, sutun));
-        for (int satir = 1; satir <= g; satir++)
+        var izgara = new Grid { HorizontalAlignment = HorizontalAlignment.Left, SnapsToDevicePixels = true };
+        izgara.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(22) });
+        for (int i = 1; i <= sutunSayisi; i++) izgara.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(42) });
+        izgara.RowDefinitions.Add(new RowDefinition { Height = new GridLength(20) });
+        for (int i = 1; i <= satirSayisi; i++) izgara.RowDefinitions.Add(new RowDefinition { Height = new GridLength(56) });
+        for (int sutun = 1; sutun <= sutunSayisi; sutun++) izgara.Children.Add(Hucre(Etiket(sutun.ToString(CultureInfo.InvariantCulture)), 0, sutun));
+        for (int satir = 1; satir <= satirSayisi; satir++)
         {
             // Row 1 is labelled A, row 2 B, and so on; pallets store this letter in 'satir'.
             var harf = ((char)('A' + satir - 1)).ToString();
             izgara.Children.Add(Hucre(Etiket(harf), satir, 0));
-            for (int sutun = 1; sutun <= k; sutun++)
+            for (int sutun = 1; sutun <= sutunSayisi; sutun++)
             {
                 var goz = harf + "-" + sutun.ToString(CultureInfo.InvariantCulture);
                 gozler.TryGetValue(goz, out var icindekiPaletler);
@@ -181,22 +181,22 @@ public static class YerlesimSayfasi
                 var ipuclari = new List<string>();
                 // Göz, kat sayısı kadar satırlı bir Grid olarak çizilir; üst kat en üstte durur.
                 var yigin = new Grid();
-                for (int katSayac = l; katSayac >= 1; katSayac--)
+                for (int katSayac = katSayisi; katSayac >= 1; katSayac--)
                 {
                     yigin.RowDefinitions.Add(new RowDefinition());
                     // Levels are added top-down, so the highest level lands in grid row 0. With 3
                     // levels, level 3 goes to row 0 and level 1 to row 2, drawing the stack
                     // bottom-up.
-                    int gridSatir = l - katSayac;
-                    System.Windows.UIElement palet;
+                    int gridSatir = katSayisi - katSayac;
+                    UIElement palet;
                     if (icindekiPaletler is null || !icindekiPaletler.TryGetValue(katSayac, out var p))
                     {
-                        var bosYer = new System.Windows.Shapes.Rectangle
+                        var bosYer = new Rectangle
                         {
                             RadiusX = 2, RadiusY = 2, StrokeThickness = 1,
-                            StrokeDashArray = new System.Windows.Media.DoubleCollection { 2, 2 }
+                            StrokeDashArray = new DoubleCollection { 2, 2 }
                         };
-                        bosYer.SetResourceReference(System.Windows.Shapes.Shape.StrokeProperty, "LineStrongBrush");
+                        bosYer.SetResourceReference(Shape.StrokeProperty, "LineStrongBrush");
                         palet = bosYer;
                     }
                     else
@@ -206,56 +206,56 @@ public static class YerlesimSayfasi
                          || vurguMusteri != 0 && p.Tam("musteri_id") == vurguMusteri) vurgulu = true;
                         ipuclari.Add(katSayac + ". kat: " + p.Metin("palet_no") + " · " + (m?.Metin("unvan") ?? string.Empty)
                                      + " · " + LotOzeti(p.Tam("lot_id")) + " · " + p.Tam("kasa_adedi") + " kasa");
-                        palet = new System.Windows.Shapes.Rectangle { RadiusX = 2, RadiusY = 2, Fill = new System.Windows.Media.SolidColorBrush(RenkAraclari.Coz(Kd.MusteriRengi(m, p.Tam("musteri_id")))) };
+                        palet = new Rectangle { RadiusX = 2, RadiusY = 2, Fill = new SolidColorBrush(RenkAraclari.Coz(Kd.MusteriRengi(m, p.Tam("musteri_id")))) };
                     }
                     // A 1px gap separates stacked levels. The top edge of the first row and the
                     // bottom edge of the last row stay flush with the cell border.
-                    if (palet is FrameworkElement pf) pf.Margin = new System.Windows.Thickness(0, gridSatir == 0 ? 0 : 1, 0, gridSatir == l - 1 ? 0 : 1);
+                    if (palet is FrameworkElement pf) pf.Margin = new Thickness(0, gridSatir == 0 ? 0 : 1, 0, gridSatir == katSayisi - 1 ? 0 : 1);
                     Grid.SetRow(palet, gridSatir);
                     yigin.Children.Add(palet);
                 }
-                var seciliGoz = goz == f;
+                var seciliGoz = goz == acikGoz;
                 var hucreKart = new Border
                 {
-                    Width = gozGenislik, Height = gozYukseklik, Padding = new System.Windows.Thickness(3),
-                    CornerRadius = new System.Windows.CornerRadius(5),
-                    BorderThickness = new System.Windows.Thickness(seciliGoz ? 2 : 1),
+                    Width = gozGenislik, Height = gozYukseklik, Padding = new Thickness(3),
+                    CornerRadius = new CornerRadius(5),
+                    BorderThickness = new Thickness(seciliGoz ? 2 : 1),
                     Child = yigin,
-                    Cursor = System.Windows.Input.Cursors.Hand, Opacity = yerlesimVurgusuVar && !vurgulu ? 0.28 : 1,
-                    ToolTip = goz + " (" + (icindekiPaletler?.Count ?? 0) + "/" + l + " dolu)"
+                    Cursor = Cursors.Hand, Opacity = yerlesimVurgusuVar && !vurgulu ? 0.28 : 1,
+                    ToolTip = goz + " (" + (icindekiPaletler?.Count ?? 0) + "/" + katSayisi + " dolu)"
                         + (ipuclari.Count > 0 ? "\n" + string.Join("\n", ipuclari) : string.Empty)
                 };
                 hucreKart.SetResourceReference(Border.BackgroundProperty, "CardAltBrush");
                 hucreKart.SetResourceReference(Border.BorderBrushProperty, seciliGoz ? "AccentBrush" : "LineStrongBrush");
-                void HedefGoster(object _, System.Windows.Input.MouseEventArgs _2) => hucreKart.SetResourceReference(Border.BorderBrushProperty, "AccentBrush");
+                void HedefGoster(object _, MouseEventArgs _2) => hucreKart.SetResourceReference(Border.BorderBrushProperty, "AccentBrush");
                 // Restores the border that matches selection state, not always the plain one, so
                 // leaving the selected cell keeps its accent.
-                void HedefGizle(object _, System.Windows.Input.MouseEventArgs _2) => hucreKart.SetResourceReference(Border.BorderBrushProperty, seciliGoz ? "AccentBrush" : "LineStrongBrush");
+                void HedefGizle(object _, MouseEventArgs _2) => hucreKart.SetResourceReference(Border.BorderBrushProperty, seciliGoz ? "AccentBrush" : "LineStrongBrush");
                 // Marking the click handled keeps it from reaching outer handlers. The current lot
                 // and customer highlight are carried into the reload.
-                void GozeDokun(object _, System.Windows.Input.MouseButtonEventArgs e) { e.Handled = true; YenidenYukle(("goz", goz), ("lot", vurguLot?.Id), ("musteri", vurguMusteri)); }
+                void GozeDokun(object _, MouseButtonEventArgs e) { e.Handled = true; YenidenYukle(("goz", goz), ("lot", vurguLot?.Id), ("musteri", vurguMusteri)); }
                 hucreKart.MouseEnter += HedefGoster; hucreKart.MouseLeave += HedefGizle; hucreKart.MouseLeftButtonUp += GozeDokun;
                 izgara.Children.Add(Hucre(hucreKart, satir, sutun));
             }
         }
-        var gozKaydirma = new System.Windows.Controls.ScrollViewer
+        var gozKaydirma = new ScrollViewer
         {
-            Content = izgara, HorizontalScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility.Auto,
-            VerticalScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility.Disabled, Focusable = false,
-            Padding = new System.Windows.Thickness(0, 0, 0, 4)
+            Content = izgara, HorizontalScrollBarVisibility = ScrollBarVisibility.Auto,
+            VerticalScrollBarVisibility = ScrollBarVisibility.Disabled, Focusable = false,
+            Padding = new Thickness(0, 0, 0, 4)
         };
-        var anlatim = new System.Windows.Controls.WrapPanel { Margin = new System.Windows.Thickness(0, 12, 0, 0) };
+        var anlatim = new WrapPanel { Margin = new Thickness(0, 12, 0, 0) };
         // One legend chip per distinct customer with a pallet in this room; clicking it reloads
         // with only that customer highlighted.
-        foreach (var m in gozler.Values.SelectMany(x => x.Values).Select(p => p.Tam("musteri_id")).Distinct())
+        foreach (var musteriId in gozler.Values.SelectMany(x => x.Values).Select(p => p.Tam("musteri_id")).Distinct())
         {
-            var mr = Musteri(m);
-            var chip = KdArayuz.RenkliAd(Kd.MusteriRengi(mr, m), mr?.Metin("unvan") ?? "#" + m, 11);
-            chip.Margin = new System.Windows.Thickness(0, 3, 16, 3);
-            chip.Cursor = System.Windows.Input.Cursors.Hand;
+            var musteri = Musteri(musteriId);
+            var chip = KdArayuz.RenkliAd(Kd.MusteriRengi(musteri, musteriId), musteri?.Metin("unvan") ?? "#" + musteriId, 11);
+            chip.Margin = new Thickness(0, 3, 16, 3);
+            chip.Cursor = Cursors.Hand;
             chip.ToolTip = "Bu emanetçinin paletlerini vurgula";
-            if (vurguMusteri == m) chip.Opacity = 1;
-            void ChipeDokun(object _, System.Windows.Input.MouseButtonEventArgs _2) => YenidenYukle(("musteri", m));
+            if (vurguMusteri == musteriId) chip.Opacity = 1;
+            void ChipeDokun(object _, MouseButtonEventArgs _2) => YenidenYukle(("musteri", musteriId));
             chip.MouseLeftButtonUp += ChipeDokun;
             anlatim.Children.Add(chip);
         }
@@ -264,37 +264,37 @@ public static class YerlesimSayfasi
             // Reloading with no extra pairs keeps only the room, which clears every highlight and
             // the cell selection.
             var temizle = Ui.Baglanti("Vurguyu kaldır", () => YenidenYukle());
-            temizle.Margin = new System.Windows.Thickness(0, 1, 0, 1);
+            temizle.Margin = new Thickness(0, 1, 0, 1);
             anlatim.Children.Add(temizle);
         }
         var gozPanosu = Ui.Dikey(0, gozKaydirma);
         if (anlatim.Children.Count > 0) gozPanosu.Children.Add(anlatim);
         var ipucu = Ui.Ipucu("Her göz alttan üste kat istifini gösterir. Göze tıklayınca paletler, taşıma ve yerleştirme seçenekleri açılır.");
-        ipucu.Margin = new System.Windows.Thickness(0, 12, 0, 0);
+        ipucu.Margin = new Thickness(0, 12, 0, 0);
         gozPanosu.Children.Add(ipucu);
         var harita = Ui.Kart(gozPanosu, oda.Metin("kod") + " — " + oda.Metin("ad"));
         var detay = Ui.Dikey(16);
-        var sira = Enumerable.Range(1, g).Select(i => ((char)('A' + i - 1)).ToString()).Select(h => new SecimOgesi(h, h)).ToList();
-        if (f.Length > 0)
+        var sira = Enumerable.Range(1, satirSayisi).Select(i => ((char)('A' + i - 1)).ToString()).Select(h => new SecimOgesi(h, h)).ToList();
+        if (acikGoz.Length > 0)
         {
-            var parca = f.Split('-');
+            var parca = acikGoz.Split('-');
             var gHarf = parca[0];
             var gSutun = int.Parse(parca[1], CultureInfo.InvariantCulture);
             // Seçili göz odanın ölçülerinin dışındaysa haritada karşılığı yoktur.
-            var gozGecerli = Kd.SiraNo(gHarf) <= g && gSutun >= 1 && gSutun <= k;
-            gozler.TryGetValue(f, out var katlar);
+            var gozGecerli = Kd.SiraNo(gHarf) <= satirSayisi && gSutun >= 1 && gSutun <= sutunSayisi;
+            gozler.TryGetValue(acikGoz, out var katlar);
             var panel = Ui.Dikey(0);
             if (!gozGecerli) panel.Children.Add(Ui.Uyari("Bu göz odada yok.", "uyari"));
             else
             {
-            for (int ki = l; ki >= 1; ki--)
+            for (int kat = katSayisi; kat >= 1; kat--)
             {
-                var satir = new StackPanel { Margin = new System.Windows.Thickness(0, 8, 0, 8) };
-                if (katlar is null || !katlar.TryGetValue(ki, out var p))
+                var satir = new StackPanel { Margin = new Thickness(0, 8, 0, 8) };
+                if (katlar is null || !katlar.TryGetValue(kat, out var p))
                 {
-                    var bosRun = new System.Windows.Documents.Run("boş");
-                    bosRun.SetResourceReference(System.Windows.Documents.TextElement.ForegroundProperty, "MutedBrush");
-                    var bosYazi = new TextBlock { Inlines = { new System.Windows.Documents.Run(ki + ". kat ") { FontWeight = System.Windows.FontWeights.SemiBold }, bosRun } };
+                    var bosRun = new Run("boş");
+                    bosRun.SetResourceReference(TextElement.ForegroundProperty, "MutedBrush");
+                    var bosYazi = new TextBlock { Inlines = { new Run(kat + ". kat ") { FontWeight = FontWeights.SemiBold }, bosRun } };
                     bosYazi.SetResourceReference(TextBlock.ForegroundProperty, "TextBrush");
                     satir.Children.Add(bosYazi);
                 }
@@ -303,67 +303,65 @@ public static class YerlesimSayfasi
                     var m = Musteri(p.Tam("musteri_id"));
                     var paletId = p.Id; var paletLot = p.Tam("lot_id");
                     var satir1 = Ui.Yatay(6);
-                    satir1.Children.Add(Ui.Yazi(ki + ". kat", false, 13, true));
+                    satir1.Children.Add(Ui.Yazi(kat + ". kat", false, 13, true));
                     satir1.Children.Add(Ui.Baglanti(p.Metin("palet_no"), () => Gezgin.Ac("palet", paletId)));
                     satir1.Children.Add(Ui.Yazi("· " + Tr.SayiBicim(p["kasa_adedi"], 0) + " kasa", false, 13));
                     satir.Children.Add(satir1);
                     var satir2 = Ui.Yatay(4);
                     satir2.Children.Add(KdArayuz.RenkliAd(Kd.MusteriRengi(m, p.Tam("musteri_id")), (m?.Metin("unvan") ?? string.Empty) + " ·", 11));
                     satir2.Children.Add(Ui.Baglanti(LotOzeti(paletLot), () => Gezgin.Ac("lot", paletLot)));
-                    satir2.Margin = new System.Windows.Thickness(0, 2, 0, 0);
+                    satir2.Margin = new Thickness(0, 2, 0, 0);
                     satir.Children.Add(satir2);
                     if (yazabilir)
                     {
                         var siraSecim = Ui.Secim(null, sira, p.Metin("satir"), null, false);
                         siraSecim.Width = 60;
-                        var sutunGirdi = Ui.Sayi(null, p.Tam("sutun"), 0, null, false, null, null, enAz, k);
+                        var sutunGirdi = Ui.Sayi(null, p.Tam("sutun"), 0, null, false, null, null, enAz, sutunSayisi);
                         sutunGirdi.Width = 58; sutunGirdi.ToolTip = "Sütun";
-                        var katGirdi = Ui.Sayi(null, p.Tam("kat"), 0, null, false, null, null, enAz, l);
+                        var katGirdi = Ui.Sayi(null, p.Tam("kat"), 0, null, false, null, null, enAz, katSayisi);
                         katGirdi.Width = 52; katGirdi.ToolTip = "Kat";
-                        var paletKaydi = p;
-                        var buGoz = f;
                         var tasi = Ui.Buton("Taşı", "ikincil", "ileri", () =>
                         {
-                            string? yeniGoz = buGoz;
+                            string? yeniGoz = acikGoz;
                             Isle(() =>
                             {
                                 // Palet işlem anında yeniden okunur; başka yerden taşındıysa işlem yapılmaz.
-                                var tPalet = app.Bul("palet", paletId);
+                                var palet = app.Bul("palet", paletId);
                                 // The pallet is read again inside the action. If it has left
                                 // 'yerinde' or this room since the page was drawn, the move is
                                 // refused with an error.
-                                if (tPalet is null || tPalet.Metin("durum") != "yerinde" || tPalet.Tam("oda_id") != odaSabit.Id) throw new Hata("Palet bulunamadı ya da artık bu odada değil.");
+                                if (palet is null || palet.Metin("durum") != "yerinde" || palet.Tam("oda_id") != oda.Id) throw new Hata("Palet bulunamadı ya da artık bu odada değil.");
                                 app.Kaydet("palet", new Kayit
                                     { ["satir"] = (siraSecim.SeciliDeger ?? string.Empty).ToUpperInvariant(), ["sutun"] = (long)sutunGirdi.Deger.GetValueOrDefault(), ["kat"] = (long)katGirdi.Deger.GetValueOrDefault() }, paletId);
-                                var tg = app.Bul("palet", paletId);
-                                app.Bildir("basari", tg.Metin("palet_no") + " paleti " + tg.Metin("konum") + " gözüne taşındı.");
+                                var tasinan = app.Bul("palet", paletId);
+                                app.Bildir("basari", tasinan.Metin("palet_no") + " paleti " + tasinan.Metin("konum") + " gözüne taşındı.");
                                 // Captured for the return callback, so the reload opens the cell
                                 // the pallet was moved to.
-                                yeniGoz = tg.Metin("satir") + "-" + tg.Tam("sutun").ToString(CultureInfo.InvariantCulture);
+                                yeniGoz = tasinan.Metin("satir") + "-" + tasinan.Tam("sutun").ToString(CultureInfo.InvariantCulture);
                             }, () => yeniGoz, vurguLot?.Id ?? 0);
                         });
                         var cikar = Ui.SimgeButon("cikis", "Gözden al (paleti gözden çıkar)", () =>
                         {
-                            if (!Ileti.Sor(paletKaydi.Metin("palet_no") + " paletini gözden almak istiyor musunuz?", "Paleti gözden al", "Gözden al", "Vazgeç")) return;
+                            if (!Ileti.Sor(p.Metin("palet_no") + " paletini gözden almak istiyor musunuz?", "Paleti gözden al", "Gözden al", "Vazgeç")) return;
                             Isle(() =>
                             {
                                 var palet = app.Bul("palet", paletId);
-                                if (palet is null || palet.Metin("durum") != "yerinde" || palet.Tam("oda_id") != odaSabit.Id)
+                                if (palet is null || palet.Metin("durum") != "yerinde" || palet.Tam("oda_id") != oda.Id)
                                     throw new Hata("Palet bulunamadı ya da artık bu odada değil.");
                                 // Removal only changes status to 'kaldirildi'; the record stays,
                                 // and it leaves the map because only 'yerinde' pallets are
                                 // counted.
                                 app.Kaydet("palet", new Kayit { ["durum"] = "kaldirildi" }, paletId);
                                 app.Bildir("basari", palet.Metin("palet_no") + " paleti " + palet.Metin("konum") + " gözünden alındı.");
-                            }, () => buGoz, vurguLot?.Id ?? 0);
+                            }, () => acikGoz, vurguLot?.Id ?? 0);
                         });
-                        var r = new System.Windows.Controls.WrapPanel { Margin = new System.Windows.Thickness(0, 6, 0, 0) };
-                        foreach (System.Windows.UIElement kk in new System.Windows.UIElement[] { siraSecim, sutunGirdi, katGirdi, tasi, cikar })
+                        var islemler = new WrapPanel { Margin = new Thickness(0, 6, 0, 0) };
+                        foreach (var oge in new UIElement[] { siraSecim, sutunGirdi, katGirdi, tasi, cikar })
                         {
-                            if (kk is FrameworkElement kkf) kkf.Margin = new System.Windows.Thickness(0, 0, 6, 4);
-                            r.Children.Add(kk);
+                            if (oge is FrameworkElement fe) fe.Margin = new Thickness(0, 0, 6, 4);
+                            islemler.Children.Add(oge);
                         }
-                        satir.Children.Add(r);
+                        satir.Children.Add(islemler);
                     }
                 }
                 if (panel.Children.Count > 0) panel.Children.Add(Ui.Ayrac(0));
@@ -371,7 +369,7 @@ public static class YerlesimSayfasi
             }
             int? bosKat = null;
             // The lowest empty level is the default placement level.
-            for (int d = 1; d <= l; d++) if (katlar is null || !katlar.ContainsKey(d)) { bosKat = d; break; }
+            for (int d = 1; d <= katSayisi; d++) if (katlar is null || !katlar.ContainsKey(d)) { bosKat = d; break; }
             // Only open lots of this room with crates still waiting can be placed here.
             var bekleyen = lotBilgi.Values.Where(x => x.Bosta > 0 && x.Lot.Tam("oda_id") == oda.Id
                 && x.Lot.Metin("durum") is "depoda" or "kismi_cikis").ToList();
@@ -384,9 +382,8 @@ public static class YerlesimSayfasi
                 // The highlighted lot is preselected only when it is among the waiting lots.
                 var lotSecim = Ui.Secim("Parti", secenek, vurguLot is not null && bekleyen.Any(x => x.Lot.Id == vurguLot.Id) ? vurguLot.Id.ToString(CultureInfo.InvariantCulture) : null, "Seçiniz…", true);
                 // Only empty levels of this cell are offered, with the lowest preselected.
-                var katSecim = Ui.Secim("Kat", Enumerable.Range(1, l).Where(kat => katlar is null || !katlar.ContainsKey(kat)).Select(kat => new SecimOgesi(kat.ToString(CultureInfo.InvariantCulture), kat + ". kat")), bosKat.Value.ToString(CultureInfo.InvariantCulture), null, false);
+                var katSecim = Ui.Secim("Kat", Enumerable.Range(1, katSayisi).Where(kat => katlar is null || !katlar.ContainsKey(kat)).Select(kat => new SecimOgesi(kat.ToString(CultureInfo.InvariantCulture), kat + ". kat")), bosKat.Value.ToString(CultureInfo.InvariantCulture), null, false);
                 var kasaGirdi = Ui.Sayi("Kasa adedi", varsayilanKasa, 0, null, true, null, null, enAz);
-                var hedefGoz = f;
                 var ekle = Ui.Buton("Yerleştir", "ana", "ekle", () => Isle(() =>
                 {
                     var yeniId = app.Kaydet("palet", new Kayit
@@ -394,8 +391,8 @@ public static class YerlesimSayfasi
                             ["kat"] = Cevir.Tam(katSecim.SeciliDeger), ["kasa_adedi"] = (long)kasaGirdi.Deger.GetValueOrDefault(), ["durum"] = "yerinde" });
                     var y = app.Bul("palet", yeniId);
                     app.Bildir("basari", y.Metin("palet_no") + " paleti " + y.Metin("konum") + " gözüne yerleştirildi.");
-                }, () => hedefGoz, vurguLot?.Id ?? 0));
-                ekle.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
+                }, () => acikGoz, vurguLot?.Id ?? 0));
+                ekle.HorizontalAlignment = HorizontalAlignment.Left;
                 var form = Ui.Form((lotSecim, AlanGenisligi.Yari), (katSecim, AlanGenisligi.Ceyrek), (kasaGirdi, AlanGenisligi.Ceyrek));
                 var baslik = Ui.UstBaslik("Bu göze yerleştir");
                 baslik.Margin = new Thickness(0, 14, 0, 8);
@@ -413,55 +410,54 @@ public static class YerlesimSayfasi
             }
             // Closing the cell keeps the highlighted lot but drops the cell and customer
             // selection.
-            var clearDetail = Ui.Buton("Kapat", "hayalet", "kapat", () => YenidenYukle(("lot", vurguLot?.Id)));
-            detay.Children.Add(Ui.Kart(panel, "Göz " + oda.Metin("kod") + " / " + f, clearDetail));
+            var kapat = Ui.Buton("Kapat", "hayalet", "kapat", () => YenidenYukle(("lot", vurguLot?.Id)));
+            detay.Children.Add(Ui.Kart(panel, "Göz " + oda.Metin("kod") + " / " + acikGoz, kapat));
         }
         if (vurguLot is not null && lotBilgi.TryGetValue(vurguLot.Id, out var bilgi))
         {
             var lot = bilgi.Lot;
             var mBilgi = Musteri(lot.Tam("musteri_id"));
             // Parti bilgisi tam okunur; haritadaki kasa ile yerleştirilmemiş kasa ayrı gösterilir.
-            var satırIci = new TextBlock { TextWrapping = System.Windows.TextWrapping.Wrap, LineHeight = 20 };
-            satırIci.SetResourceReference(TextBlock.ForegroundProperty, "TextBrush");
-            satırIci.Inlines.Add(new System.Windows.Documents.Run(lot.Metin("no")) { FontWeight = FontWeights.SemiBold });
-            satırIci.Inlines.Add(new System.Windows.Documents.Run(" · " + (mBilgi?.Metin("unvan") ?? string.Empty) + " · " + bilgi.Urun));
-            satırIci.Inlines.Add(new System.Windows.Documents.LineBreak());
-            satırIci.Inlines.Add(new System.Windows.Documents.Run("Kalan " + Tr.SayiBicim(lot["kalan_kasa"], 0) +
+            var lotYazisi = new TextBlock { TextWrapping = TextWrapping.Wrap, LineHeight = 20 };
+            lotYazisi.SetResourceReference(TextBlock.ForegroundProperty, "TextBrush");
+            lotYazisi.Inlines.Add(new Run(lot.Metin("no")) { FontWeight = FontWeights.SemiBold });
+            lotYazisi.Inlines.Add(new Run(" · " + (mBilgi?.Metin("unvan") ?? string.Empty) + " · " + bilgi.Urun));
+            lotYazisi.Inlines.Add(new LineBreak());
+            lotYazisi.Inlines.Add(new Run("Kalan " + Tr.SayiBicim(lot["kalan_kasa"], 0) +
                 " kasa, haritada " + Tr.SayiBicim(lot.Tam("kalan_kasa") - bilgi.Bosta, 0) + " kasa, "));
-            satırIci.Inlines.Add(new System.Windows.Documents.Run(Tr.SayiBicim(bilgi.Bosta, 0) + " kasa yerleştirilmedi") { FontWeight = FontWeights.SemiBold });
-            satırIci.Inlines.Add(new System.Windows.Documents.Run("."));
-            var ustPanel = Ui.Dikey(10, satırIci);
+            lotYazisi.Inlines.Add(new Run(Tr.SayiBicim(bilgi.Bosta, 0) + " kasa yerleştirilmedi") { FontWeight = FontWeights.SemiBold });
+            lotYazisi.Inlines.Add(new Run("."));
+            var ustPanel = Ui.Dikey(10, lotYazisi);
             if (bilgi.Bosta > 0)
             {
                 var oneri = Kd.BosGozOner(app, oda, lot);
                 if (oneri is not null)
                 {
-                    var oneriYazi = new TextBlock { TextWrapping = System.Windows.TextWrapping.Wrap };
+                    var oneriYazi = new TextBlock { TextWrapping = TextWrapping.Wrap };
                     oneriYazi.SetResourceReference(TextBlock.ForegroundProperty, "TextBrush");
-                    oneriYazi.Inlines.Add(new System.Windows.Documents.Run("Önerilen göz: "));
-                    oneriYazi.Inlines.Add(new System.Windows.Documents.Run(oneri.Konum) { FontWeight = FontWeights.SemiBold });
-                    if (yazabilir) oneriYazi.Inlines.Add(new System.Windows.Documents.Run(" (partinin ya da emanetçinin paletlerine en yakın boş göz)"));
+                    oneriYazi.Inlines.Add(new Run("Önerilen göz: "));
+                    oneriYazi.Inlines.Add(new Run(oneri.Konum) { FontWeight = FontWeights.SemiBold });
+                    if (yazabilir) oneriYazi.Inlines.Add(new Run(" (partinin ya da emanetçinin paletlerine en yakın boş göz)"));
                     ustPanel.Children.Add(oneriYazi);
                     if (yazabilir)
                     {
                         // Varsayılan miktar ürünün palet başı kasa sayısıdır (yoksa 56); yerleşimsiz kasayı aşmaz.
                         var referansUrun = app.Bul("urun", lot.Tam("urun_id"));
                         // Values of zero or below become 1, so the suggested amount is never zero.
-                        long paletBasiVarsayilan = System.Math.Max(1, referansUrun?.TamVeyaNull("palet_basi_kasa") ?? 56);
+                        long paletBasiVarsayilan = Math.Max(1, referansUrun?.TamVeyaNull("palet_basi_kasa") ?? varsayilanKasa);
                         // The default is the smaller of the unplaced crates and one pallet's
                         // worth. With 20 unplaced and 56 per pallet it starts at 20; the input
                         // cannot exceed the unplaced count.
-                        var kasaGirdi = Ui.Sayi(null, System.Math.Min(bilgi.Bosta, paletBasiVarsayilan), 0, null, false, null, null, enAz, bilgi.Bosta);
+                        var kasaGirdi = Ui.Sayi(null, Math.Min(bilgi.Bosta, paletBasiVarsayilan), 0, null, false, null, null, enAz, bilgi.Bosta);
                         kasaGirdi.Width = 90; kasaGirdi.ToolTip = "Kasa";
-                        var lotNo = lot.Id;
                         var onerilenBtn = Ui.Buton("Önerilen göze yerleştir", "ana", "ekle", () => Isle(() =>
                         {
                             var paletId = app.Kaydet("palet", new Kayit
-                                { ["lot_id"] = lotNo, ["satir"] = oneri.Satir, ["sutun"] = (long)oneri.Sutun, ["kat"] = (long)oneri.Kat,
+                                { ["lot_id"] = lot.Id, ["satir"] = oneri.Satir, ["sutun"] = (long)oneri.Sutun, ["kat"] = (long)oneri.Kat,
                                     ["kasa_adedi"] = (long)kasaGirdi.Deger.GetValueOrDefault(), ["durum"] = "yerinde" });
                             var yeniPalet = app.Bul("palet", paletId);
                             app.Bildir("basari", yeniPalet.Metin("palet_no") + " paleti " + yeniPalet.Metin("konum") + " gözüne yerleştirildi.");
-                        }, () => oneri.Satir + "-" + oneri.Sutun.ToString(CultureInfo.InvariantCulture), lotNo));
+                        }, () => oneri.Satir + "-" + oneri.Sutun.ToString(CultureInfo.InvariantCulture), lot.Id));
                         onerilenBtn.Margin = new Thickness(8, 0, 0, 0);
                         var satir = Ui.Yatay(0, kasaGirdi, onerilenBtn);
                         ustPanel.Children.Add(satir);
@@ -469,17 +465,16 @@ public static class YerlesimSayfasi
                 }
                 else ustPanel.Children.Add(Ui.Uyari("Odada boş göz kalmadı.", "uyari"));
             }
-            var lotKarti = lot.Id;
-            detay.Children.Add(Ui.Kart(ustPanel, "Parti yerleşimi", Ui.Buton("Parti kartı", "hayalet", "kutu", () => Gezgin.Ac("lot", lotKarti))));
+            detay.Children.Add(Ui.Kart(ustPanel, "Parti yerleşimi", Ui.Buton("Parti kartı", "hayalet", "kutu", () => Gezgin.Ac("lot", lot.Id))));
         }
         // Built with the same filter as the cell form, so the table lists exactly the lots that
         // can still be placed.
         var bekleyenSayfa = lotBilgi.Values.Where(x => x.Bosta > 0 && x.Lot.Tam("oda_id") == oda.Id
                             && x.Lot.Metin("durum") is "depoda" or "kismi_cikis").ToList();
-        var satirlar = bekleyenSayfa.Select(pg => { var pm = Musteri(pg.Lot.Tam("musteri_id")); var blok = new StackPanel();
-            blok.Children.Add(Ui.Yazi(pg.Lot.Metin("no"), false, 12.8, true));
-            blok.Children.Add(KdArayuz.RenkliAd(Kd.MusteriRengi(pm, pg.Lot.Tam("musteri_id")), (pm?.Metin("unvan") ?? string.Empty) + " · " + pg.Urun, 11));
-            return new object[] { blok, Tr.SayiBicim(pg.Bosta, 0) }; }).ToList();
+        var satirlar = bekleyenSayfa.Select(lotBilgisi => { var musteri = Musteri(lotBilgisi.Lot.Tam("musteri_id")); var blok = new StackPanel();
+            blok.Children.Add(Ui.Yazi(lotBilgisi.Lot.Metin("no"), false, 12.8, true));
+            blok.Children.Add(KdArayuz.RenkliAd(Kd.MusteriRengi(musteri, lotBilgisi.Lot.Tam("musteri_id")), (musteri?.Metin("unvan") ?? string.Empty) + " · " + lotBilgisi.Urun, 11));
+            return new object[] { blok, Tr.SayiBicim(lotBilgisi.Bosta, 0) }; }).ToList();
         var detayTablo = Ui.Tablo(new[]
         {
             new TabloSutunu("Parti"),
@@ -491,75 +486,74 @@ public static class YerlesimSayfasi
             var secilen = bekleyenSayfa[i];
             YenidenYukle(("lot", secilen.Lot.Id));
         }, bosMetin: "Odadaki tüm partiler haritaya yerleştirilmiş.");
-        var altGovde = (System.Windows.UIElement)detayTablo;
+        UIElement altGovde = detayTablo;
         if (bekleyenSayfa.Count > 0 && yazabilir)
         {
             var yerlesimIpucu = Ui.Ipucu("Partiye tıklayın: boş göz önerilir ve tek düğmeyle yerleştirilir.");
-            yerlesimIpucu.Margin = new System.Windows.Thickness(18, 10, 18, 14);
+            yerlesimIpucu.Margin = new Thickness(18, 10, 18, 14);
             altGovde = Ui.Dikey(0, detayTablo, yerlesimIpucu);
         }
         detay.Children.Add(Ui.Kart(altGovde, "Yerleştirilmemiş partiler"));
         var govde = new Grid();
-        govde.ColumnDefinitions.Add(new ColumnDefinition { Width = new System.Windows.GridLength(1, System.Windows.GridUnitType.Star), MinWidth = 320 });
-        govde.ColumnDefinitions.Add(new ColumnDefinition { Width = new System.Windows.GridLength(16) });
-        govde.ColumnDefinitions.Add(new ColumnDefinition { Width = new System.Windows.GridLength(370) });
-        harita.VerticalAlignment = System.Windows.VerticalAlignment.Top;
-        detay.VerticalAlignment = System.Windows.VerticalAlignment.Top;
+        govde.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star), MinWidth = 320 });
+        govde.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(16) });
+        govde.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(370) });
+        harita.VerticalAlignment = VerticalAlignment.Top;
+        detay.VerticalAlignment = VerticalAlignment.Top;
         govde.Children.Add(harita);
         Grid.SetColumn(detay, 2);
         govde.Children.Add(detay);
         icerik.Children.Add(govde);
-        var odaKarti = oda.Id;
         return new SayfaIcerigi(icerik, "Yerleşim haritası — " + oda.Metin("kod"))
         {
             // Oda kartı ve odanın yerindeki palet listesi gezinilebilir bağlantı olarak verilir.
-            Aksiyonlar = { Ui.Buton("Oda kartı", "hayalet", "depo", () => Gezgin.Ac("oda", odaKarti)),
-                           Ui.Buton("Palet listesi", "hayalet", "liste", () => Gezgin.Liste("palet", new { oda_id = odaKarti, durum = "yerinde" })) }
+            Aksiyonlar = { Ui.Buton("Oda kartı", "hayalet", "depo", () => Gezgin.Ac("oda", oda.Id)),
+                           Ui.Buton("Palet listesi", "hayalet", "liste", () => Gezgin.Liste("palet", new { oda_id = oda.Id, durum = "yerinde" })) }
         };
     }
 
     /// <summary>Odalar aynı ekranda segment düğmeleriyle seçilir; seçim sayfa parametresine yazılıp yüklenir.</summary>
-    internal static System.Windows.UIElement OdaSekmeleri(IEnumerable<Kayit> odalar, long secili, System.Action<long> sec)
+    internal static UIElement OdaSekmeleri(IEnumerable<Kayit> odalar, long secili, Action<long> sec)
     {
-        var seritKabı = new Border
+        var seritKabi = new Border
         {
-            CornerRadius = new System.Windows.CornerRadius(9), Padding = new System.Windows.Thickness(3),
-            BorderThickness = new System.Windows.Thickness(1), HorizontalAlignment = System.Windows.HorizontalAlignment.Left
+            CornerRadius = new CornerRadius(9), Padding = new Thickness(3),
+            BorderThickness = new Thickness(1), HorizontalAlignment = HorizontalAlignment.Left
         };
-        seritKabı.SetResourceReference(Border.BackgroundProperty, "HeaderBrush");
-        seritKabı.SetResourceReference(Border.BorderBrushProperty, "LineBrush");
-        var panel = new System.Windows.Controls.WrapPanel();
+        seritKabi.SetResourceReference(Border.BackgroundProperty, "HeaderBrush");
+        seritKabi.SetResourceReference(Border.BorderBrushProperty, "LineBrush");
+        var panel = new WrapPanel();
         // Her şerit için benzersiz grup adı kullanılır.
-        var oda = "Oda" + System.Guid.NewGuid().ToString("N");
+        var grupAdi = "Oda" + Guid.NewGuid().ToString("N");
         foreach (var o in odalar)
         {
             var id = o.Id;
-            var dugme = new System.Windows.Controls.RadioButton
+            var dugme = new RadioButton
             {
-                Content = o.Metin("kod"), GroupName = oda, IsChecked = id == secili, ToolTip = o.Metin("ad")
+                Content = o.Metin("kod"), GroupName = grupAdi, IsChecked = id == secili, ToolTip = o.Metin("ad")
             };
-            dugme.SetResourceReference(System.Windows.FrameworkElement.StyleProperty, "SegmentToggle");
+            dugme.SetResourceReference(FrameworkElement.StyleProperty, "SegmentToggle");
             // Checking the room already shown does nothing, so building the strip with it checked
             // does not trigger a reload.
             dugme.Checked += (_, _) => { if (id != secili) sec(id); };
             panel.Children.Add(dugme);
         }
-        seritKabı.Child = panel;
-        return seritKabı;
+        seritKabi.Child = panel;
+        return seritKabi;
     }
 
-    private static System.Windows.UIElement Hucre(System.Windows.UIElement oge, int satir, int sutun)
+    private static UIElement Hucre(UIElement oge, int satir, int sutun)
     {
         // Centres the element in its grid slot and sets its row and column; the element itself is
         // returned for chaining into Children.Add.
-        if (oge is FrameworkElement fe) { fe.HorizontalAlignment = System.Windows.HorizontalAlignment.Center; fe.VerticalAlignment = System.Windows.VerticalAlignment.Center; }
+        if (oge is FrameworkElement fe) { fe.HorizontalAlignment = HorizontalAlignment.Center; fe.VerticalAlignment = VerticalAlignment.Center; }
         Grid.SetRow(oge, satir); Grid.SetColumn(oge, sutun);
         return oge;
     }
 
     private static TextBlock Etiket(string metin)
     {
-        var tb = new TextBlock { Text = metin, FontSize = 11, FontWeight = System.Windows.FontWeights.SemiBold, TextAlignment = System.Windows.TextAlignment.Center };
+        var tb = new TextBlock { Text = metin, FontSize = 11, FontWeight = FontWeights.SemiBold, TextAlignment = TextAlignment.Center };
         tb.SetResourceReference(TextBlock.ForegroundProperty, "MutedBrush");
         return tb;
     }
