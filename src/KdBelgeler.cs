@@ -15,13 +15,13 @@ public static class KdBelgeler
     /// <summary>
     /// Missing values print as a dash, and any present value is shown with one decimal place.
     /// </summary>
-    internal static string dt(object? x) => x == null ? "—" : Tr.SayiKisa(x, 1);
+    internal static string TekOndalik(object? x) => x == null ? "—" : Tr.SayiKisa(x, 1);
     /// <summary>
     /// A dash is shown only when both limits are missing. If only one limit is missing, that side
     /// still prints as a dash inside the "min / max" text.
     /// </summary>
-    internal static string du(object? min, object? max, string birim) =>
-        min == null && max == null ? "—" : dt(min) + " / " + dt(max) + " " + birim;
+    internal static string HedefAralik(object? min, object? max, string birim) =>
+        min == null && max == null ? "—" : TekOndalik(min) + " / " + TekOndalik(max) + " " + birim;
 
     // ---- Tahsilat makbuzu (cari hareket türü=tahsilat kaydı) ---------------
     public static void Makbuz(BelgeYazici b, Kayit kayit, Uygulama app)
@@ -159,13 +159,13 @@ public static class KdBelgeler
                 // Temperature readings are tied to a room stay through the "_donem" index, which
                 // must match this stay's position in Donemler. Readings with no temperature are
                 // left out of the min, max and average.
-                var sics = veri.Olcumler.Where(o => o.Tam("_donem") == i && o["sicaklik_c"] != null).Select(o => o.Ondalik("sicaklik_c")).ToList();
+                var sicakliklar = veri.Olcumler.Where(o => o.Tam("_donem") == i && o["sicaklik_c"] != null).Select(o => o.Ondalik("sicaklik_c")).ToList();
                 return new[] {
                     "**" + d.OdaKodu + "** " + (d.Oda?.Metin("ad") ?? ""),
                     Tr.TarihSaatBicim(d.Bas) + " – " + Tr.TarihSaatBicim(d.Bit),
-                    du(d.Oda?["hedef_sicaklik_min"], d.Oda?["hedef_sicaklik_max"], "°C") + "\nNem " + du(d.Oda?["hedef_nem_min"], d.Oda?["hedef_nem_max"], "%"),
+                    HedefAralik(d.Oda?["hedef_sicaklik_min"], d.Oda?["hedef_sicaklik_max"], "°C") + "\nNem " + HedefAralik(d.Oda?["hedef_nem_min"], d.Oda?["hedef_nem_max"], "%"),
                     d.Olcum.ToString(Inv),
-                    sics.Count > 0 ? dt(sics.Min()) + " / " + dt(sics.Max()) + " / " + dt(sics.Sum() / sics.Count) : "—",
+                    sicakliklar.Count > 0 ? TekOndalik(sicakliklar.Min()) + " / " + TekOndalik(sicakliklar.Max()) + " / " + TekOndalik(sicakliklar.Sum() / sicakliklar.Count) : "—",
                     d.Disari > 0 ? "**" + d.Disari.ToString(Inv) + "**" : "0"};
             }), [3, 4, 5]);
 
@@ -173,8 +173,8 @@ public static class KdBelgeler
         var ozet = new List<(string, string)>
         {
             ("Ölçüm sayısı", "**" + Tr.SayiBicim(veri.Sayi) + "**"),
-            ("Sıcaklık (en düşük / en yüksek / ortalama)", veri.Sic != null ? dt(veri.Sic.Min) + " / " + dt(veri.Sic.Max) + " / " + dt(veri.Sic.Ort) + " °C" : "—"),
-            ("Nem (en düşük / en yüksek / ortalama)", veri.Nem != null ? "%" + dt(veri.Nem.Min) + " / %" + dt(veri.Nem.Max) + " / %" + dt(veri.Nem.Ort) : "—")};
+            ("Sıcaklık (en düşük / en yüksek / ortalama)", veri.Sic != null ? TekOndalik(veri.Sic.Min) + " / " + TekOndalik(veri.Sic.Max) + " / " + TekOndalik(veri.Sic.Ort) + " °C" : "—"),
+            ("Nem (en düşük / en yüksek / ortalama)", veri.Nem != null ? "%" + TekOndalik(veri.Nem.Min) + " / %" + TekOndalik(veri.Nem.Max) + " / %" + TekOndalik(veri.Nem.Ort) : "—")};
         if (veri.EtilenMax is { } etil) ozet.Add(("Etilen (en yüksek)", Tr.SayiKisa(etil, 2) + " ppm"));
         ozet.Add(("Hedef aralık dışı ölçüm", veri.Disari > 0 ? "**" + veri.Disari.ToString(Inv) + "**" : "0"));
         ozet.Add(("Hedefte ölçüm oranı", "**" + (veri.Uyum is { } u ? "%" + Tr.SayiKisa(u, 1) : "—") + "**"));
@@ -215,18 +215,18 @@ public static class KdBelgeler
                 gruplar.Select(g =>
                 {
                     var p = g.Key.Split('|');
-                    var list = g.ToList();
-                    var sics = list.Where(o => o["sicaklik_c"] != null).Select(o => o.Ondalik("sicaklik_c")).ToList();
-                    var nem = list.Where(o => o["nem_yuzde"] != null).Select(o => o.Ondalik("nem_yuzde")).ToList();
-                    var disari = list.Sum(o => o.Tam("aralik_disi"));
+                    var olcumler = g.ToList();
+                    var sicakliklar = olcumler.Where(o => o["sicaklik_c"] != null).Select(o => o.Ondalik("sicaklik_c")).ToList();
+                    var nem = olcumler.Where(o => o["nem_yuzde"] != null).Select(o => o.Ondalik("nem_yuzde")).ToList();
+                    var disari = olcumler.Sum(o => o.Tam("aralik_disi"));
                     return new[] {
                         Tr.TarihBicim(p[0]) + (haftalik ? " haftası" : ""),
                         odaKod.TryGetValue(Cevir.Tam(p[1]), out var kod) ? kod : "",
-                        list.Count.ToString(Inv),
-                        sics.Count > 0 ? dt(sics.Min()) : "—",
-                        sics.Count > 0 ? dt(sics.Max()) : "—",
-                        sics.Count > 0 ? dt(sics.Sum() / sics.Count) : "—",
-                        nem.Count > 0 ? "%" + dt(nem.Sum() / nem.Count) : "—",
+                        olcumler.Count.ToString(Inv),
+                        sicakliklar.Count > 0 ? TekOndalik(sicakliklar.Min()) : "—",
+                        sicakliklar.Count > 0 ? TekOndalik(sicakliklar.Max()) : "—",
+                        sicakliklar.Count > 0 ? TekOndalik(sicakliklar.Sum() / sicakliklar.Count) : "—",
+                        nem.Count > 0 ? "%" + TekOndalik(nem.Sum() / nem.Count) : "—",
                         disari > 0 ? "**" + disari.ToString(Inv) + "**" : "0"};
                 }), [2, 3, 4, 5, 6, 7]);
         }
@@ -241,7 +241,7 @@ public static class KdBelgeler
             BelgeServisi.TabloYaz(b, ["Zaman", "Oda", "Sıcaklık", "Nem", "Kaynak", "Not / müdahale"],
                 disListe.Select(o => new[] {
                     Tr.TarihSaatBicim(o["tarih_saat"]), odaKod.TryGetValue(o.Tam("oda_id"), out var kd) ? kd : "",
-                    dt(o["sicaklik_c"]) + " °C", o["nem_yuzde"] != null ? "%" + dt(o["nem_yuzde"]) : "—",
+                    TekOndalik(o["sicaklik_c"]) + " °C", o["nem_yuzde"] != null ? "%" + TekOndalik(o["nem_yuzde"]) : "—",
                     app.Goster("olcum", "kaynak", o["kaynak"]), o.Metin("not")}), [2, 3]);
         }
 
