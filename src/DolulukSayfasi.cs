@@ -41,13 +41,13 @@ public static class DolulukSayfasi
 
             var ust = new WrapPanel();
             var yuzde = Ui.Yazi("%" + Tr.SayiKisa(dol, 1), false, 13, true);
-            yuzde.Margin = new System.Windows.Thickness(0, 0, 4, 0);
+            yuzde.Margin = new Thickness(0, 0, 4, 0);
             ust.Children.Add(yuzde);
             // Filled weight is kept in kilograms and divided by 1000 to match the ton capacity,
             // e.g. 8450 kg shows as 8.5 ton.
             var dolu = Ui.Yazi("dolu · " + Tr.SayiBicim(o.Ondalik("dolu_kg") / 1000m, 1) + " / " + Tr.SayiKisa(o["kapasite_ton"]) + " ton · "
                 + Tr.SayiBicim(o["dolu_goz"]) + " / " + Tr.SayiBicim(o["toplam_goz"]) + " göz", false, 13);
-            dolu.Margin = new System.Windows.Thickness(0, 0, 10, 0);
+            dolu.Margin = new Thickness(0, 0, 10, 0);
             ust.Children.Add(dolu);
             ust.Children.Add(KdArayuz.SecimRozeti(app, "oda", "durum", o["durum"]));
             icerik.Children.Add(ust);
@@ -61,11 +61,11 @@ public static class DolulukSayfasi
                 // Humidity is optional; when it is null only the temperature is shown.
                 var deger = Ui.Yazi(Tr.SayiKisa(son["sicaklik_c"]) + " °C" +
                     (son["nem_yuzde"] == null ? "" : " · %" + Tr.SayiKisa(son["nem_yuzde"]) + " nem"), false, 13, true);
-                deger.Margin = new System.Windows.Thickness(10, 0, 10, 0);
-                deger.VerticalAlignment = System.Windows.VerticalAlignment.Center;
+                deger.Margin = new Thickness(10, 0, 10, 0);
+                deger.VerticalAlignment = VerticalAlignment.Center;
                 iklim.Children.Add(deger);
                 var e = Ui.Ipucu(Tr.TarihSaatBicim(son["tarih_saat"]));
-                e.VerticalAlignment = System.Windows.VerticalAlignment.Center;
+                e.VerticalAlignment = VerticalAlignment.Center;
                 iklim.Children.Add(e);
             }
             else iklim.Children.Add(Ui.Yazi("Ölçüm yok", true, 13, false, true));

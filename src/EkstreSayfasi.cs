@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
@@ -29,8 +30,8 @@ public static class EkstreSayfasi
         var musteriId = Cevir.SayisalMi(Kd.Metin(b.Al("musteri"))) ? Cevir.Tam(Kd.Metin(b.Al("musteri"))) : 0;
         var musteri = musteriId != 0 ? app.Bul("musteri", musteriId) : null;
         var secim = Ui.Secim(null, app.Listele("musteri", new Kosul(), "unvan ASC")
-            .Select(m => new SecimOgesi(m.Id.ToString(System.Globalization.CultureInfo.InvariantCulture), m.Metin("unvan"))),
-            musteri != null ? musteriId.ToString(System.Globalization.CultureInfo.InvariantCulture) : null, "Emanetçi seçin…");
+            .Select(m => new SecimOgesi(m.Id.ToString(CultureInfo.InvariantCulture), m.Metin("unvan"))),
+            musteri != null ? musteriId.ToString(CultureInfo.InvariantCulture) : null, "Emanetçi seçin…");
         secim.Width = 360;
         secim.Degisti += (_, _) =>
         {
@@ -42,7 +43,7 @@ public static class EkstreSayfasi
             b.Parametreler.Clear();
             // When the selection is empty the key is left out, so the page falls back to the
             // placeholder.
-            if (yeni != 0) b.Parametreler["musteri"] = yeni.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            if (yeni != 0) b.Parametreler["musteri"] = yeni.ToString(CultureInfo.InvariantCulture);
             b.Yenile();
         };
         var d = Ui.Yatay(10, secim);

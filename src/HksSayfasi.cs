@@ -138,5 +138,5 @@ public static class HksSayfasi
         DisaAktar.Tablo(app, "hks-bekleyen-" + Tr.Bugun(), "HKS bekleyen", basliklar, satirlar);
     }
 
-    private sealed record Bekleyen(string Varlik, string Tur, Kayit Fis);
+    private sealed record Bekleyen(string Varlik, string Etiket, Kayit Fis);
 }

@@ -65,7 +65,7 @@ public static class KdArayuz
         // Placed crates can exceed the lot's remaining count, so the difference is clamped at
         // zero. For example, 40 remaining and 45 placed shows no warning instead of a negative
         // number.
-        long kalan = System.Math.Max(0, lot.Tam("kalan_kasa") - yerlesen);
+        long kalan = Math.Max(0, lot.Tam("kalan_kasa") - yerlesen);
         bool kapali = lot.Metin("durum") == "kapandi";
         long lotId = lot.Id;
 
@@ -122,7 +122,7 @@ public static class KdArayuz
         {
             // Occupancy is clamped to 0..100 before it drives both the bar and the colour. A
             // stored 112 draws a full red bar, and a negative value draws an empty green one.
-            decimal yuzde = System.Math.Min(100, System.Math.Max(0, odaK.Ondalik("doluluk")));
+            decimal yuzde = Math.Min(100, Math.Max(0, odaK.Ondalik("doluluk")));
             // The transparent background lets clicks land anywhere on the row, including the gaps
             // between columns, not only on the text and bar.
             var satir = new Grid { Margin = new Thickness(0, 2, 0, 2), Background = Brushes.Transparent };
@@ -237,17 +237,16 @@ public static class KdArayuz
     /// <summary>Basit renk karesi.</summary>
     public static Border RenkKaresi(string renkHex, double boyut = 11)
     {
-        var b = new Border
+        return new Border
         {
             Width = boyut, Height = boyut, CornerRadius = new CornerRadius(3),
             Margin = new Thickness(0, 0, 6, 0), VerticalAlignment = VerticalAlignment.Center,
             Background = new SolidColorBrush(RenkAraclari.Coz(renkHex)),
         };
-        return b;
     }
 
     /// <summary>İşlemde iş kuralı hatası olursa durumu bildirip sessizce false döner.</summary>
-    public static bool Dene(Uygulama app, System.Action islem)
+    public static bool Dene(Uygulama app, Action islem)
     {
         try { islem(); return true; }
         catch (DogrulamaHatasi h) { app.Bildir("hata", string.Join(" ", h.Hatalar.Values)); }
