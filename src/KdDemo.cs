@@ -28,7 +28,7 @@ public static class KdDemo
 
         // Ürünler
         var urunler = new List<long>();
-        foreach (var (ad, cesit, ort, min, max, etilen, maxgun, (fire, palet)) in new[]
+        foreach (var (ad, cesit, ort, min, max, etilen, maxGun, (fire, paletBasi)) in new[]
         {
             ("Elma", "Starking", 19.5m, -1m, 1.0m, "uretici", 240, (1.2m, 56)),
             ("Elma", "Golden", 18.5m, -1m, 1.0m, "uretici", 210, (1.4m, 56)),
@@ -45,11 +45,11 @@ public static class KdDemo
                 ["birim"] = "kasa",
                 ["ort_kasa_kg"] = ort,
                 ["kasa_dara_kg"] = 1.8m,
-                ["palet_basi_kasa"] = palet,
+                ["palet_basi_kasa"] = paletBasi,
                 ["hedef_sicaklik_min"] = min,
                 ["hedef_sicaklik_max"] = max,
                 ["etilen_sinifi"] = etilen,
-                ["onerilen_max_gun"] = maxgun,
+                ["onerilen_max_gun"] = maxGun,
                 ["beklenen_aylik_fire"] = fire,
                 ["aktif"] = 1
             }));
@@ -119,7 +119,7 @@ public static class KdDemo
         for (var i = 0; i < isimler.Length; i++)
         {
             // Customers cycle through the three provinces by index.
-            var (il, ilceler2) = ililceler[i % 3];
+            var (il, ilceler) = ililceler[i % ililceler.Length];
             // Names that contain a company or cooperative suffix get a tax number; everyone else
             // gets a personal ID number.
             var tuzel = isimler[i].Contains("Ltd") || isimler[i].Contains("A.Ş") || isimler[i].Contains("Koop") || isimler[i].Contains("San.");
@@ -130,7 +130,7 @@ public static class KdDemo
                 ["tckn_vkn"] = tuzel ? Demo.Vkn() : Demo.Tckn(),
                 ["telefon"] = Demo.Telefon(),
                 ["il"] = il,
-                ["ilce"] = Demo.Sec(ilceler2),
+                ["ilce"] = Demo.Sec(ilceler),
                 ["kredi_limiti"] = limitler[i],
                 ["kvkk_onay"] = 1,
                 ["whatsapp_izin"] = i % 2,
@@ -146,7 +146,7 @@ public static class KdDemo
             var gunFark = -(120 - i * 8);
             var saat = $"{Demo.Sayi(7, 17):00}:{Demo.Sec(new[] { 0, 15, 30, 45 }):00}:00";
             var satirlar = new List<Kayit>();
-            var toplamNet = 0m;
+            var toplamBrut = 0m;
             var sayi = Demo.Sayi(1, 2);
             for (var s = 0; s < sayi; s++)
             {
@@ -155,19 +155,19 @@ public static class KdDemo
                 var adet = Demo.Sayi(180, 900);
                 // Gross crate weight is net fruit plus the 1.8 kg crate tare, e.g. 500 crates ×
                 // (19 + 1.8) = 10400.0 kg.
-                var kasaAgirlik = Kd.Yuvarla(adet * (Demo.Ondalik(17m, 21m) + 1.8m), 1);
-                toplamNet += kasaAgirlik;
+                var brut = Kd.Yuvarla(adet * (Demo.Ondalik(17m, 21m) + 1.8m), 1);
+                toplamBrut += brut;
                 satirlar.Add(new Kayit
                 {
                     ["urun_id"] = urunId,
                     ["kalite"] = Demo.Sec(new[] { "ekstra", "birinci", "birinci", "ikinci" }),
                     ["kasa_adedi"] = adet,
-                    ["brut_kg"] = kasaAgirlik,
+                    ["brut_kg"] = brut,
                     ["kasa_dara_kg"] = 1.8m,
                     ["oda_id"] = odalar[urunId == urunler[4] ? 2 : (int)Demo.Sayi(0, 1)]
                 });
             }
-            var palet = Demo.Sayi(9000, 14000);
+            var bosTarti = Demo.Sayi(9000, 14000);
             app.Kaydet("giris_fisi", new Kayit
             {
                 ["tarih_saat"] = Gun(gunFark) + " " + saat,
@@ -175,8 +175,8 @@ public static class KdDemo
                 ["plaka"] = Demo.Plaka("32"),
                 ["sofor_ad"] = Demo.AdSoyad(),
                 ["sofor_tel"] = Demo.Telefon(),
-                ["dolu_tarti_kg"] = (long)Math.Round(palet + toplamNet + Demo.Sayi(80, 260), MidpointRounding.AwayFromZero),
-                ["bos_tarti_kg"] = palet,
+                ["dolu_tarti_kg"] = (long)Math.Round(bosTarti + toplamBrut + Demo.Sayi(80, 260), MidpointRounding.AwayFromZero),
+                ["bos_tarti_kg"] = bosTarti,
                 ["hks_durum"] = i < 11 ? "bildirildi" : "bekliyor",
                 ["hks_kunye_no"] = i < 11 ? Demo.Sayi(100_000_000, 999_999_999).ToString(Inv) : null,
                 ["durum"] = "tamamlandi"
@@ -201,17 +201,17 @@ public static class KdDemo
                 ? Kd.Yuvarla(lot.Ondalik("kalan_kg") * Demo.Ondalik(0.96m, 0.99m), 1)
                 : Kd.Yuvarla(cikisAdet * lot.Ondalik("ort_kasa_kg") * Demo.Ondalik(0.96m, 0.995m), 1);
             var cikisTarih = DateTime.ParseExact(lot.Metin("giris_tarihi"), "yyyy-MM-dd", Inv).AddDays(Demo.Sayi(25, 70));
-            var cZaman = cikisTarih.AddHours(10).ToString("yyyy-MM-dd HH:mm:ss", Inv);
+            var cikisZamani = cikisTarih.AddHours(10).ToString("yyyy-MM-dd HH:mm:ss", Inv);
             // Both strings use the fixed "yyyy-MM-dd HH:mm:ss" layout, so an ordinal string
             // comparison orders them by time; a dispatch that would land in the future is pulled
             // back to one day before now.
-            if (string.CompareOrdinal(cZaman, Tr.Simdi()) > 0)
+            if (string.CompareOrdinal(cikisZamani, Tr.Simdi()) > 0)
             {
-                cZaman = Saat.Simdi.AddDays(-1).ToString("yyyy-MM-dd HH:mm:ss", Inv);
+                cikisZamani = Saat.Simdi.AddDays(-1).ToString("yyyy-MM-dd HH:mm:ss", Inv);
             }
             app.Kaydet("cikis_fisi", new Kayit
             {
-                ["tarih_saat"] = cZaman,
+                ["tarih_saat"] = cikisZamani,
                 ["musteri_id"] = lot.Tam("musteri_id"),
                 ["teslim_alan"] = Demo.AdSoyad(),
                 ["alici_unvan"] = Demo.Sec(new[] { "Akdeniz İhracat A.Ş.", "Ankara Hal Komisyon", "Mersin Meyve Tic." }),
@@ -256,21 +256,21 @@ public static class KdDemo
         });
 
         // Ön soğutmadaki son kiraz lotu başka odaya taşındı
-        var transferEsik = app.Listele("lot", new Kosul { ["urun_id"] = urunler[3], ["oda_id"] = odalar[3] }, "id DESC", 1).FirstOrDefault();
-        if (transferEsik != null)
+        var tasinanLot = app.Listele("lot", new Kosul { ["urun_id"] = urunler[3], ["oda_id"] = odalar[3] }, "id DESC", 1).FirstOrDefault();
+        if (tasinanLot != null)
         {
-            app.Kaydet("lot", new Kayit { ["oda_id"] = odalar[1] }, transferEsik.Id);
+            app.Kaydet("lot", new Kayit { ["oda_id"] = odalar[1] }, tasinanLot.Id);
             // Saving the new room creates the transfer record; its timestamp is then backdated two
             // days so the transfer sits between intake and today.
             app.Db.Sorgu("UPDATE `oda_transfer` SET `tarih_saat` = ? WHERE `lot_id` = ?",
-                [Gun(-2) + " 08:00:00", transferEsik.Id]);
+                [Gun(-2) + " 08:00:00", tasinanLot.Id]);
         }
 
         // Depolanmış lotlara palet konumu
-        var hala = app.Listele("lot", new Kosul { ["durum"] = new[] { "depoda", "kismi_cikis" } }, "giris_tarihi ASC");
-        for (var i = 0; i < hala.Count; i++)
+        var depodakiLotlar = app.Listele("lot", new Kosul { ["durum"] = new[] { "depoda", "kismi_cikis" } }, "giris_tarihi ASC");
+        for (var i = 0; i < depodakiLotlar.Count; i++)
         {
-            var lot = hala[i];
+            var lot = depodakiLotlar[i];
             var oda = app.Bul("oda", lot.Tam("oda_id"));
             if (oda == null)
             {
@@ -280,10 +280,10 @@ public static class KdDemo
             var urun = app.Bul("urun", lot.Tam("urun_id"));
             // Crates per pallet default to 56 when unknown and are held at least 1, so the loop
             // below always progresses.
-            var palet = Math.Max(1L, urun?.TamVeyaNull("palet_basi_kasa") ?? 56);
+            var paletBasi = Math.Max(1L, urun?.TamVeyaNull("palet_basi_kasa") ?? 56);
             // The last lot in the list gets only half its remaining crates placed, leaving an
             // example of crates with no pallet position.
-            var kalan = (i == hala.Count - 1) ? lot.Tam("kalan_kasa") / 2 : lot.Tam("kalan_kasa");
+            var kalan = (i == depodakiLotlar.Count - 1) ? lot.Tam("kalan_kasa") / 2 : lot.Tam("kalan_kasa");
             while (kalan > 0)
             {
                 var poz = Kd.BosGozOner(app, oda, lot);
@@ -293,103 +293,102 @@ public static class KdDemo
                     // stays unplaced.
                     break;
                 }
-                var ad = Math.Min(palet, kalan);
+                var adet = Math.Min(paletBasi, kalan);
                 app.Kaydet("palet", new Kayit
                 {
                     ["lot_id"] = lot.Id,
                     ["satir"] = poz.Satir,
                     ["sutun"] = poz.Sutun,
                     ["kat"] = poz.Kat,
-                    ["kasa_adedi"] = ad,
+                    ["kasa_adedi"] = adet,
                     ["durum"] = "yerinde"
                 }, null, null, KaydetSecenek.DenetimsizSecenek);
-                kalan -= ad;
+                kalan -= adet;
             }
         }
 
         // Planlanan çıkışlar için farklı müşterilere ait en fazla iki lot
-        var cboLotlar = app.Listele("lot", new Kosul { ["durum"] = new[] { "depoda", "kismi_cikis" }, ["kalan_kasa >"] = 150 }, "giris_tarihi ASC");
-        var cbos = new List<Kayit>();
-        foreach (var c in cboLotlar)
+        var adayLotlar = app.Listele("lot", new Kosul { ["durum"] = new[] { "depoda", "kismi_cikis" }, ["kalan_kasa >"] = 150 }, "giris_tarihi ASC");
+        var planLotlari = new List<Kayit>();
+        foreach (var lot in adayLotlar)
         {
             // Each planned dispatch uses a different customer and skips the owner of the
             // transferred lot, keeping that lot's cold-chain proof separate.
-            if (!cbos.Any(p => p.Tam("musteri_id") == c.Tam("musteri_id")) && c.Tam("musteri_id") != (transferEsik?.Tam("musteri_id") ?? 0L))
+            if (!planLotlari.Any(p => p.Tam("musteri_id") == lot.Tam("musteri_id")) && lot.Tam("musteri_id") != (tasinanLot?.Tam("musteri_id") ?? 0L))
             {
-                cbos.Add(c);
+                planLotlari.Add(lot);
             }
-            if (cbos.Count >= 2)
+            if (planLotlari.Count >= 2)
             {
                 break;
             }
         }
 
         // İkinci müşteriye düşük kredi limiti ve devreden borç: limit aşımı örneği
-        if (cbos.Count > 1)
+        if (planLotlari.Count > 1)
         {
             // The second chosen customer gets a 25000 limit and a 27500 carried-over debt, already
             // over the limit before the planned dispatch is added.
-            var cari = cbos[1].Tam("musteri_id");
-            app.Kaydet("musteri", new Kayit { ["kredi_limiti"] = 25000 }, cari, null, KaydetSecenek.SessizSecenek);
+            var musteriId = planLotlari[1].Tam("musteri_id");
+            app.Kaydet("musteri", new Kayit { ["kredi_limiti"] = 25000 }, musteriId, null, KaydetSecenek.SessizSecenek);
             app.Kaydet("cari_hareket", new Kayit
             {
-                ["tarih"] = Gun(-100), ["musteri_id"] = cari, ["tur"] = "devir_borc",
+                ["tarih"] = Gun(-100), ["musteri_id"] = musteriId, ["tur"] = "devir_borc",
                 ["tutar"] = 27500, ["aciklama"] = "Geçen sezondan devreden kira borcu"
             }, null, null, KaydetSecenek.SessizSecenek);
         }
 
-        for (var i = 0; i < cbos.Count; i++)
+        for (var i = 0; i < planLotlari.Count; i++)
         {
-            var c = cbos[i];
+            var lot = planLotlari[i];
             // At most 120 crates per planned dispatch; lots were filtered to more than 150 crates,
             // so it is normally 120.
-            var adet = Math.Min(120L, c.Tam("kalan_kasa"));
+            var adet = Math.Min(120L, lot.Tam("kalan_kasa"));
             app.Kaydet("cikis_fisi", new Kayit
             {
                 ["tarih_saat"] = Gun(i + 1) + " 09:00:00",
-                ["musteri_id"] = c.Tam("musteri_id"),
+                ["musteri_id"] = lot.Tam("musteri_id"),
                 ["alici_unvan"] = Demo.Sec(new[] { "Ankara Hal Komisyon", "Mersin Meyve Tic." }),
                 ["gidecegi_yer"] = Demo.Sec(new[] { "Ankara Hali", "Mersin Limanı" }),
                 ["hks_durum"] = "bekliyor",
                 ["durum"] = "planlandi",
                 ["aciklama"] = "Emanetçi telefonla bildirdi."
             }, null, new[]
-            { new Kayit { ["lot_id"] = c.Id, ["kasa_adedi"] = adet, ["ort_kasa_kg"] = c["ort_kasa_kg"], ["kg"] = Kd.Yuvarla(adet * c.Ondalik("ort_kasa_kg"), 1) } });
+            { new Kayit { ["lot_id"] = lot.Id, ["kasa_adedi"] = adet, ["ort_kasa_kg"] = lot["ort_kasa_kg"], ["kg"] = Kd.Yuvarla(adet * lot.Ondalik("ort_kasa_kg"), 1) } });
         }
 
         // En çok açık lotu olan müşteri için geçen ayın sonuna kadar onaylı tahakkuk
-        var ornekM = app.Db.DegerTam("SELECT `musteri_id` FROM `lot` WHERE `durum` <> 'kapandi' GROUP BY `musteri_id` ORDER BY COUNT(*) DESC LIMIT 1");
-        if (ornekM == 0)
+        var ornekMusteri = app.Db.DegerTam("SELECT `musteri_id` FROM `lot` WHERE `durum` <> 'kapandi' GROUP BY `musteri_id` ORDER BY COUNT(*) DESC LIMIT 1");
+        if (ornekMusteri == 0)
         {
-            ornekM = musteriler[0];
+            ornekMusteri = musteriler[0];
         }
         // The period is the whole previous month, e.g. today in March gives 1 February to the last
         // day of February.
         var aralikBas = new DateTime(Saat.Bugun.Year, Saat.Bugun.Month, 1).AddMonths(-1);
-        var bas = aralikBas.ToString("yyyy-MM-dd", Inv);
+        var donemBas = aralikBas.ToString("yyyy-MM-dd", Inv);
         var bit = aralikBas.AddMonths(1).AddDays(-1).ToString("yyyy-MM-dd", Inv);
-        var kyDemo = new List<Kayit>();
-        var bas2 = bas;
-        foreach (var lt in app.Listele("lot", new Kosul { ["musteri_id"] = ornekM, ["giris_tarihi <="] = bit }))
+        var kalemler = new List<Kayit>();
+        foreach (var lot in app.Listele("lot", new Kosul { ["musteri_id"] = ornekMusteri, ["giris_tarihi <="] = bit }))
         {
-            var gir = lt.Metin("giris_tarihi");
-            foreach (var kc in Kd.LotKiraKalemleri(app, lt, gir, bit))
+            var girisTarihi = lot.Metin("giris_tarihi");
+            foreach (var kalem in Kd.LotKiraKalemleri(app, lot, girisTarihi, bit))
             {
-                kyDemo.Add(kc);
+                kalemler.Add(kalem);
                 // The period start is moved back to the earliest intake date that produced rent
                 // lines, because rent is computed from intake onward.
-                if (string.CompareOrdinal(gir, bas2) < 0)
+                if (string.CompareOrdinal(girisTarihi, donemBas) < 0)
                 {
-                    bas2 = gir;
+                    donemBas = girisTarihi;
                 }
             }
         }
-        if (kyDemo.Count > 0)
+        if (kalemler.Count > 0)
         {
             // The accrual is saved as a draft with its lines and then approved in a separate save,
             // following the draft-to-approved order.
-            var dID = app.Kaydet("tahakkuk", new Kayit { ["musteri_id"] = ornekM, ["donem_bas"] = bas2, ["donem_bit"] = bit, ["duzenleme_tarihi"] = Saat.Bugun.ToString("yyyy-MM-01", Inv), ["durum"] = "taslak" }, null, kyDemo);
-            app.Kaydet("tahakkuk", new Kayit { ["durum"] = "onaylandi" }, dID);
+            var tahakkukId = app.Kaydet("tahakkuk", new Kayit { ["musteri_id"] = ornekMusteri, ["donem_bas"] = donemBas, ["donem_bit"] = bit, ["duzenleme_tarihi"] = Saat.Bugun.ToString("yyyy-MM-01", Inv), ["durum"] = "taslak" }, null, kalemler);
+            app.Kaydet("tahakkuk", new Kayit { ["durum"] = "onaylandi" }, tahakkukId);
         }
 
         // İlk beş müşteri: kasa bedeli borcu ve tahsilat
@@ -456,12 +455,12 @@ public static class KdDemo
         }
 
         // Taşınan lot için örnek soğuk zincir kanıtı
-        if (transferEsik != null)
+        if (tasinanLot != null)
         {
-            var lotK = app.Bul("lot", transferEsik.Id);
-            if (lotK != null)
+            var lot = app.Bul("lot", tasinanLot.Id);
+            if (lot != null)
             {
-                Kd.KanitKaydet(app, Kd.KanitVerisiHesapla(app, lotK));
+                Kd.KanitKaydet(app, Kd.KanitVerisiHesapla(app, lot));
             }
         }
 
