@@ -149,7 +149,7 @@ public static partial class Kd
             {
                 ["musteri_id"] = r.Tam("musteri_id"), ["tarih"] = tarih, ["tutar"] = tutar,
                 ["borc"] = tutar, ["alacak"] = 0m, ["aciklama"] = aciklama,
-            }, bagli.Tam("id"));
+            }, bagli.Id);
         else
             app.Kaydet("cari_hareket", new Kayit
             {

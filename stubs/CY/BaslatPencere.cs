@@ -1,5 +1,4 @@
 // Stand-in for the CY framework (CY.Arayuz): the window mode (login, first run, main window).
-using System.Threading;
 using System.Windows;
 using CY.Veri;
 
@@ -31,8 +30,7 @@ public static partial class Baslat
         var kabuk = new Kabuk(app);
         uyg.ShutdownMode = ShutdownMode.OnMainWindowClose;
         uyg.MainWindow = kabuk;
-        int i = Array.IndexOf(args, "--ekran");
-        if (i >= 0) kabuk.Senaryo(sektor, i + 1 < args.Length ? args[i + 1] : "");
+        if (args.Contains("--ekran")) kabuk.Senaryo(sektor, Deger(args, "--ekran") ?? "");
         return uyg.Run(kabuk);
     }
 }

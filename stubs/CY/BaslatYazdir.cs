@@ -1,6 +1,5 @@
 // Stand-in for the CY framework (CY.Arayuz): --yazdir, printing a document without a window.
 // Nothing here touches WPF, so the mode without a window can load it.
-using System.Diagnostics;
 using System.IO;
 using System.Text;
 using CY.Belge;
@@ -51,7 +50,7 @@ public static partial class Gezgin
         {
             var dosya = Path.Combine(Path.GetTempPath(), belge + "-" + varlik + "-" + id + "-" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".html");
             File.WriteAllText(dosya, BelgeServisi.Yazdir(app, varlik, id, belge));
-            Process.Start(new ProcessStartInfo(dosya) { UseShellExecute = true });
+            Ileti.Baglanti(dosya);
         }
         catch (Exception h)
         {

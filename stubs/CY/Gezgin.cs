@@ -68,7 +68,7 @@ public static partial class Gezgin
             .Concat(sanallar.Select(ad => (ad.Replace('_', ' '), (object?)app.Goster(v, ad, k[ad])))).ToArray())));
         if (t.Kalemler is { } ka)
             p.Children.Add(Ui.Kart(Ui.Tablo(ka.Select(a => new TabloSutunu(a.Etiket)),
-                app.Kalemler(v, id).Select(l => ka.Select(a => (object?)app.Goster(v + "_kalem", a.Ad, l[a.Ad])))), "Kalemler"));
+                app.Kalemler(v, id).Select(l => ka.Select(a => app.Goster(v + "_kalem", a.Ad, l[a.Ad])))), "Kalemler"));
         if (app.Davranis.Detaylar.TryGetValue(v, out var detaylar))
             foreach (var d in detaylar) p.Children.Add(Kabuk.Guvenli(() => d(k, app)));
         var baslik = t.Baslik + ": " + app.GorunumAdi(v, id);
@@ -118,7 +118,7 @@ public static partial class Gezgin
         if (t.Kalemler is { } ka)
         {
             var kalemAlanlari = Duzenlenir(ka).ToList();
-            var panel = Ui.Dikey(4, Ui.Yatay(4, kalemAlanlari.Select(a => (UIElement)new TextBlock { Text = a.Etiket, Width = 150 }).ToArray()));
+            var panel = Ui.Dikey(4, Ui.Yatay(4, kalemAlanlari.Select(a => new TextBlock { Text = a.Etiket, Width = 150 }).ToArray()));
             void Ekle(Kayit? l)
             {
                 var ilkKalem = l == null ? app.IlkDegerler(v + "_kalem") : null;

@@ -24,7 +24,7 @@ sealed class Kabuk : Window
     {
         Etkin = this;
         this.app = app;
-        var marka = app.Sektor.Marka;
+        var marka = app.Tanim;
         Title = marka.Ad + " — " + (app.Ayar("firma_adi") ?? marka.Sektor);
         Width = 1280;
         Height = 800;
@@ -63,7 +63,7 @@ sealed class Kabuk : Window
     {
         Goster("Ana sayfa", () =>
         {
-            var p = Ui.Dikey(12, Ui.Yazi(app.Sektor.Marka.Slogan, true));
+            var p = Ui.Dikey(12, Ui.Yazi(app.Tanim.Slogan, true));
             foreach (var (_, olustur) in app.Davranis.Panolar.OrderBy(x => x.Sira)) p.Children.Add(Ui.Kart(Guvenli(() => olustur(app))));
             return p;
         });

@@ -6,7 +6,6 @@ public class Kayit
 {
     readonly Dictionary<string, object?> degerler = new();
 
-    public Kayit() { }
     public object? this[string alan]
     {
         get => degerler.TryGetValue(alan, out var d) && d is not DBNull ? d : null;

@@ -249,7 +249,7 @@ public static class Ui
             kap.Children.Add(b);
             return b;
         }
-        Satir(sutunlar.Select(s => (object?)s.Baslik), true).SetResourceReference(Border.BackgroundProperty, "HeaderBrush");
+        Satir(sutunlar.Select(s => s.Baslik), true).SetResourceReference(Border.BackgroundProperty, "HeaderBrush");
         for (int i = 0; i < satirlar.Count; i++)
         {
             var b = Satir(satirlar[i], false);

@@ -1,4 +1,5 @@
 // Stand-in for the CY framework (CY.Veri): the application object, the session and table definitions.
+using System.Globalization;
 using System.IO;
 using System.Security.Cryptography;
 
@@ -70,7 +71,7 @@ public class Alan
 
     /// <summary>User or parameter text ("yyyy-MM-dd", "dd.MM.yyyy", with or without a time) as "yyyy-MM-dd"; null when it is no date.</summary>
     public static string? TarihCoz(string? metin) =>
-        Tr.Tarih(metin) is { } t ? t.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) : null;
+        Tr.Tarih(metin) is { } t ? t.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : null;
     /// <summary>Option value to label; null when the field has no options.</summary>
     public IReadOnlyDictionary<string, string>? Secenekler { get; }
     /// <summary>Option value to colour key; null when no option has a colour.</summary>
@@ -79,7 +80,7 @@ public class Alan
 
 public class Uygulama
 {
-    static readonly System.Globalization.CultureInfo Inv = System.Globalization.CultureInfo.InvariantCulture;
+    static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
     /// <summary>The application the running program opened (the window and --yazdir use it).</summary>
     public static Uygulama? Etkin { get; set; }
@@ -88,7 +89,6 @@ public class Uygulama
     /// registers the sector's behaviours (sektor.Davranislar) once.</summary>
     public Uygulama(string dosya, Sektor sektor)
     {
-        Sektor = sektor;
         Tanim = sektor.Marka;
         Kimlik = new Kimlik(this);
         var yol = Path.Combine(AppContext.BaseDirectory, "sema.json");
@@ -97,7 +97,6 @@ public class Uygulama
         TablolariKur();
         sektor.Davranislar(Davranis);
     }
-    public Sektor Sektor { get; }
     /// <summary>True while the database has no user: the window then shows the first-run form.</summary>
     public bool KurulumGerekli => Db.DegerTam("SELECT COUNT(*) FROM `sistem_kullanici`") == 0;
     /// <summary>Raised after a save or delete that is announced (a plain save; KaydetSecenek.SessizSecenek announces nothing).</summary>
@@ -145,8 +144,8 @@ public class Uygulama
             foreach (var (ad, alanlar) in tablolar)
             {
                 var kendi = alanlar.Where(a => a.Ad is not ("id" or "olusturma" or "olusturan_id")).ToList();
-                var var = Db.DegerTam("SELECT COUNT(*) FROM sqlite_master WHERE type = 'table' AND name = ?", ad) > 0;
-                if (!var)
+                var tabloVar = Db.DegerTam("SELECT COUNT(*) FROM sqlite_master WHERE type = 'table' AND name = ?", ad) > 0;
+                if (!tabloVar)
                     Db.Sorgu($"CREATE TABLE `{ad}` (`id` INTEGER PRIMARY KEY AUTOINCREMENT, `olusturma` TEXT, `olusturan_id` INTEGER"
                         + string.Concat(kendi.Select(a => ", " + KolonTanimi(a))) + ")");
                 else
@@ -360,7 +359,7 @@ public class Uygulama
     {
         var d = Ayar(anahtar);
         if (d == null) return varsayilan;
-        if (long.TryParse(d, System.Globalization.NumberStyles.Integer, Inv, out var l)) return l;
+        if (long.TryParse(d, NumberStyles.Integer, Inv, out var l)) return l;
         return Cevir.SayisalMi(d) ? Cevir.Ondalik(d) : d;
     }
 
