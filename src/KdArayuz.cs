@@ -46,7 +46,7 @@ public static class KdArayuz
                 "hesap", "turuncu", "KDV hariç"));
         }
         var kutu = Dikey(10, Izgara(st, 2));
-        if (app.Kimlik.RolIzinli(new[] { "ofis" }))
+        if (app.Kimlik.RolIzinli("ofis"))
         {
             // The id is copied into a local so the navigation lambda captures only the number, not
             // the whole record.
