@@ -105,16 +105,9 @@ public static partial class Kd
     public static (List<ToplamaSatiri> Satirlar, List<ToplamaOzeti> Ozet) ToplamaListesi(Uygulama app, Kayit cikisFisi)
     {
         var oda = Onbellek(app, "oda");
-        var istenen = new List<(long Lot, long Kasa)>();
-        foreach (var s in app.Kalemler("cikis_fisi", cikisFisi.Id).Where(s => s.Tam("lot_id") > 0))
-        {
-            var i = istenen.FindIndex(x => x.Lot == s.Tam("lot_id"));
-            if (i < 0) istenen.Add((s.Tam("lot_id"), s.Tam("kasa_adedi")));
-            else istenen[i] = (istenen[i].Lot, istenen[i].Kasa + s.Tam("kasa_adedi"));
-        }
         var satirlar = new List<ToplamaSatiri>();
         var ozet = new List<ToplamaOzeti>();
-        foreach (var (lotId, kasa) in istenen)
+        foreach (var (lotId, (kasa, _)) in LotBasina(app.Kalemler("cikis_fisi", cikisFisi.Id).Where(s => s.Tam("lot_id") > 0)))
         {
             if (app.Bul("lot", lotId) is not { } lot) continue;
             var kalan = kasa;
